@@ -22,7 +22,7 @@ public class BarStep : IMinigameStep, IGhostDemo
 
     private CookingMinigameState _ghostState;
 
-    public BarStep(Sprite markerIcon, Sprite bottomIcon, float cookTimeSeconds)
+    public BarStep(Sprite markerIcon, Sprite bottomIcon, float cookTimeSeconds = 0f)
     {
         _markerIcon = markerIcon;
         _bottomIcon = bottomIcon;
@@ -97,14 +97,14 @@ public class BarStep : IMinigameStep, IGhostDemo
         }
 
         // Checked after the tick so the win or lose sound plays only on the frame the result
-        // leaves Pending.
+        // leaves InProgress.
         if (IsFinished)
         {
             Sfx.Play(Succeeded ? SfxKind.Win : SfxKind.Lose, 0.7f, 0.08f);
         }
     }
 
-    public bool IsFinished => _state != null && _state.Result != MinigameResult.Pending;
+    public bool IsFinished => _state != null && _state.Result != MinigameResult.InProgress;
 
     public bool Succeeded => _state != null && (_state.Result == MinigameResult.Perfect || _state.Result == MinigameResult.Success);
 
@@ -139,7 +139,7 @@ public class BarStep : IMinigameStep, IGhostDemo
             return;
         }
         // The demo restarts with a fresh state whenever the previous demo run has finished.
-        if (_ghostState == null || _ghostState.Result != MinigameResult.Pending)
+        if (_ghostState == null || _ghostState.Result != MinigameResult.InProgress)
         {
             _ghostState = new CookingMinigameState(_cookTime);
         }

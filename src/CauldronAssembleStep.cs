@@ -189,7 +189,7 @@ namespace CookingQTE
                 // model. In that case the 2D tray is built over the 3D pot.
                 _tray3D = SetupTray(shuffled);
                 _areaSize = _tray3D ? AreaSize3DTray : AreaSize;
-                _studio.SetArea(new Vector2(_areaSize, _areaSize));
+                _studio.SetArea(new Vector2(_areaSize, _areaSize), new Vector2(0f, AreaY));
                 _studio.SetShot(_tray3D ? MakeTrayShot() : MakePotShot(), CameraBlend);
                 _studio.Show();
                 // Renderers above the mouth are hidden so the top-down camera can see into the
@@ -925,7 +925,7 @@ namespace CookingQTE
                     if (f.Icon != null) Object.Destroy(f.Icon.gameObject);
                     Vector2 at = _use3D ? _studio.WorldToUI(_mouth) : _center;
                     Splash(at);
-                    IconBurst.Spawn(_root.transform, at, f.BurstIcon, count: 12, scale: 1f);
+                    IconBurst.Spawn(_root.transform, at, f.BurstIcon, count: 12, power: 1f);
                     Sfx.PlayDrop(1f);
                     _fallers.RemoveAt(i);
                 }

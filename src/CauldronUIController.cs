@@ -704,7 +704,7 @@ namespace CookingQTE
                 {
                     if (_feastTable != null) _feastTable.Sparkle();
                     ResultShowcase.Show(icon, L.T("cauldronfeast.result", dish, amount), ShowcaseTier.Perfect);
-                    Mastery.OnCooked(Biomes.OfRecipe(_feastRecipe, null), icon, eager: true);
+                    Mastery.OnCooked(Biomes.OfRecipe(_feastRecipe, null), icon, perfect: true);
                 }
                 else ResultShowcase.Show(icon, L.T("cauldronfeast.result", dish, amount), ShowcaseTier.Good);
                 Game.instance.GetPlayerProfile().IncrementStat(PlayerStatType.Crafts);
@@ -1178,7 +1178,7 @@ namespace CookingQTE
                             if (req != null && req.m_resItem != null) half.Add(new KeyValuePair<ItemDrop, int>(req.m_resItem, req.GetAmount(1) * _mult));
                         Mastery.GiveHalfBack(_player, biome, half);
                     }
-                    if (outcome == CauldronOutcome.Perfect) Mastery.OnCooked(biome, icon, eager: true);
+                    if (outcome == CauldronOutcome.Perfect) Mastery.OnCooked(biome, icon, perfect: true);
                 }
                 yield return skip.Wait(1.5f);
             }
@@ -1449,7 +1449,7 @@ namespace CookingQTE
 
         private void BuildStudio()
         {
-            Studio3DMode mode = Plugin.StudioMode != null ? (Studio3DMode)Plugin.StudioMode.Value : Studio3DMode.Auto;
+            Studio3DMode mode = Plugin.StudioMode != null ? (Studio3DMode)Plugin.StudioMode.Value : Studio3DMode.Screen;
             _studio = Studio.Create(_gameRoot.transform, mode);
             if (_studio == null) return;
             if (CauldronRecipes.IsPrepTable(_station))
@@ -2081,7 +2081,7 @@ namespace CookingQTE
                     }
                     Mastery.GiveHalfBack(_player, biome, half);
                 }
-                if (outcome == CauldronOutcome.Perfect) Mastery.OnCooked(biome, icon, eager: true);
+                if (outcome == CauldronOutcome.Perfect) Mastery.OnCooked(biome, icon, perfect: true);
             }
             yield return skip.Wait(1.6f);
             if (!test) MenuReturn.Request(_station, _player, _recipe.m_item.gameObject.name);

@@ -266,7 +266,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
             _scene.SetVisible(true);
             _scene.SetDecorVisible(true);
             _studio.SetArea(new Vector2(View3DSize, View3DSize), new Vector2(0f, View3DY));
-            _studio.SetShot(_scene.SideShot, lerp: CameraBlend);
+            _studio.SetShot(_scene.SideShot, blendTime: CameraBlend);
             _studio.Show();
 
             // Shifts the 3D viewport sideways, by at most MaxAlignShift, so that the mouth sits
@@ -611,7 +611,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
             // Points.
             _score += pure ? 1f : CameraBlend;
             if (pure) Juice.Golden(_root.transform, new Vector2(0f, TrackY), _targetIcon);
-            else      Juice.Good(_root.transform, new Vector2(0f, TrackY), _targetIcon, tinted: false);
+            else      Juice.Good(_root.transform, new Vector2(0f, TrackY), _targetIcon);
         }
         else
         {

@@ -69,7 +69,7 @@ public class CookingMinigameManager
             // the player instead.
             if (station != null && slot != -1)
             {
-                StationCalls.SpawnItem(station, itemName, slot, player.transform.position);
+                StationCalls.SpawnItem(station, itemName, slot, player.transform.position, false);
             }
             else
             {

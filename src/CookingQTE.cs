@@ -8,7 +8,7 @@ namespace CookingQTE
     /// </summary>
     public enum Biome { Cayir, KaraOrman, Bataklik, Okyanus, Dag, Ova, Sisli, Kul, DerinKuzey, Bilinmiyor = 99 }
 
-    public enum MechanicType { Bar, Chop, Squeeze, Stir, Honey, Conveyor, Assemble, Fillet, Knead, Dust, Wrap, FishClean, Pie, FeastArrange, FeastSprinkle, FeastPour, Peel, MushroomClean, EggCrack, Grind, Stuff, Reheat, LayerPour }
+    public enum MechanicType { Bar, Chop, Squeeze, Stir, Honey, Conveyor, Assemble, Fillet, Knead, Dust, Wrap, FishClean, Pie, FeastArrange, FeastSprinkle, FeastPour, Peel, MushroomClean, EggCrack, Grind, Stuff, Reheat, LayerPour, Cauldron }
 
     /// <summary>
     /// InProgress is 0, so a default result reads as unfinished.
@@ -29,7 +29,7 @@ namespace CookingQTE
 
     public enum PadButton { LB, RB, LT, RT, Back, X, Y }
 
-    public enum SfxKind { Chop, Miss, Squish, Thud, Plop, Swish, Sizzle, Glug, Stab, Flap, Pat, Sprinkle, Wood, Scrape, Pop, Creak, Ding, Puff, Knead, Drip, Good, Slice }
+    public enum SfxKind { Chop, Miss, Squish, Thud, Plop, Swish, Sizzle, Glug, Stab, Flap, Pat, Sprinkle, Wood, Scrape, Pop, Creak, Ding, Puff, Knead, Drip, Good, Slice, Win, Lose, QuickTurn, PeelCrunch, Burst, Hover, Perfect, Burnt }
 
     /// <summary>
     /// Numbering starts at 1, so default(GeneralPerk), 0, has no name.

@@ -301,7 +301,7 @@ namespace CookingQTE
                 return;
             }
             if (_ghostHand == null) _ghostHand = new GhostHand(_canvasRoot.transform);
-            if (_ghostState == null || _ghostState.Result != MinigameResult.None)
+            if (_ghostState == null || _ghostState.Result != MinigameResult.InProgress)
                 _ghostState = new CookingMinigameState(_selectedRecipe.m_cookTime);
             var s = _ghostState;
             // Holds while the meat, projected 0.3 s ahead, is still below the zone centre, which
@@ -356,7 +356,7 @@ namespace CookingQTE
             if (Mathf.Abs(_state.MeatPosition - _state.TargetCenter) <= _state.TargetHalfHeight)
                 Sfx.Play(SfxKind.Sizzle, 0.35f, 0.08f);
 
-            if (_state.Result != MinigameResult.None)
+            if (_state.Result != MinigameResult.InProgress)
             {
                 // _state is cleared right after starting, so the finish starts only once.
                 StartCoroutine(Safety.Guard(FinishRoutine(_state.Result), Fail));

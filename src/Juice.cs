@@ -18,7 +18,7 @@ namespace CookingQTE
 
         public static readonly Color GoldBar = new Color(1.00f, 0.84f, 0.30f, 0.95f);
 
-        public static void Golden(Transform parent, Vector2 at, Sprite icon)
+        public static void Golden(Transform parent, Vector2 at, Sprite icon = null)
         {
             if (icon != null) IconBurst.Spawn(parent, at, icon, GoldIcons, GoldPower);
             PerfectFlash.Spawn(parent, at);

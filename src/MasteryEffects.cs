@@ -528,7 +528,7 @@ namespace CookingQTE
                     for (int t = 2; t <= s; t++)
                     {
                         Perk p = Mastery.Chosen(b, t);
-                        if (p == Perk.Yok || !Mastery.Unlocked(b, t)) continue;
+                        if (p == Perk.None || !Mastery.Unlocked(b, t)) continue;
                         // Perks unlocked in a biome with fewer than two of its meals eaten are
                         // left out, so their icon is removed and an inactive message is shown.
                         if (FoodCount(b) >= MinYemek)

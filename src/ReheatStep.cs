@@ -264,7 +264,7 @@ namespace CookingQTE
                     if (frac >= GoldBand) { Juice.Golden(_root.transform, at, UIFactory.GetItemIcon(_item)); Done(1f);  return; }
                     // The good result awards FireDecay (0.6) as its points; the value is shared
                     // with the fire decay constant, so changing one changes the other.
-                    if (frac >= GoodBand)  { Juice.Good(_root.transform, at, UIFactory.GetItemIcon(_item), plop: true); Done(FireDecay);  return; }
+                    if (frac >= GoodBand)  { Juice.Good(_root.transform, at, UIFactory.GetItemIcon(_item), sound: true); Done(FireDecay);  return; }
                     Done(0f);
                     return;
                 }
@@ -307,7 +307,7 @@ namespace CookingQTE
                     bool gold = _steamT <= HoldGoldWindow;
                     var at = _food != null ? ((RectTransform)_food.transform).anchoredPosition : FxAt;
                     if (gold) Juice.Golden(_root.transform, at, UIFactory.GetItemIcon(_item));
-                    else Juice.Good(_root.transform, at, UIFactory.GetItemIcon(_item), plop: true);
+                    else Juice.Good(_root.transform, at, UIFactory.GetItemIcon(_item), sound: true);
                     Done(gold ? 1f : FireDecay);
                     return;
                 }

@@ -19,6 +19,9 @@ namespace CookingQTE
         private const float GroupGap = 26f;
         private const float PopTime = 0.25f;
 
+        /// <summary>Slot states for SetState.</summary>
+        public const int Idle = 0, Done = 1, Stopped = 2, Burnt = 3;
+
         private readonly RectTransform _root;
         private readonly List<Image> _slots = new List<Image>();
         private readonly List<Image> _slotMarks = new List<Image>();
@@ -41,7 +44,7 @@ namespace CookingQTE
         /// </summary>
         public static bool Enabled { get { return Plugin.CounterStyle == null || Plugin.CounterStyle.Value != "Text"; } }
 
-        public ResultMarks(Transform parent, Vector2 pos, int questions, int maxMistakes, bool tally = true)
+        public ResultMarks(Transform parent, Vector2 pos, int questions, int maxMistakes = 0, bool tally = true, bool stackUp = false, bool compact = false)
         {
             // Registers only while a tally is running, so TallyMisses adds up every marks row
             // created between BeginTally and EndTally.
@@ -49,11 +52,14 @@ namespace CookingQTE
             var go = new GameObject("CookingQTE_Marks", typeof(RectTransform));
             go.transform.SetParent(parent, false);
             _root = (RectTransform)go.transform;
-            _root.anchoredPosition = pos;
+            // stackUp: pos is the row's bottom edge, so the row grows upward from it.
+            _root.anchoredPosition = stackUp ? pos + new Vector2(0f, Size * 0.5f) : pos;
+            // compact: half the gap between slots.
+            float gap = compact ? Gap * 0.5f : Gap;
             _root.sizeDelta = Vector2.zero;
             // Width of the whole row, used to centre it. For example, 5 questions and 3 mistakes
             // give 5*28+4*8 = 172, plus 26+3*22+2*8 = 108, for 280 in total.
-            float total = questions * Size + Mathf.Max(0, questions - 1) * Gap;
+            float total = questions * Size + Mathf.Max(0, questions - 1) * gap;
             if (maxMistakes > 0) total += GroupGap + maxMistakes * MistSize + (maxMistakes - 1) * Gap;
             // Starts half a width left of centre, plus 14 (half a slot) because x is each image's
             // centre.
@@ -71,7 +77,7 @@ namespace CookingQTE
                 _slotMarks.Add(mk);
                 _slotState.Add(0);
                 _pop.Add(0f);
-                x += Size + Gap;
+                x += Size + gap;
             }
             // The crosses are placed by their centres. The 15 here plus the Gap already added
             // after the last slot comes to 23, not the 26 used when measuring, so the row is not

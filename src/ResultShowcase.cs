@@ -173,7 +173,7 @@ namespace CookingQTE
             Show(prefab.GetComponent<ItemDrop>(), amount, tier);
         }
 
-        public static void Show(Sprite icon, string label, ShowcaseTier tier, Color? iconTint)
+        public static void Show(Sprite icon, string label, ShowcaseTier tier, Color? iconTint = null)
         {
             // Only these three tiers are announced over the network; Refund, Mastery and Progress
             // stay local.

@@ -406,11 +406,13 @@ namespace CookingQTE
                     return Mix(Tone(0.05f, 1100, 620, 0.001f, 0.03f, 0.55f),
                                Tone(0.10f, 250, 175, 0.001f, 0.085f, 0.95f),
                                Noise(rnd, 0.02f, 0.45f, 0.001f, 0.015f, 0.35f));
+                case SfxKind.Lose: case SfxKind.Burnt:
                 case SfxKind.Miss:       return Mix(Tone(0.14f, 120, 90, 0.003f, 0.12f, 0.8f), Noise(rnd, 0.06f, 0.15f, 0.003f, 0.05f, 0.25f));
                 case SfxKind.Squish:     return Wet(rnd);
                 case SfxKind.Knead:      return Noise(rnd, 0.20f, 0.012f, 0.05f, 0.14f, 0.80f, 9f);
                 case SfxKind.Drip:       return Mix(Tone(0.11f, 300, 720, 0.004f, 0.10f, 0.6f), Offset(Tone(0.09f, 380, 820, 0.004f, 0.08f, 0.4f), 0.07f), Noise(rnd, 0.16f, 0.18f, 0.006f, 0.14f, 0.25f)); // two rising drops and a soft splash
                 case SfxKind.Good:       return Mix(Tone(0.14f, 660, 660, 0.003f, 0.12f, 0.45f), Tone(0.14f, 990, 990, 0.003f, 0.08f, 0.22f));
+                case SfxKind.Hover:
                 case SfxKind.Slice:      return Noise(rnd, 0.09f, 0.75f, 0.004f, 0.08f, 0.55f);
                 case SfxKind.Thud:       return Mix(Tone(0.16f, 95, 60, 0.004f, 0.140f, 0.9f), Noise(rnd, 0.08f, 0.10f, 0.003f, 0.07f, 0.35f)); // low piece well rounded off: the knife on the wood is too crisp a click
                 case SfxKind.Plop:       return Mix(Tone(0.14f, 620, 160, 0.002f, 0.12f, 0.7f), Noise(rnd, 0.18f, 0.25f, 0.02f, 0.15f, 0.25f));
@@ -423,8 +425,11 @@ namespace CookingQTE
                 case SfxKind.Sprinkle:   return Noise(rnd, 0.20f, 0.85f, 0.03f, 0.16f, 0.30f);
                 case SfxKind.Wood:       return Mix(Tone(0.22f, 210, 170, 0.001f, 0.20f, 0.6f), Tone(0.18f, 330, 290, 0.001f, 0.15f, 0.35f), Noise(rnd, 0.04f, 0.6f, 0.001f, 0.035f, 0.5f));
                 case SfxKind.Scrape:     return Noise(rnd, 0.28f, 0.45f, 0.04f, 0.20f, 0.50f, 22f);
+                case SfxKind.Burst:
                 case SfxKind.Pop:        return Tone(0.07f, 950, 380, 0.001f, 0.06f, 0.6f);
+                case SfxKind.QuickTurn: case SfxKind.PeelCrunch:
                 case SfxKind.Creak:      return Tone(0.12f, 70, 62, 0.010f, 0.10f, 0.50f, 0f, true);
+                case SfxKind.Win: case SfxKind.Perfect:
                 case SfxKind.Ding:       return Mix(Tone(0.45f, 880, 880, 0.002f, 0.44f, 0.5f), Tone(0.45f, 1320, 1320, 0.002f, 0.30f, 0.25f));
                 // Every kind not listed, Puff included, falls to the breath sound.
                 default:                 return Puff(rnd); // a puff of breath

@@ -321,7 +321,7 @@ namespace CookingQTE
                     if (inGold) _golds++;
                     var centre = new Vector2(BerryX, BaseY + BerrySize * 0.3f);
                     if (inGold) Juice.Golden(_root.transform, centre, _icon);
-                    else IconBurst.Spawn(_root.transform, centre, _icon, 6, spin: 0.8f);
+                    else IconBurst.Spawn(_root.transform, centre, _icon, 6, power: 0.8f);
                     HammerSmashStep.PlaySquish();
                     break;
 

@@ -168,7 +168,7 @@ namespace CookingQTE
             _spoon.anchoredPosition = pos;
             // The ghost hand follows the same point with the button up, since the real input is
             // hover-only.
-            hand.Set(_rootRT, pos, mouseDown: false);
+            hand.Set(_rootRT, pos, pressed: false);
         }
 
         public void GhostEnd()

@@ -904,7 +904,7 @@ namespace CookingQTE
         /// Exact name first, then the first item whose name contains the text, compared without
         /// case; the match depends on the order of the item list.
         /// </summary>
-        public static GameObject FindItemPrefab(string exactName, string contains)
+        public static GameObject FindItemPrefab(string exactName, string contains = null)
         {
             if (ObjectDB.instance == null) return null;
             if (!string.IsNullOrEmpty(exactName))

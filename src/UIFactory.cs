@@ -407,7 +407,7 @@ namespace CookingQTE
 
         /// <summary>Valheim tarzı buton: koyu zemin + ince kenarlık + istenirse öğe simgesi.
         /// valheimStyle=false iken StyleButton uygulanmaz.</summary>
-        public static Button CreateButton(Transform parent, string label, Vector2 pos, Vector2 size, Sprite icon, bool valheimStyle = true)
+        public static Button CreateButton(Transform parent, string label, Vector2 pos, Vector2 size, Sprite icon = null, bool valheimStyle = true)
         {
             var go = CreateImage(parent, new Color(0.22f, 0.2f, 0.18f, 0.95f), size, pos);
             AddOutline(go, BorderColor);

@@ -1,0 +1,16 @@
+// Stand-in for UnityEngine.UI (engine UI): Shadow and Outline mesh effects (drawing is a no-op, the settings are kept).
+using UnityEngine.EventSystems;
+
+namespace UnityEngine.UI
+{
+    public class Shadow : UIBehaviour
+    {
+        public Color effectColor { get; set; } = new Color(0f, 0f, 0f, 0.5f);
+
+        public Vector2 effectDistance { get; set; } = new Vector2(1f, -1f);
+    }
+
+    public class Outline : Shadow
+    {
+    }
+}
