@@ -29,6 +29,7 @@ namespace ExampleHost
             Engine.Reset();
             Directory.CreateDirectory(configFolder);
             Paths.ConfigPath = configFolder;
+            GameBoot.SaveFolder = Path.Combine(configFolder, "characters");
             GameBoot.Start();
             if (EventSystem.current == null)
                 new GameObject("EventSystem", typeof(EventSystem), typeof(StandaloneInputModule));
@@ -39,7 +40,9 @@ namespace ExampleHost
         /// Ends the plugin as the game does when it quits: its OnDestroy unpatches.
         public void Quit()
         {
-            if (Plugin != null) Object.DestroyImmediate(Plugin.gameObject);
+            if (Plugin == null) return;
+            GameBoot.SavePlayer();
+            Object.DestroyImmediate(Plugin.gameObject);
             Plugin = null;
             Messages();
         }
@@ -73,6 +76,12 @@ namespace ExampleHost
                 case "screen": PrintScreen(); break;
                 case "inv": PrintInventory(); break;
                 case "give": Player.m_localPlayer.GetInventory().AddItem(a[1], Int(a, 2, 1), 1, 0, 0L, "", new Vector2i(-1, -1), false, false, true); break;
+                case "take": Take(a[1], a.Count > 2 ? Int(a, 2, 0) : -1); break;
+                case "useitem": UseItem(a[1], a[2]); break;
+                case "other": Other(a[1], a[2]); break;
+                case "fuel": Find(a[1]).GetComponent<ZNetView>().GetZDO().Set("fuel", Float(a, 2, 0f)); break;
+                case "pad": Input.HostSetJoystickNames(a[1] == "on" ? new[] { "Gamepad" } : new string[0]); Frames(1); break;
+                case "axis": Input.HostSetAxis(a[1], Float(a, 2, 0f)); Frames(1); break;
                 case "set": _out.WriteLine(Set(a[1], string.Join(" ", a.Skip(2)))); break;
                 default: _out.WriteLine("unknown command: " + cmd); break;
             }
@@ -122,8 +131,38 @@ namespace ExampleHost
             Frames(1);
         }
 
+        /// Removes N (all when N is not given) of the item from the inventory.
+        private void Take(string prefab, int n)
+        {
+            var inv = Player.m_localPlayer.GetInventory();
+            var item = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+            if (item != null) inv.RemoveItem(item.m_shared.m_name, n < 0 ? inv.CountItems(item.m_shared.m_name) : n);
+        }
+
+        /// The player uses an inventory item on the station, as the hotbar key does.
+        private void UseItem(string station, string prefab)
+        {
+            var item = Player.m_localPlayer.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+            _out.WriteLine("useitem: " + Find(station).GetComponent<CookingStation>().UseItem(Player.m_localPlayer, item));
+            Frames(1);
+        }
+
+        private readonly Dictionary<string, Player> _others = new Dictionary<string, Player>();
+
+        /// Another player's client claims a station (or "none" releases it), as its own plugin writes to its ZDO.
+        private void Other(string name, string station)
+        {
+            var target = station == "none" ? null : Find(station);
+            if (!_others.TryGetValue(name, out var p))
+                _others[name] = p = GameBoot.AddOtherPlayer(name, (target != null ? target.transform.position : Vector3.zero) + Vector3.right);
+            p.GetComponent<ZNetView>().GetZDO().Set("CookingQTE_station", target != null ? target.GetComponent<ZNetView>().GetZDO().m_uid : ZDOID.None);
+            Frames(1);
+        }
+
         public static GameObject Find(string name)
         {
+            var placed = GameBoot.FindInstance(name);
+            if (placed != null) return placed;
             foreach (var t in Object.FindObjectsByType<Transform>(FindObjectsSortMode.None))
             {
                 var go = t.gameObject;
@@ -135,7 +174,18 @@ namespace ExampleHost
         public static List<Text> Texts()
         {
             return Object.FindObjectsByType<Text>(FindObjectsSortMode.None)
-                .Where(t => t.isActiveAndEnabled && !string.IsNullOrEmpty(t.text)).ToList();
+                .Where(t => t.isActiveAndEnabled && !string.IsNullOrEmpty(t.text) && !Clipped(t)).ToList();
+        }
+
+        /// A text a scroll list's mask clips away is not seen (nor clicked).
+        private static bool Clipped(Text t)
+        {
+            Vector2 c = Center(t.rectTransform);
+            foreach (var m in t.GetComponentsInParent<RectMask2D>())
+                if (m.isActiveAndEnabled && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)m.transform, c)) return true;
+            foreach (var m in t.GetComponentsInParent<Mask>())
+                if (m.isActiveAndEnabled && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)m.transform, c)) return true;
+            return false;
         }
 
         public static Text FindText(string text)

@@ -421,7 +421,7 @@ namespace CookingQTE
             }
             if (onAdd != null && !string.IsNullOrEmpty(addLabel))
             {
-                _add = TextButton(_bottom.transform, addLabel, new Vector2(20f, 0f), new Vector2(150f, 46f), 18);
+                _add = TextButton(_bottom.transform, addLabel, new Vector2(0f, 0f), new Vector2(150f, 46f), 18);
                 _add.onClick.AddListener(() => { var e = Selected; if (e != null && _onAdd != null) _onAdd(e); });
             }
             ShowTab(_tab);

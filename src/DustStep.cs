@@ -135,6 +135,13 @@ namespace CookingQTE
                 p.Ring = PixelArt.Img(_root.transform, PixelArt.Ring, RingIdle, p.R * 2f, p.UI);
                 p.Fill.raycastTarget = p.Ring.raycastTarget = false;
             }
+            var spots = new List<string>();
+            foreach (Patch p in _patches)
+            {
+                Vector3 at = _root.transform.TransformPoint(p.UI);
+                spots.Add(at.x.ToString("0") + "," + at.y.ToString("0"));
+            }
+            Log.Info("[ChefsKiss] Un serpme: lekeler ekranda " + string.Join(" ", spots));
             _particles = new UIParticles(_root.transform);
             _hand = PixelArt.Img(_root.transform, PixelArt.Hand, Color.white, new Vector2(HandSize, HandSize * 16f / 15f), Vector2.zero);
             _hand.raycastTarget = false;

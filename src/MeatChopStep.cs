@@ -151,6 +151,9 @@ namespace CookingQTE
                 c.Zone = PixelArt.Line(_root.transform, near, far, zoneW, new Color(1f, 1f, 1f, 0.12f));
                 c.Line = PixelArt.Line(_root.transform, near, far, 4f, MarkPending);
             }
+            var times = new List<string>();
+            foreach (Cut c in _cuts) times.Add((c.U * PassDuration).ToString("0.00"));
+            Log.Info("[ChefsKiss] Doğrama: kesikler başlangıçtan " + string.Join(" ", times) + " sn sonra, pay " + (HitTolerance * PassDuration).ToString("0.00") + " sn");
             _particles = new UIParticles(_root.transform);
             _passBar = new HudBar(_root.transform, new Vector2(0f, 218f), 300f, 12f, HudBar.GoodFill).AddClock();
             _counter = UIFactory.CreateText(_root.transform, "", 22, TextAnchor.MiddleCenter, Color.white, new Vector2(0f, -242f), new Vector2(420f, 36f));

@@ -20,6 +20,8 @@ namespace CookingQTE
         private const float FlameMin = 0.35f, FlameMax = 1.4f;
         private const float SteamRate = 14f;         // puffs per second while steaming
         private const float ResultHold = 0.6f;
+        /// <summary>The gauge alone never ends while the food stays cold, so the pan gives up then.</summary>
+        private static float TimeLimit => Easy.F(Tier.Time(25f), 90f);
         private static readonly Color PanColor = new Color(0.16f, 0.15f, 0.14f, 1f);
         private static readonly Color WarmTint = new Color(1f, 0.8f, 0.6f, 1f);
         private static readonly Color CharColor = new Color(0.11f, 0.08f, 0.07f, 1f);
@@ -37,8 +39,10 @@ namespace CookingQTE
         private GameObject _root;
         private UIParticles _particles;
         private ResultMarks _marks;
+        private HudBar _timeBar;
         private Vector2 _foodUI, _fireUI;
-        private float _endT = -1f;
+        private float _time, _endT = -1f;
+        private bool _running, _timedOut;
 
         private ReheatPanStep(Studio studio, ItemDrop food) { _studio = studio; _food = food; }
 
@@ -122,21 +126,28 @@ namespace CookingQTE
             _particles = new UIParticles(_root.transform);
             _gauge = new ReheatStep(_food, barOnly: true) { BarX = AreaX + AreaSize * 0.5f + 40f, FxAt = _foodUI };
             _gauge.Build(_root.transform);
+            _timeBar = new HudBar(_root.transform, new Vector2(AreaX, 218f), 300f, 12f, HudBar.GoodFill).AddClock();
             if (ResultMarks.Enabled) _marks = new ResultMarks(_root.transform, new Vector2(AreaX, -250f), 1, 0);
             UpdateVisuals(0f);
         }
 
-        public void Begin() { if (_gauge != null) _gauge.Begin(); }
+        public void Begin() { _running = true; if (_gauge != null) _gauge.Begin(); }
 
         public void Tick(float dt)
         {
             if (_root == null || _gauge == null) return;
             _gauge.Tick(dt);
             _particles.Tick(dt);
-            if (_gauge.IsFinished && _endT < 0f)
+            if (_running && _endT < 0f)
+            {
+                _time += dt;
+                _timeBar.Set(1f - _time / TimeLimit);
+                if (!_gauge.IsFinished && _time >= TimeLimit) { _timedOut = true; Sfx.Play(SfxKind.Miss, 0.8f, 0.08f); }
+            }
+            if ((_gauge.IsFinished || _timedOut) && _endT < 0f)
             {
                 _endT = 0f;
-                if (_marks != null) _marks.SetState(0, _gauge.Points >= 1f ? 2 : _gauge.Points > 0f ? 1 : 3);
+                if (_marks != null) _marks.SetState(0, Points >= 1f ? 2 : Points > 0f ? 1 : 3);
             }
             if (_endT >= 0f) _endT += dt;
             if (_marks != null) _marks.Tick(dt);
@@ -152,7 +163,7 @@ namespace CookingQTE
                 if (_flames[i] != null) _flames[i].localScale = _flameScale[i] * flame;
             for (int i = 0; i < _foodMats.Count; i++)
             {
-                Color warm = Color.Lerp(_foodColors[i], _foodColors[i] * WarmTint, _gauge.Progress * 0.4f);
+                Color warm = Color.Lerp(_foodColors[i], _foodColors[i] * WarmTint, _gauge.Warm * 0.4f);
                 _foodMats[i].color = Color.Lerp(warm, CharColor, _gauge.Burnt);
             }
             if (_gauge.Steaming && Random.value < dt * SteamRate)
@@ -160,9 +171,9 @@ namespace CookingQTE
                     _gauge.GoldNow ? Color.Lerp(SteamColor, HudBar.GoldFill, 0.6f) : SteamColor, 10f, 50f, 1f, -20f, 9f);
         }
 
-        public bool IsFinished => _gauge != null && _gauge.IsFinished && _endT >= ResultHold;
-        public bool Succeeded => _gauge != null && _gauge.Succeeded;
-        public float Points => _gauge != null ? _gauge.Points : 0f;
+        public bool IsFinished => _endT >= ResultHold;
+        public bool Succeeded => !_timedOut && _gauge != null && _gauge.Succeeded;
+        public float Points => !_timedOut && _gauge != null ? _gauge.Points : 0f;
         public float MaxPoints => _gauge != null ? _gauge.MaxPoints : 1f;
 
         // The demo taps the fire (or holds it in hold mode).

@@ -1,14 +1,13 @@
 // Stand-in for the game's own classes (characters): Character, Humanoid, Player, PlayerController, Skills, Game/PlayerProfile.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
     public float m_walkSpeed = 1.6f;
-    public float m_runSpeed = 7f;
     public float m_jumpForce = 8f;
     public float m_health = 25f;
 
@@ -51,7 +50,6 @@ public class Character : MonoBehaviour
 
     public SEMan GetSEMan() => m_seman;
     public bool IsDead() => m_health <= 0f;
-    public bool IsPlayer() => this is Player;
     public Vector3 GetVelocity() => m_currentVel;
     public Vector3 GetHeadPoint() => transform.position + Vector3.up * 1.8f;
     public Vector3 GetLookDir() => m_lookDir;
@@ -72,16 +70,14 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    private static readonly List<Player> s_players = new List<Player>();
+    internal static readonly List<Player> s_players = new List<Player>();
 
     public float m_maxCarryWeight = 300f;
-    public float m_baseStaminaRegen = 6f;
     public float m_runStaminaDrain = 10f;
     public float m_jumpStamina = 10f;
     public float m_blockStaminaDrain = 10f;
     public float m_swimStaminaDrainMaxSkill = 5f;
     public float m_placeStamina = 5f;
-    public float m_interactRange = 5f;
     public float m_autoPickupRange = 2f;
 
     private long m_playerID;
@@ -214,6 +210,56 @@ public class Player : Humanoid
 
     public List<Food> GetFoods() => m_foods;
 
+    // The character's save: inventory items, custom data, known recipes and materials, one per line (values escaped).
+    internal void Save(TextWriter writer)
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+        {
+            if (item.m_dropPrefab == null) continue;
+            string line = "item " + item.m_dropPrefab.name + " " + item.m_stack + " " + item.m_quality;
+            foreach (KeyValuePair<string, string> kv in item.m_customData) line += " " + Uri.EscapeDataString(kv.Key) + "=" + Uri.EscapeDataString(kv.Value);
+            writer.WriteLine(line);
+        }
+        foreach (KeyValuePair<string, string> kv in m_customData) writer.WriteLine("data " + Uri.EscapeDataString(kv.Key) + " " + Uri.EscapeDataString(kv.Value));
+        foreach (string name in m_knownRecipes) writer.WriteLine("recipe " + Uri.EscapeDataString(name));
+        foreach (string name in m_knownMaterial) writer.WriteLine("material " + Uri.EscapeDataString(name));
+    }
+
+    internal void Load(string[] lines)
+    {
+        foreach (string line in lines)
+        {
+            string[] w = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (w.Length < 2) continue;
+            switch (w[0])
+            {
+                case "item":
+                    GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(w[1]) : null;
+                    if (prefab == null || w.Length < 4) break;
+                    ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
+                    item.m_dropPrefab = prefab;
+                    item.m_stack = int.Parse(w[2]);
+                    item.m_quality = int.Parse(w[3]);
+                    for (int i = 4; i < w.Length; i++)
+                    {
+                        int eq = w[i].IndexOf('=');
+                        if (eq > 0) item.m_customData[Uri.UnescapeDataString(w[i].Substring(0, eq))] = Uri.UnescapeDataString(w[i].Substring(eq + 1));
+                    }
+                    m_inventory.AddItem(item);
+                    break;
+                case "data":
+                    m_customData[Uri.UnescapeDataString(w[1])] = w.Length > 2 ? Uri.UnescapeDataString(w[2]) : "";
+                    break;
+                case "recipe":
+                    m_knownRecipes.Add(Uri.UnescapeDataString(w[1]));
+                    break;
+                case "material":
+                    m_knownMaterial.Add(Uri.UnescapeDataString(w[1]));
+                    break;
+            }
+        }
+    }
+
     private void UpdateFood(float dt)
     {
         for (int i = m_foods.Count - 1; i >= 0; i--)
@@ -338,7 +384,6 @@ public class ZSyncAnimation : MonoBehaviour
     private readonly Dictionary<string, int> m_ints = new Dictionary<string, int>();
 
     public void SetInt(string name, int value) => m_ints[name] = value;
-    public int GetInt(string name) => m_ints.TryGetValue(name, out int v) ? v : 0;
 }
 
 public class VisEquipment : MonoBehaviour

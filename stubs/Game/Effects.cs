@@ -182,7 +182,6 @@ public class SE_Stats : StatusEffect
 
 public class SE_Demister : StatusEffect
 {
-    public GameObject m_ballPrefab;
     private GameObject m_ballInstance;
 }
 

@@ -16,6 +16,9 @@ public static class GameBoot
     private static readonly Dictionary<string, StatusEffect> s_effects = new Dictionary<string, StatusEffect>();
     private static long s_nextPlayerID = 1001L;
 
+    // Where the local character is saved (<name>.fch) by SavePlayer and loaded by Start; null: no saving.
+    public static string SaveFolder;
+
     public static string DefaultContentFile => Path.Combine(AppContext.BaseDirectory, "content.txt");
 
     // Builds the game from the content file (default: content.txt beside the stand-ins) and returns the local player.
@@ -26,6 +29,10 @@ public static class GameBoot
         s_effects.Clear();
         Localization.Reset();
         ZInput.Reset();
+        ZNetScene.s_instances.Clear();
+        Player.s_players.RemoveAll(p => p == null);
+        ZNetView.s_nextID = 1u;
+        s_nextPlayerID = 1001L;
         GameObject prefabs = new GameObject("_Prefabs");
         prefabs.SetActive(false);
         s_prefabRoot = prefabs.transform;
@@ -56,9 +63,24 @@ public static class GameBoot
         Hud.Stretched("InventoryGui", gui.transform).AddComponent<InventoryGui>();
 
         Player player = CreatePlayer("Player", Vector3.zero, true);
-        Load(File.ReadAllLines(contentFile ?? DefaultContentFile), player);
+        string save = SaveFile(player);
+        bool returning = save != null && File.Exists(save);
+        Load(File.ReadAllLines(contentFile ?? DefaultContentFile), player, !returning);
+        if (returning) player.Load(File.ReadAllLines(save));
         return player;
     }
+
+    // What the game does on logout: writes the local character to SaveFolder.
+    public static void SavePlayer()
+    {
+        Player player = Player.m_localPlayer;
+        string save = player != null ? SaveFile(player) : null;
+        if (save == null) return;
+        Directory.CreateDirectory(SaveFolder);
+        using (StreamWriter writer = new StreamWriter(save)) player.Save(writer);
+    }
+
+    private static string SaveFile(Player player) => SaveFolder != null ? Path.Combine(SaveFolder, player.GetPlayerName() + ".fch") : null;
 
     // Another player: its ZDO is not owned by this session, so only the host writes it.
     public static Player AddOtherPlayer(string name, Vector3 position)
@@ -239,7 +261,7 @@ public static class GameBoot
         return result;
     }
 
-    private static void Load(string[] text, Player player)
+    private static void Load(string[] text, Player player, bool startItems)
     {
         List<Line> lines = Parse(text);
         Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
@@ -368,6 +390,7 @@ public static class GameBoot
                     s_world.Add(placed);
                     break;
                 case "give":
+                    if (!startItems) break;
                     player.GetInventory().AddItem(l.Name, l.I("amount", 1), 1, 0, 0L, "", new Vector2i(-1, -1));
                     break;
                 case "key":

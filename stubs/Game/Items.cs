@@ -226,13 +226,6 @@ public class Inventory
         Changed();
     }
 
-    public bool RemoveItem(ItemDrop.ItemData item)
-    {
-        bool removed = m_inventory.Remove(item);
-        if (removed) Changed();
-        return removed;
-    }
-
     private Vector2i FindEmptySlot()
     {
         for (int y = 0; y < m_height; y++)

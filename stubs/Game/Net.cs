@@ -88,8 +88,6 @@ public class ZDO
     public void Set(int hash, float value) => _floats[hash] = value;
     public void Set(string name, int value, bool okForNotOwner = false) => Set(name.GetStableHashCode(), value, okForNotOwner);
     public void Set(int hash, int value, bool okForNotOwner = false) => _ints[hash] = value;
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value ? 1 : 0);
-    public void Set(int hash, bool value) => Set(hash, value ? 1 : 0);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(int hash, long value) => _longs[hash] = value;
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
@@ -102,8 +100,6 @@ public class ZDO
     public float GetFloat(int hash, float defaultValue = 0f) => _floats.TryGetValue(hash, out float v) ? v : defaultValue;
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => _ints.TryGetValue(hash, out int v) ? v : defaultValue;
-    public bool GetBool(string name, bool defaultValue = false) => GetInt(name, defaultValue ? 1 : 0) != 0;
-    public bool GetBool(int hash, bool defaultValue = false) => GetInt(hash, defaultValue ? 1 : 0) != 0;
     public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
     public long GetLong(int hash, long defaultValue = 0L) => _longs.TryGetValue(hash, out long v) ? v : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
@@ -118,8 +114,9 @@ public class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
     internal static long s_sessionID = 1L;
-    private static uint s_nextID = 1u;
+    internal static uint s_nextID = 1u;
 
+    [NonSerialized]
     private ZDO m_zdo;
 
     private void Awake()
@@ -139,10 +136,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
-    public void ClaimOwnership()
-    {
-        if (m_zdo != null) m_zdo.SetOwner(s_sessionID);
-    }
 }
 
 public class ZNetScene : MonoBehaviour

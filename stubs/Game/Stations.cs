@@ -310,12 +310,9 @@ public class CraftingStation : MonoBehaviour, Interactable, Hoverable
 {
     public string m_name = "";
     public Sprite m_icon;
-    public float m_discoverRange = 4f;
-    public float m_rangeBuild = 10f;
     public float m_useDistance = 2.5f;
     public bool m_craftRequireFire;
     public int m_useAnimation;
-    public EffectList m_craftItemEffects = new EffectList();
     public EffectList m_craftItemDoneEffects = new EffectList();
 
     private ZNetView m_nview;
@@ -570,7 +567,6 @@ public class Feast : MonoBehaviour, Interactable, Hoverable
 public class Trader : MonoBehaviour, Interactable, Hoverable
 {
     public string m_name = "";
-    public float m_standRange = 15f;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid character, bool hold, bool alt)

@@ -9,6 +9,7 @@ namespace UnityEngine.EventSystems
         const float DragThreshold = 10f;
         static readonly List<EventSystem> _systems = new List<EventSystem>();
         readonly List<GraphicRaycaster.Hit> _hits = new List<GraphicRaycaster.Hit>();
+        [System.NonSerialized]
         PointerEventData _pointer;
 
         public static EventSystem current => _systems.Count > 0 ? _systems[0] : null;

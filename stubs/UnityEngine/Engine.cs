@@ -52,7 +52,7 @@ namespace UnityEngine
             ProcessDestroys();
         }
 
-        // Destroys every scene object and clears the engine's static state.
+        // Destroys every object (scene objects with OnDisable/OnDestroy, then the loose ones) and clears the engine's static state.
         public static void Reset()
         {
             foreach (var root in Roots.ToArray())
@@ -61,6 +61,7 @@ namespace UnityEngine
                 catch (Exception e) { Debug.LogException(e); }
             }
             Roots.Clear();
+            Object.ResetRegistry();
             _enabled.Clear();
             _coroutineOwners.Clear();
             _destroyQueue.Clear();

@@ -24,6 +24,7 @@ namespace UnityEngine
         static readonly Dictionary<string, float> _axes = new Dictionary<string, float>();
         static Vector3 _hostMouse;
         static Vector2 _hostScroll;
+        static string[] _joysticks = new string[0];
 
         public static Vector3 mousePosition { get; private set; }
 
@@ -55,7 +56,10 @@ namespace UnityEngine
 
         public static float GetAxisRaw(string axisName) => _axes.TryGetValue(axisName, out float v) ? v : 0f;
 
-        public static string[] GetJoystickNames() => new string[0];
+        public static string[] GetJoystickNames() => (string[])_joysticks.Clone();
+
+        // The pads plugged in, kept until changed.
+        public static void HostSetJoystickNames(params string[] names) => _joysticks = names ?? new string[0];
 
         public static void HostSetKey(KeyCode key, bool down)
         {
@@ -92,6 +96,7 @@ namespace UnityEngine
             _axes.Clear();
             _hostMouse = mousePosition = Vector3.zero;
             _hostScroll = mouseScrollDelta = Vector2.zero;
+            _joysticks = new string[0];
         }
     }
 }

@@ -3,15 +3,14 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum PrimitiveType { Sphere = 0, Capsule = 1, Cylinder = 2, Cube = 3, Plane = 4, Quad = 5 }
+    public enum PrimitiveType { Sphere = 0, Cylinder = 2, Cube = 3 }
 
     public sealed partial class GameObject
     {
         static readonly Dictionary<PrimitiveType, Mesh> _primitiveMeshes = new Dictionary<PrimitiveType, Mesh>();
         static Material _defaultMaterial;
 
-        // The engine's primitive sizes: unit cube, sphere of radius 0.5, cylinder and capsule 2 high and 0.5 wide,
-        // a 10 x 10 plane on XZ and a unit quad on XY facing -Z.
+        // The engine's primitive sizes: unit cube, sphere of radius 0.5, cylinder 2 high and 0.5 wide.
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
@@ -20,14 +19,9 @@ namespace UnityEngine
             if (!_defaultMaterial) _defaultMaterial = new Material(Shader.Find("Standard")) { name = "Default-Material" };
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             go.AddComponent<MeshRenderer>().sharedMaterial = _defaultMaterial;
-            switch (type)
-            {
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule:
-                case PrimitiveType.Cylinder: go.AddComponent<CapsuleCollider>(); break;
-                default: go.AddComponent<MeshCollider>().sharedMesh = mesh; break;
-            }
+            if (type == PrimitiveType.Cube) go.AddComponent<BoxCollider>();
+            else if (type == PrimitiveType.Sphere) go.AddComponent<SphereCollider>();
+            else go.AddComponent<CapsuleCollider>();
             return go;
         }
 
@@ -48,35 +42,11 @@ namespace UnityEngine
                         Quad(v, n, uv, t, axis * 0.5f, w * 0.5f, u * 0.5f, axis);
                     }
                     break;
-                case PrimitiveType.Quad:
-                    Quad(v, n, uv, t, Vector3.zero, Vector3.right * 0.5f, Vector3.up * 0.5f, Vector3.back);
-                    break;
-                case PrimitiveType.Plane:
-                    for (int z = 0; z <= 10; z++)
-                        for (int x = 0; x <= 10; x++)
-                        {
-                            v.Add(new Vector3(5f - x, 0f, 5f - z)); n.Add(Vector3.up); uv.Add(new Vector2(x / 10f, z / 10f));
-                            if (x < 10 && z < 10)
-                            {
-                                int i = z * 11 + x;
-                                t.AddRange(new[] { i, i + 11, i + 1, i + 1, i + 11, i + 12 });
-                            }
-                        }
-                    break;
                 case PrimitiveType.Sphere:
                     Lathe(v, n, uv, t, seg, rings, k =>
                     {
                         float a = Mathf.PI * k / rings;
                         return (new Vector2(Mathf.Sin(a) * 0.5f, -Mathf.Cos(a) * 0.5f), new Vector2(Mathf.Sin(a), -Mathf.Cos(a)));
-                    });
-                    break;
-                case PrimitiveType.Capsule:
-                    Lathe(v, n, uv, t, seg, rings + 1, k =>
-                    {
-                        int half = (rings + 1) / 2;
-                        float a = Mathf.PI * (k <= half ? k : k - 1) / rings;
-                        var dir = new Vector2(Mathf.Sin(a), -Mathf.Cos(a));
-                        return (dir * 0.5f + new Vector2(0f, k <= half ? -0.5f : 0.5f), dir);
                     });
                     break;
                 case PrimitiveType.Cylinder:
@@ -109,8 +79,8 @@ namespace UnityEngine
             v.Add(c - right - up); v.Add(c + right - up); v.Add(c - right + up); v.Add(c + right + up);
             for (int k = 0; k < 4; k++) n.Add(normal);
             uv.Add(new Vector2(0f, 0f)); uv.Add(new Vector2(1f, 0f)); uv.Add(new Vector2(0f, 1f)); uv.Add(new Vector2(1f, 1f));
-            // Wound clockwise as seen from the side the normal points to.
-            if (Vector3.Dot(Vector3.Cross(right, up), normal) < 0f) t.AddRange(new[] { i, i + 1, i + 2, i + 2, i + 1, i + 3 });
+            // Wound so the cross product of each triangle's edges points along the normal, as RecalculateNormals reads it.
+            if (Vector3.Dot(Vector3.Cross(right, up), normal) > 0f) t.AddRange(new[] { i, i + 1, i + 2, i + 2, i + 1, i + 3 });
             else t.AddRange(new[] { i, i + 2, i + 1, i + 2, i + 3, i + 1 });
         }
 
