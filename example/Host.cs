@@ -27,6 +27,7 @@ namespace ExampleHost
         public void Start(string configFolder)
         {
             Engine.Reset();
+            _others.Clear();
             Directory.CreateDirectory(configFolder);
             Paths.ConfigPath = configFolder;
             GameBoot.SaveFolder = Path.Combine(configFolder, "characters");

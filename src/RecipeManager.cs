@@ -53,6 +53,7 @@ namespace CookingQTE
         public static void Bind(ConfigFile cfg)
         {
             _cfg = cfg;
+            _slots.Clear();
             _on = cfg.Bind(Section, "RecipeMechanics", false, new ConfigDescription(
                 "EXPERIMENTAL. Turn on to show the recipe slots: choose which minigame each " +
                 "ingredient of a (modded) recipe uses. Off: the slots are hidden and change nothing.", null, Plugin.CmTag(false, null, 1000)));

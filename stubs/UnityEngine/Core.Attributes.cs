@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (engine): the attributes src puts on its classes and fields.
+// Stand-in for UnityEngine (engine): the attributes put on component classes (execution order, required components).
 using System;
 
 namespace UnityEngine
@@ -9,11 +9,6 @@ namespace UnityEngine
         public DefaultExecutionOrder(int order) => this.order = order;
 
         public int order { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]

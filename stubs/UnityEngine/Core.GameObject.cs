@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine (engine): GameObject with its components, active flags, layer, tag and Find.
+// Stand-in for UnityEngine (engine): GameObject with its components, active flags, layer and tag.
 using System;
 using System.Collections.Generic;
 
@@ -9,10 +9,6 @@ namespace UnityEngine
         internal readonly List<Component> _components = new List<Component>();
         internal Transform _transform;
         internal bool _activeSelf = true;
-
-        public GameObject() : this("New Game Object")
-        {
-        }
 
         public GameObject(string name) : this(name, Type.EmptyTypes)
         {
@@ -83,24 +79,12 @@ namespace UnityEngine
             return null;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var list = new List<T>();
-            GetComponents(list);
-            return list.ToArray();
-        }
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
             foreach (var c in _components)
-                if (c is T t && !c._destroyed) results.Add(t);
+                if (c is T t && !c._destroyed) list.Add(t);
+            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
@@ -186,24 +170,6 @@ namespace UnityEngine
                     if (c is T x && !c._destroyed) list.Add(x);
             }
             return list.ToArray();
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in Engine.AllGameObjects())
-            {
-                if (!go.activeInHierarchy) continue;
-                if (name.Contains("/"))
-                {
-                    string path = name.TrimStart('/');
-                    int slash = path.IndexOf('/');
-                    if (go._transform._parent != null || go.name != path.Substring(0, slash)) continue;
-                    var t = go._transform.Find(path.Substring(slash + 1));
-                    if (t != null && t._gameObject.activeInHierarchy) return t._gameObject;
-                }
-                else if (go.name == name) return go;
-            }
-            return null;
         }
 
         internal override void DestroyNow() => Engine.DestroyGameObject(this);

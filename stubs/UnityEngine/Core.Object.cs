@@ -4,12 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    [Flags]
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-
     public enum FindObjectsSortMode { None = 0, InstanceID = 1 }
-
-    public enum FindObjectsInactive { Exclude = 0, Include = 1 }
 
     public partial class Object
     {
@@ -32,10 +27,6 @@ namespace UnityEngine
         }
 
         public virtual string name { get => _name; set => _name = value ?? ""; }
-
-        public HideFlags hideFlags { get; set; }
-
-        public int GetInstanceID() => _id;
 
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
@@ -63,9 +54,7 @@ namespace UnityEngine
             Engine.ScheduleDestroy(obj, t);
         }
 
-        public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
+        public static void DestroyImmediate(Object obj)
         {
             if (!obj) return;
             obj.DestroyNow();
@@ -90,43 +79,26 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Instantiate(original, null, false, null, null);
 
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Instantiate(original, parent, false, null, null);
-
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Engine.Instantiate(original, parent, instantiateInWorldSpace, null, null);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Engine.Instantiate(original, null, false, position, rotation);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Engine.Instantiate(original, parent, false, position, rotation);
 
-        public static Object Instantiate(Object original) => Engine.Instantiate(original, null, false, null, null);
-
-        public static Object Instantiate(Object original, Transform parent) => Engine.Instantiate(original, parent, false, null, null);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) => Engine.Instantiate(original, null, false, position, rotation);
-
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
-
-        public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
+        // The components (or objects) of that type in active objects, and the loose objects of that type.
+        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
             var result = new List<T>();
             foreach (var o in AllObjects())
             {
                 if (!(o is T t)) continue;
-                if (o is Component c && findObjectsInactive == FindObjectsInactive.Exclude && !c.gameObject.activeInHierarchy) continue;
-                if (o is GameObject g && findObjectsInactive == FindObjectsInactive.Exclude && !g.activeInHierarchy) continue;
+                if (o is Component c && !c.gameObject.activeInHierarchy) continue;
+                if (o is GameObject g && !g.activeInHierarchy) continue;
                 result.Add(t);
             }
-            if (sortMode == FindObjectsSortMode.InstanceID) result.Sort((a, b) => a.GetInstanceID().CompareTo(b.GetInstanceID()));
+            if (sortMode == FindObjectsSortMode.InstanceID) result.Sort((a, b) => a._id.CompareTo(b._id));
             return result.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            var all = FindObjectsByType<T>(FindObjectsSortMode.InstanceID);
-            return all.Length > 0 ? all[0] : null;
-        }
-
-        public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
 
         // Every live object: scene objects (GameObjects and their components) and the loose ones (assets).
         internal static List<Object> AllObjects()

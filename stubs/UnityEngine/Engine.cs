@@ -8,20 +8,6 @@ namespace UnityEngine
 {
     public static class Engine
     {
-        internal sealed class PendingInvoke
-        {
-            internal readonly string Method;
-            internal float Due;
-            internal readonly float Repeat;
-
-            internal PendingInvoke(string method, float due, float repeat)
-            {
-                Method = method;
-                Due = due;
-                Repeat = repeat;
-            }
-        }
-
         internal static readonly List<Transform> Roots = new List<Transform>();
         static readonly List<Behaviour> _enabled = new List<Behaviour>();
         internal static readonly List<MonoBehaviour> _coroutineOwners = new List<MonoBehaviour>();
@@ -30,7 +16,7 @@ namespace UnityEngine
         static readonly Dictionary<Type, int> _executionOrder = new Dictionary<Type, int>();
         static readonly MethodInfo _memberwiseClone = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
 
-        // Runs one whole frame: input edges, time, Start, Update, Invoke, coroutines, LateUpdate, end of frame, destroys.
+        // Runs one whole frame: input edges, time, Start, Update, coroutines, LateUpdate, delayed destroys.
         public static void RunFrame(float deltaTime)
         {
             Input.BeginFrame();
@@ -44,11 +30,9 @@ namespace UnityEngine
                 }
             foreach (var b in list)
                 if (b._enableCalled && b._started && !b._destroyed) Send(b, "Update");
-            RunInvokes();
-            RunCoroutines(false);
+            RunCoroutines();
             foreach (var b in Snapshot())
                 if (b._enableCalled && b._started && !b._destroyed) Send(b, "LateUpdate");
-            RunCoroutines(true);
             ProcessDestroys();
         }
 
@@ -222,11 +206,7 @@ namespace UnityEngine
                     _enabled.Remove(b);
                     Send(b, "OnDisable");
                 }
-                if (b is MonoBehaviour mb)
-                {
-                    mb.StopAllCoroutines();
-                    mb.CancelInvoke();
-                }
+                if (b is MonoBehaviour mb) mb.StopAllCoroutines();
                 if (b._awoken) Send(b, "OnDestroy");
             }
             c._gameObject?._components.Remove(c);
@@ -247,11 +227,7 @@ namespace UnityEngine
                             _enabled.Remove(b);
                             Send(b, "OnDisable");
                         }
-                        if (b is MonoBehaviour mb)
-                        {
-                            mb.StopAllCoroutines();
-                            mb.CancelInvoke();
-                        }
+                        if (b is MonoBehaviour mb) mb.StopAllCoroutines();
                     }
             foreach (var g in all)
                 foreach (var c in g._components.ToArray())
@@ -267,35 +243,15 @@ namespace UnityEngine
             }
         }
 
-        static void RunInvokes()
-        {
-            foreach (var b in Snapshot())
-            {
-                if (!(b is MonoBehaviour mb) || mb._invokes.Count == 0) continue;
-                foreach (var inv in mb._invokes.ToArray())
-                {
-                    if (!mb || inv.Due > Time.time || !mb._invokes.Contains(inv)) continue;
-                    if (inv.Repeat > 0f) inv.Due += inv.Repeat;
-                    else mb._invokes.Remove(inv);
-                    Send(mb, inv.Method);
-                }
-            }
-        }
-
-        static void RunCoroutines(bool endOfFrame)
+        static void RunCoroutines()
         {
             _coroutineOwners.RemoveAll(o => o._coroutines.Count == 0 || !o);
             foreach (var mb in _coroutineOwners.ToArray())
                 foreach (var co in mb._coroutines.ToArray())
                 {
-                    if (co.Done || !mb || co.StepFrame == Time.frameCount && !(co.Waiting is WaitForEndOfFrame)) continue;
-                    bool ready;
-                    if (co.Waiting is WaitForEndOfFrame) ready = endOfFrame;
-                    else if (endOfFrame) ready = false;
-                    else if (co.Waiting is WaitForSeconds) ready = Time.time >= co.WaitUntilTime;
-                    else if (co.Waiting is Coroutine) ready = false;
-                    else ready = true;
-                    if (ready) StepCoroutine(co);
+                    if (co.Done || !mb || co.StepFrame == Time.frameCount || co.Waiting is Coroutine) continue;
+                    if (co.Waiting is WaitForSeconds && Time.time < co.WaitUntilTime) continue;
+                    StepCoroutine(co);
                 }
         }
 
@@ -394,7 +350,6 @@ namespace UnityEngine
             go._activeSelf = source._activeSelf;
             go.layer = source.layer;
             go.tag = source.tag;
-            go.hideFlags = source.hideFlags;
             foreach (var c in source._components)
                 if (!(c is Transform) && !c._destroyed) map[c] = CreateComponent(c.GetType(), go);
             foreach (var child in source._transform._children)
@@ -410,7 +365,7 @@ namespace UnityEngine
         static bool IsEngineBase(Type t) => t == typeof(Object) || t == typeof(Component) || t == typeof(Behaviour) || t == typeof(MonoBehaviour) || t == typeof(Transform);
 
         // Copies a component's fields as the engine's serializer would: the stand-ins' own fields, and in the plugin's
-        // types the public and [SerializeField] ones; references into the copied hierarchy point at the copies.
+        // types the public ones; references into the copied hierarchy point at the copies.
         static void CopyFields(Component from, Component to, Dictionary<Object, Object> map)
         {
             if (from is Transform ft) ((Transform)to).CopyLocal(ft);
@@ -421,7 +376,7 @@ namespace UnityEngine
                 foreach (var f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.IsDefined(typeof(NonSerializedAttribute), false)) continue;
-                    if (!own && (f.IsInitOnly || !f.IsPublic && !f.IsDefined(typeof(SerializeField), false))) continue;
+                    if (!own && (f.IsInitOnly || !f.IsPublic)) continue;
                     if (TryCopyValue(f.GetValue(from), map, own, 0, out var value)) f.SetValue(to, value);
                 }
             }
