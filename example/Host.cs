@@ -81,6 +81,14 @@ namespace ExampleHost
                 case "useitem": UseItem(a[1], a[2]); break;
                 case "other": Other(a[1], a[2]); break;
                 case "fuel": Find(a[1]).GetComponent<ZNetView>().GetZDO().Set("fuel", Float(a, 2, 0f)); break;
+                case "zdo": Zdo(a[1], a[2], a[3]); break;
+                case "eat": Eat(a[1]); break;
+                case "stats": Stats(); break;
+                case "language": Localization.instance.SetLanguage(a[1]); Frames(1); break;
+                case "music": _out.WriteLine(string.Format(CultureInfo.InvariantCulture, "music: {0:0.00}", MusicMan.instance.GetMusicVolume())); break;
+                case "build": var built = GameBoot.Place(a[1], Player.m_localPlayer.transform.position + Player.m_localPlayer.transform.forward * 1.5f);
+                    _out.WriteLine("build: " + (built != null ? built.name : "failed")); Frames(1); break;
+                case "remove": GameBoot.Remove(Find(a[1])); Frames(1); break;
                 case "pad": Input.HostSetJoystickNames(a[1] == "on" ? new[] { "Gamepad" } : new string[0]); Frames(1); break;
                 case "axis": Input.HostSetAxis(a[1], Float(a, 2, 0f)); Frames(1); break;
                 case "set": _out.WriteLine(Set(a[1], string.Join(" ", a.Skip(2)))); break;
@@ -158,6 +166,45 @@ namespace ExampleHost
                 _others[name] = p = GameBoot.AddOtherPlayer(name, (target != null ? target.transform.position : Vector3.zero) + Vector3.right);
             p.GetComponent<ZNetView>().GetZDO().Set("CookingQTE_station", target != null ? target.GetComponent<ZNetView>().GetZDO().m_uid : ZDOID.None);
             Frames(1);
+        }
+
+        /// Writes one key into another player's ZDO, as that player's client would: an int, a float, a long
+        /// ("5L"), "me" or a player's name as that player's id, or a string in which {me} / {NAME} become ids.
+        private void Zdo(string name, string key, string value)
+        {
+            if (!_others.ContainsKey(name)) _others[name] = GameBoot.AddOtherPlayer(name, Player.m_localPlayer.transform.position + Vector3.right);
+            var zdo = _others[name].GetComponent<ZNetView>().GetZDO();
+            long id = value == "me" ? Player.m_localPlayer.GetPlayerID() : _others.TryGetValue(value, out var p) ? p.GetPlayerID() : 0L;
+            if (id != 0L) zdo.Set(key, id);
+            else if (int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i)) zdo.Set(key, i);
+            else if (value.EndsWith("L") && long.TryParse(value.TrimEnd('L'), NumberStyles.Integer, CultureInfo.InvariantCulture, out long l)) zdo.Set(key, l);
+            else if (float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float f)) zdo.Set(key, f);
+            else
+            {
+                value = value.Replace("{me}", Player.m_localPlayer.GetPlayerID().ToString(CultureInfo.InvariantCulture));
+                foreach (var o in _others) value = value.Replace("{" + o.Key + "}", o.Value.GetPlayerID().ToString(CultureInfo.InvariantCulture));
+                zdo.Set(key, value);
+            }
+            Frames(1);
+        }
+
+        /// The player eats one of the item, as the hotbar key does.
+        private void Eat(string prefab)
+        {
+            var inv = Player.m_localPlayer.GetInventory();
+            var it = inv.GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && i.m_dropPrefab.name == prefab);
+            bool ate = it != null && Player.m_localPlayer.EatFood(it);
+            if (ate) inv.RemoveItem(it.m_shared.m_name, 1);
+            _out.WriteLine("eat: " + ate);
+            Frames(1);
+        }
+
+        /// The player's values as the status effects change them, and the effects shown.
+        private void Stats()
+        {
+            _out.WriteLine("stats: " + GameBoot.Stats(Player.m_localPlayer));
+            foreach (var se in Player.m_localPlayer.GetSEMan().GetStatusEffects())
+                _out.WriteLine("effect: " + se.name + " (" + Localization.instance.Localize(se.m_name) + ")");
         }
 
         public static GameObject Find(string name)
@@ -238,24 +285,15 @@ namespace ExampleHost
                 foreach (var def in f.Keys)
                     if (def.Key == key || def.Section + "/" + def.Key == key)
                     {
-                        f[def].SetSerializedValue(value);
-                        return "set " + def.Section + "/" + def.Key + " = " + f[def].GetSerializedValue();
+                        var entry = f[def];
+                        entry.SetSerializedValue(value);
+                        return "set " + def.Section + "/" + def.Key + " = " + entry.GetSerializedValue();
                     }
             return "no setting " + key;
         }
 
-        private static string Plain(string rich)
-        {
-            var sb = new System.Text.StringBuilder();
-            bool tag = false;
-            foreach (char ch in rich ?? "")
-            {
-                if (ch == '<') tag = true;
-                else if (ch == '>' && tag) tag = false;
-                else if (!tag) sb.Append(ch);
-            }
-            return sb.ToString().Trim();
-        }
+        /// The text as the player reads it: rich-text tags left out.
+        private static string Plain(string rich) => System.Text.RegularExpressions.Regex.Replace(rich ?? "", "<[^<>]*>", "").Trim();
 
         private static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
         private static int Int(List<string> a, int i, int d) => a.Count > i ? int.Parse(a[i], CultureInfo.InvariantCulture) : d;

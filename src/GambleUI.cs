@@ -789,7 +789,7 @@ namespace CookingQTE
                 // The list caps at 6 rows of 3.
                 if (row >= 6) break;
             }
-            if (_payFoods.Count == 0)
+            if (col == 0 && row == 0)
             {
                 UIFactory.CreateText(_invRoot, L.T("gambleui.no_cooked_dishes_from"), 15, TextAnchor.MiddleLeft, new Color(1f, 0.6f, 0.5f), new Vector2(0, -20), new Vector2(420, 26));
             }

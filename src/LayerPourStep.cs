@@ -10,7 +10,7 @@ namespace CookingQTE
     /// speeds up the longer it runs), let go inside the marked band. A layer let go near the band
     /// is half, an overflow or nothing poured is a miss.
     /// </summary>
-    public class LayerPourStep : IMinigameStep
+    public class LayerPourStep : IMinigameStep, IGhostDemo
     {
         private const int MinLayers = 2, MaxLayers = 6;
         private const float ItemScale = 2.5f, MinLengthFraction = 0.35f, MaxLengthFraction = 0.55f, MaxDepthFraction = 0.5f;
@@ -274,6 +274,21 @@ namespace CookingQTE
         public bool Succeeded => _finished && Points >= MaxPoints * 0.5f;
         public float Points { get { float s = 0f; foreach (float v in _scores) s += v; return s; } }
         public float MaxPoints => _items.Count;
+
+        // The demo pours the first layer up to the middle of its band and lets go; the real fill stays untouched.
+        public void GhostTick(float t, float dt, GhostHand hand)
+        {
+            if (_root == null || _running || _bar == null) return;
+            float mid = (_bandLo + _bandHi) * 0.5f, local = GhostHand.Loop(t, 3f);
+            float fill = Mathf.Min(mid, Mathf.Max(0f, local - 0.4f) * 0.5f);
+            _bar.Set(fill / Overflow);
+            hand.Set((RectTransform)_root.transform, StackTopUI + new Vector2(30f, -40f), local >= 0.4f && fill < mid);
+        }
+
+        public void GhostEnd()
+        {
+            if (_bar != null) _bar.Set(_fill / Overflow);
+        }
 
         public void Dispose()
         {

@@ -40,6 +40,8 @@ namespace CookingQTE
 
         public static void Patch(Harmony harmony)
         {
+            // A new load starts at full volume, not where the last session's fade stopped.
+            _active = false; _k = 1f; _lastSet = -1f;
             try
             {
                 var mUpdate = AccessTools.Method(typeof(MusicMan), "Update");

@@ -10,7 +10,7 @@ namespace CookingQTE
     // too long over the top burns it. Gold counts only if it was in the band for most
     // of the cook. In hold mode the button is held instead and released once the food
     // steams.
-    public class ReheatStep : IMinigameStep
+    public class ReheatStep : IMinigameStep, IGhostDemo
     {
         // The band and cook time are level-scaled; char time stays fixed.
         private static float BandMin   => Easy.F(0.53f, 0.35f);
@@ -383,6 +383,17 @@ namespace CookingQTE
             _puffs.Add((RectTransform)go.transform);
             _puffLife.Add(Random.Range(0.8f, 1.3f));
         }
+
+        // The demo taps the food (or holds on it in hold mode), as ReheatPanStep's does.
+        public void GhostTick(float t, float dt, GhostHand hand)
+        {
+            if (_root == null) return;
+            float local = GhostHand.Loop(t, _hold ? 3f : 0.8f);
+            hand.Set((RectTransform)_root.transform, _food != null ? ((RectTransform)_food.transform).anchoredPosition : FxAt,
+                _hold ? local < 2f : GhostHand.Click(local, 0.2f));
+        }
+
+        public void GhostEnd() { }
 
         public void Dispose()
         {

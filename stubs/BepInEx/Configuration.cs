@@ -39,7 +39,7 @@ namespace BepInEx.Configuration
             Tags = tags ?? new object[0];
         }
 
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
+        internal static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
     public abstract class AcceptableValueBase
@@ -79,7 +79,7 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
-        public virtual T[] AcceptableValues { get; }
+        public T[] AcceptableValues { get; }
 
         public AcceptableValueList(params T[] acceptableValues) : base(typeof(T))
         {
@@ -133,7 +133,7 @@ namespace BepInEx.Configuration
 
         protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
 
-        public void WriteDescription(TextWriter writer)
+        internal void WriteDescription(TextWriter writer)
         {
             if (!string.IsNullOrEmpty(Description.Description))
                 writer.WriteLine("## " + Description.Description.Replace("\r", "").Replace("\n", "\n## "));
@@ -177,12 +177,6 @@ namespace BepInEx.Configuration
         }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-        public ConfigEntryBase ChangedSetting { get; }
-    }
-
     public class ConfigFile
     {
         private readonly object _ioLock = new object();
@@ -194,44 +188,20 @@ namespace BepInEx.Configuration
         /// Values read from the file for keys not bound yet; a later Bind takes them.
         protected Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
 
-        public string ConfigFilePath { get; }
+        private readonly string _path;
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler ConfigReloaded;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
-            ConfigFilePath = Path.GetFullPath(configPath);
+            _path = Path.GetFullPath(configPath);
             _ownerMetadata = ownerMetadata;
-            if (File.Exists(ConfigFilePath)) Reload();
+            if (File.Exists(_path)) Reload();
             else if (saveOnInit) Save();
         }
 
         public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return Entries.Keys.ToList(); } }
-        public int Count { get { lock (_ioLock) return Entries.Count; } }
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return Entries[key]; } }
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-        public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return Entries.ContainsKey(key); }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            lock (_ioLock)
-            {
-                entry = Entries.TryGetValue(new ConfigDefinition(section, key), out var e) ? e as ConfigEntry<T> : null;
-                return entry != null;
-            }
-        }
-
-        public bool Remove(ConfigDefinition key)
-        {
-            lock (_ioLock) return Entries.Remove(key);
-        }
-
-        public void Clear()
-        {
-            lock (_ioLock) Entries.Clear();
-        }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
@@ -271,7 +241,7 @@ namespace BepInEx.Configuration
                 _disableSaving = true;
                 try
                 {
-                    var lines = File.Exists(ConfigFilePath) ? File.ReadAllLines(ConfigFilePath, Encoding.UTF8) : new string[0];
+                    var lines = File.Exists(_path) ? File.ReadAllLines(_path, Encoding.UTF8) : new string[0];
                     foreach (string raw in lines)
                     {
                         string line = raw.Trim();
@@ -289,7 +259,6 @@ namespace BepInEx.Configuration
                 }
                 finally { _disableSaving = false; }
             }
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// Writes every bound setting (with its description) and every orphaned value, sections in first-bind order.
@@ -297,11 +266,11 @@ namespace BepInEx.Configuration
         {
             lock (_ioLock)
             {
-                string dir = Path.GetDirectoryName(ConfigFilePath);
+                string dir = Path.GetDirectoryName(_path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 var all = Entries.Select(e => new KeyValuePair<ConfigDefinition, ConfigEntryBase>(e.Key, e.Value))
                     .Concat(OrphanedEntries.Keys.Select(k => new KeyValuePair<ConfigDefinition, ConfigEntryBase>(k, null)));
-                using (var writer = new StreamWriter(ConfigFilePath, false, new UTF8Encoding(true)))
+                using (var writer = new StreamWriter(_path, false, new UTF8Encoding(true)))
                 {
                     if (_ownerMetadata != null)
                     {
@@ -327,13 +296,12 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changedEntry)
         {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changedEntry));
             if (SaveOnConfigSet && !_disableSaving) Save();
         }
     }
 
     /// Text form of the setting types the plugin binds (invariant culture).
-    public static class TomlTypeConverter
+    internal static class TomlTypeConverter
     {
         public static bool CanConvert(Type type) =>
             type == typeof(string) || type == typeof(bool) || type == typeof(int) || type == typeof(float) || type.IsEnum;
@@ -357,8 +325,6 @@ namespace BepInEx.Configuration
             if (valueType.IsEnum) return Enum.Parse(valueType, value, true);
             throw new InvalidOperationException("Cannot convert to type " + valueType);
         }
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
 
         private static string Escape(string s) =>
             s.Replace("\\", @"\\").Replace("\n", @"\n").Replace("\r", @"\r").Replace("\t", @"\t");

@@ -1,9 +1,8 @@
-// Stand-in for BepInEx (mod loader): the plugin base class, its attributes, paths and the plugin's own info.
+// Stand-in for BepInEx (mod loader): the plugin base class, its attributes, the config folder and the loaded plugin's info.
 using System;
 using System.IO;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using UnityEngine;
 
 namespace BepInEx
@@ -35,7 +34,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
     public static class Paths
@@ -58,13 +56,9 @@ namespace BepInEx
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info))
                 Chainloader.PluginInfos[metadata.GUID] = info = new PluginInfo { Metadata = metadata };
             info.Instance = this;
-            Info = info;
-            Logger = new ManualLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
         }
 
-        public PluginInfo Info { get; }
-        protected ManualLogSource Logger { get; }
         public ConfigFile Config { get; }
     }
 }

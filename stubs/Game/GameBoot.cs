@@ -349,6 +349,9 @@ public static class GameBoot
                     HarmonyLib.Traverse.Create(feast).Field("m_eatStacks").SetValue(l.I("stacks", 10));
                     HarmonyLib.Traverse.Create(feast).Field("m_feastParts").SetValue(parts);
                     break;
+                case "piece":
+                    go = MakePiece(l, new Vector3(0.5f, 0.5f, 0.5f));
+                    break;
                 case "trader":
                     go = MakePiece(l, new Vector3(0.8f, 1.9f, 0.8f));
                     go.AddComponent<Trader>().m_name = l.Get("name");

@@ -11,9 +11,10 @@ namespace Jotunn
         public const string ModName = "Jotunn";
         public const string Version = "2.20.0";
 
+        /// The library starts with the player's input free (a new game session after a reset too).
         private void Awake()
         {
-            Managers.GUIManager.Init();
+            Managers.GUIManager.BlockInput(false);
         }
     }
 
@@ -22,10 +23,8 @@ namespace Jotunn
     {
         private static readonly ManualLogSource Source = new ManualLogSource(Main.ModName);
 
-        public static void LogFatal(object data) => Source.LogFatal(data);
         public static void LogError(object data) => Source.LogError(data);
         public static void LogWarning(object data) => Source.LogWarning(data);
         public static void LogInfo(object data) => Source.LogInfo(data);
-        public static void LogDebug(object data) => Source.LogDebug(data);
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Jotunn.Managers (modding library): the GUI manager's input lock and the game's fonts.
+// Stand-in for Jotunn.Managers (modding library): the GUI manager's input lock and the game's bold font.
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -9,7 +9,6 @@ namespace Jotunn.Managers
     {
         private static GUIManager _instance;
         private static Harmony _harmony;
-        private Font _averiaSerif;
         private Font _averiaSerifBold;
 
         public static GUIManager Instance => _instance ?? (_instance = new GUIManager());
@@ -38,7 +37,6 @@ namespace Jotunn.Managers
             if (InputBlocked) __result = false;
         }
 
-        public Font AveriaSerif => _averiaSerif != null ? _averiaSerif : (_averiaSerif = new Font { name = "AveriaSerifLibre-Regular" });
         public Font AveriaSerifBold => _averiaSerifBold != null ? _averiaSerifBold : (_averiaSerifBold = new Font { name = "AveriaSerifLibre-Bold" });
     }
 }

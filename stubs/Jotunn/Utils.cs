@@ -17,17 +17,11 @@ namespace Jotunn.Utils
         None
     }
 
+    /// Declares how strictly clients and server must match; the network handshake isn't rebuilt, so nothing reads it.
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute
     {
-        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion)
-        {
-            EnforceModOnClients = enforceModOnClients;
-            EnforceSameVersion = enforceSameVersion;
-        }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
+        public NetworkCompatibilityAttribute(CompatibilityLevel enforceModOnClients, VersionStrictness enforceSameVersion) { }
     }
 
     /// Which mod added which prefab. The game records a prefab here when a mod (not the game's own content) adds it.

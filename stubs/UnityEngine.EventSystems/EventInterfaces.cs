@@ -17,16 +17,6 @@ namespace UnityEngine.EventSystems
         void OnPointerExit(PointerEventData eventData);
     }
 
-    public interface IPointerDownHandler : IEventSystemHandler
-    {
-        void OnPointerDown(PointerEventData eventData);
-    }
-
-    public interface IPointerUpHandler : IEventSystemHandler
-    {
-        void OnPointerUp(PointerEventData eventData);
-    }
-
     public interface IPointerClickHandler : IEventSystemHandler
     {
         void OnPointerClick(PointerEventData eventData);
@@ -56,28 +46,15 @@ namespace UnityEngine.EventSystems
     public class PointerEventData
     {
         internal readonly List<GameObject> hovered = new List<GameObject>();
-
-        public PointerEventData(EventSystem eventSystem)
-        {
-        }
-
-        public Vector2 position { get; set; }
-
-        public Vector2 delta { get; set; }
-
-        public Vector2 pressPosition { get; set; }
-
-        public Vector2 scrollDelta { get; set; }
-
-        public GameObject pointerEnter { get; set; }
-
-        public GameObject pointerPress { get; set; }
-
-        public GameObject pointerDrag { get; set; }
-
-        public bool dragging { get; set; }
-
-        public bool eligibleForClick { get; set; }
+        internal Vector2 position;
+        internal Vector2 delta;
+        internal Vector2 pressPosition;
+        internal Vector2 scrollDelta;
+        internal GameObject pointerEnter;
+        internal GameObject pointerPress;
+        internal GameObject pointerDrag;
+        internal bool dragging;
+        internal bool eligibleForClick;
     }
 
     // Sends an event to the enabled handlers on an object, or to the first object up the parents that handles it.

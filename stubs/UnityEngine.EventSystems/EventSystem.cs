@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.EventSystems (engine UI): EventSystem with the mouse input module's work (raycast, enter/exit, down/up/click, drag, scroll).
+// Stand-in for UnityEngine.EventSystems (engine UI): EventSystem with the mouse input module's work (raycast, enter/exit, click, drag, scroll).
 using System.Collections.Generic;
 using UnityEngine.UI;
 
@@ -14,8 +14,6 @@ namespace UnityEngine.EventSystems
 
         public static EventSystem current => _systems.Count > 0 ? _systems[0] : null;
 
-        public bool IsPointerOverGameObject() => _pointer != null && _pointer.pointerEnter != null;
-
         void OnEnable() => _systems.Add(this);
 
         void OnDisable() => _systems.Remove(this);
@@ -23,7 +21,7 @@ namespace UnityEngine.EventSystems
         void Update()
         {
             if (current != this) return;
-            var p = _pointer ??= new PointerEventData(this);
+            var p = _pointer ??= new PointerEventData();
             Vector2 position = Input.mousePosition;
             p.delta = position - p.position;
             p.position = position;
@@ -62,13 +60,12 @@ namespace UnityEngine.EventSystems
             p.delta = Vector2.zero;
             p.dragging = false;
             p.pressPosition = p.position;
-            p.pointerPress = ExecuteEvents.ExecuteHierarchy<IPointerDownHandler>(over, h => h.OnPointerDown(p)) ?? ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
+            p.pointerPress = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
             p.pointerDrag = ExecuteEvents.GetEventHandler<IDragHandler>(over);
         }
 
         static void Release(PointerEventData p, GameObject over)
         {
-            ExecuteEvents.Execute<IPointerUpHandler>(p.pointerPress, h => h.OnPointerUp(p));
             var clickHandler = ExecuteEvents.GetEventHandler<IPointerClickHandler>(over);
             if (p.pointerPress != null && p.pointerPress == clickHandler && p.eligibleForClick)
                 ExecuteEvents.Execute<IPointerClickHandler>(p.pointerPress, h => h.OnPointerClick(p));
@@ -112,7 +109,7 @@ namespace UnityEngine.EventSystems
             }
         }
 
-        // Past the threshold the drag begins; the pressed object then gets its up and no click.
+        // Past the threshold the drag begins and the pressed object gets no click.
         static void Drag(PointerEventData p)
         {
             if (p.pointerDrag == null || p.delta.sqrMagnitude <= 0f) return;
@@ -124,7 +121,6 @@ namespace UnityEngine.EventSystems
             if (!p.dragging) return;
             if (p.pointerPress != p.pointerDrag)
             {
-                ExecuteEvents.Execute<IPointerUpHandler>(p.pointerPress, h => h.OnPointerUp(p));
                 p.eligibleForClick = false;
                 p.pointerPress = null;
             }

@@ -12,15 +12,11 @@ namespace UnityEngine.UI
 
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
 
-        public float matchWidthOrHeight { get; set; }
-
-        // Scale with screen size: the width and height ratios blended in log space by matchWidthOrHeight.
+        // Scale with screen size, matching the width (the engine's default match): screen width / reference width.
         internal float ScaleFactor()
         {
-            if (uiScaleMode != ScaleMode.ScaleWithScreenSize || referenceResolution.x <= 0f || referenceResolution.y <= 0f) return 1f;
-            float logWidth = System.MathF.Log2(Screen.width / referenceResolution.x);
-            float logHeight = System.MathF.Log2(Screen.height / referenceResolution.y);
-            return System.MathF.Pow(2f, Mathf.Lerp(logWidth, logHeight, matchWidthOrHeight));
+            if (uiScaleMode != ScaleMode.ScaleWithScreenSize || referenceResolution.x <= 0f) return 1f;
+            return Screen.width / referenceResolution.x;
         }
     }
 }

@@ -57,7 +57,7 @@ namespace UnityEngine.UI
         [System.NonSerialized]
         ButtonClickedEvent _onClick = new ButtonClickedEvent();
 
-        public ButtonClickedEvent onClick { get => _onClick; set => _onClick = value; }
+        public ButtonClickedEvent onClick => _onClick;
 
         public void OnPointerClick(PointerEventData eventData)
         {

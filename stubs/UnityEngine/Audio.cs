@@ -5,6 +5,16 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1 }
 
+    // The audio types are looked up by the engine's module assembly name; that name resolves to this stand-in.
+    internal static class AudioModuleName
+    {
+#pragma warning disable CA2255
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Register() => AppDomain.CurrentDomain.AssemblyResolve += (o, e) =>
+            new System.Reflection.AssemblyName(e.Name).Name == "UnityEngine.AudioModule" ? typeof(AudioSource).Assembly : null;
+#pragma warning restore CA2255
+    }
+
     public sealed class AudioClip : Object
     {
         float[] _data = new float[0];

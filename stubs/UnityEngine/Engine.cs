@@ -94,11 +94,7 @@ namespace UnityEngine
         {
             var mi = Message(target.GetType(), name);
             if (mi == null) return;
-            try
-            {
-                var result = mi.Invoke(target, null);
-                if (result is IEnumerator routine && target is MonoBehaviour mb && name == "Start" && mb) mb.StartCoroutine(routine);
-            }
+            try { mi.Invoke(target, null); }
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
         }
 

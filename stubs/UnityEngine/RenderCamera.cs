@@ -108,14 +108,13 @@ namespace UnityEngine
             return new Vector3(p.x + v.x * p.width, p.y + v.y * p.height, v.z);
         }
 
-        // The ray starts on the near plane and points away from the camera's position.
+        // The ray starts on the near plane; its direction is built in camera space, so far from the origin it loses no precision.
         public Ray ViewportPointToRay(Vector3 position)
         {
             Transform t = transform;
             Vector2 half = HalfExtent;
-            var local = new Vector3((position.x * 2f - 1f) * half.x, (position.y * 2f - 1f) * half.y, 1f) * nearClipPlane;
-            Vector3 origin = t.position + t.rotation * local;
-            return new Ray(origin, (origin - t.position).normalized);
+            Vector3 dir = t.rotation * new Vector3((position.x * 2f - 1f) * half.x, (position.y * 2f - 1f) * half.y, 1f);
+            return new Ray(t.position + dir * nearClipPlane, dir.normalized);
         }
 
         public Ray ScreenPointToRay(Vector3 position)

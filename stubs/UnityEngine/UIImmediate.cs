@@ -4,9 +4,6 @@ namespace UnityEngine
 {
     public sealed class GUILayoutOption
     {
-        internal readonly bool ExpandWidth;
-
-        internal GUILayoutOption(bool expandWidth) => ExpandWidth = expandWidth;
     }
 
     public static class GUILayout
@@ -23,6 +20,6 @@ namespace UnityEngine
 
         public static int SelectionGrid(int selected, string[] texts, int xCount, params GUILayoutOption[] options) => selected;
 
-        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption(expand);
+        public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption();
     }
 }
