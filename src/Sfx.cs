@@ -378,8 +378,8 @@ namespace CookingQTE
         {
             UnityEngine.Object clip;
             // Clips are built once per kind and kept for the session; the fixed seed means a
-            // rebuild would be identical.
-            if (Clips.TryGetValue(kind, out clip)) return clip;
+            // rebuild would be identical, so a clip the engine has since unloaded is simply built again.
+            if (Clips.TryGetValue(kind, out clip) && clip != null) return clip;
             var data = Make(kind);
             // Normalizing boosted kinds to a 0.95 peak means Gain adjusts loudness relative to a
             // full-scale clip, not to the raw synthesis level.

@@ -105,10 +105,11 @@ namespace ChefsKiss.Tests
 
     public class StepTests1 : StepTest
     {
+        // Chop: a click as the knife (3D) or blade (2D) crosses each cut mark.
         [Theory]
-        [InlineData("Screen", "MeatChopStep", 1f)]
-        [InlineData("Off", "ChopStep", 1f)]
-        public void ChopCutsOnTheMarks(string studio, string type, float kiss)
+        [InlineData("Screen", "MeatChopStep")]
+        [InlineData("Off", "ChopStep")]
+        public void ChopCutsOnTheMarks(string studio, string type)
         {
             Open("piece_preptable", "BarleyFlour", "Barley flour", "Barley:Chop", $"set StudioMode {studio}");
             Reach(type, "Cut");
@@ -123,9 +124,10 @@ namespace ChefsKiss.Tests
                     if (Math.Abs(at(c) - next) <= Dt / 2f) return Tap(true);
                 return false;
             });
-            Assert.Equal(kiss, score);
+            Assert.Equal(1f, score);
         }
-    
+
+        // Squeeze: press on each berry, let go when the gauge is in the gold part of its window.
         [Theory]
         [InlineData("Screen", "HammerSmashStep")]
         [InlineData("Off", "SqueezeStep")]
@@ -143,6 +145,7 @@ namespace ChefsKiss.Tests
             Assert.Equal(1f, score);
         }
 
+        // Honey: hold the button and sweep the target row by row until it is covered.
         [Theory]
         [InlineData("Screen", "TankardHoneyStep")]
         [InlineData("Off", "HoneyStep")]
@@ -152,9 +155,9 @@ namespace ChefsKiss.Tests
             Reach(type, "Cover");
             int f = 0;
             float score = Play(() => { Mouse(Rows(f++, 100f, 11, 27)); return true; });
-            Assert.True(score == 1f, score + " cov " + F("_coverage") + " left " + F("_left") + " f " + f + " samples " + ((Array)(_s.Field("_samples").GetValue() ?? new int[0])).Length);
+            Assert.Equal(1f, score);
         }
-    
+
         // The carrot rides the belt: at the cauldron in the world, in the studio, or in 2D.
         [Theory]
         [InlineData("Screen", "true", "_worldMouth")]
@@ -180,7 +183,7 @@ namespace ChefsKiss.Tests
             });
             Assert.Equal(1f, score);
         }
-    
+
         // The finishing stir: two laps clockwise around the pot's mouth (an ellipse on screen).
         [Theory]
         [InlineData("Screen", "true", "WorldStirStep")]
@@ -202,7 +205,7 @@ namespace ChefsKiss.Tests
             });
             Assert.Equal(1f, score);
         }
-    
+
         // Sausages: the earlier steps' items thrown into the pot in their order (3D tray or 2D icons);
         // a meat skewer: the pieces slid onto the stick in order.
         [Theory]
@@ -211,8 +214,8 @@ namespace ChefsKiss.Tests
         [InlineData("Screen", "piece_preptable", "MeatSkewer", "Meat skewer", "RawMeat:Bar Onion:Bar Carrot:Bar", "SkewerStep")]
         public void AssembleInTheRecipeOrder(string studio, string station, string recipe, string label, string forced, string type)
         {
-            Open(station, recipe, label, forced, $"set StudioMode {studio}", "set StartMode Instant", "give Entrails 4", "give Thistle 4", "give Onion 1");
-            Reach(type, null);
+            Open(station, recipe, label, forced, $"set StudioMode {studio}", "give Entrails 4", "give Thistle 4", "give Onion 1");
+            Reach(type, type == "SkewerStep" ? "Skewer" : "right order");
             Assert.Equal(studio != "Off", type == "SkewerStep" || _s.Field("_tray3D").GetValue<bool>());
             Func<Traverse, Vector2> at = t => t.Field("Prop").GetValue() is StudioProp p && p.Root != null ? Ui3D(p) : t.Field("Rect").GetValue<RectTransform>().anchoredPosition;
             Func<object> next = () => { var o = (System.Collections.IList)_s.Field("_order").GetValue(); int n = _s.Field("_next").GetValue<int>(); return n < o.Count ? o[n] : null; };
@@ -234,7 +237,7 @@ namespace ChefsKiss.Tests
                 }, () => _s.Field("_center").GetValue<Vector2>());
             Assert.Equal(1f, score);
         }
-    
+
         // A cupcake: each earlier item poured as a layer, the button let go when the fill is between the marks.
         [Fact]
         public void LayerPourStopsEachLayerInTheBand()
@@ -246,7 +249,7 @@ namespace ChefsKiss.Tests
                 && F("_fill") + rate * (0.6f + F("_holdT") + Dt) * Dt * 1.5f < (F("_bandLo") + F("_bandHi")) / 2f);
             Assert.Equal(1f, score);
         }
-    
+
         // Knead: grab the dough, stroke up and down along the swaying lane, answer each arrow with its key.
         [Fact]
         public void KneadStrokesAlongTheLaneAndTurnsOnTheArrows()
@@ -268,7 +271,7 @@ namespace ChefsKiss.Tests
                 Mouse(new Vector2(F("_anchor"), c.y + 45f * Mathf.Sin(f++ * Mathf.PI / 15f)));
                 return _s.Field("_running").GetValue<bool>();
             });
-            Assert.True(score == 1f, score + " strokes " + _s.Field("_strokes").GetValue() + " arrows " + string.Join(",", (System.Collections.IEnumerable)_s.Field("_arrows").GetValue()) + " slips " + _s.Field("_slips").GetValue() + " t " + F("_time"));
+            Assert.Equal(1f, score);
         }
 
         // Dust: hold the button over each patch until its ring is full, then let go.
@@ -289,13 +292,13 @@ namespace ChefsKiss.Tests
             });
             Assert.Equal(1f, score);
         }
-    
+
         // Fish wraps: each flap dragged over to its fold line, then the sheet rolled up slowly enough to keep the fish.
         [Fact]
         public void WrapFoldsBothFlapsAndRollsSlowly()
         {
-            Open("piece_cauldron", "FishWraps", "Fish wraps", "FishCooked:Bar BarleyFlour:Bar", "give FishCooked 2", "set StartMode Instant");
-            Reach("WrapStep", null);
+            Open("piece_cauldron", "FishWraps", "Fish wraps", "FishCooked:Bar BarleyFlour:Bar", "give FishCooked 2");
+            Reach("WrapStep", "Fold the wrap");
             var studio = (Studio)_s.Field("_studio").GetValue();
             float wc = F("_wc"), wf = F("_wf"), len = F("_L");
             Func<float, Vector2> sheet = u => studio.WorldToUI(_s.Method("LocalToWorld", u, 0f, len * 0.5f).GetValue<Vector3>());
@@ -318,7 +321,7 @@ namespace ChefsKiss.Tests
             });
             Assert.Equal(1f, score);
         }
-    
+
         // The plain bar: hold the right button to keep the marker on the moving target until the bar fills.
         [Fact]
         public void BarKeptOnTheTargetFills()

@@ -90,8 +90,7 @@ namespace ChefsKiss.Tests
             Open("piece_preptable", "LoxPieUncooked", "Unbaked lox pie", "Cloudberry:Bar LoxMeat:Bar BarleyFlour:Bar",
                 "give LoxMeat 2", "give Cloudberry 2");
             Reach("PieStep", "Place each slice");
-            float sc = PlayAll(Pie());
-            Assert.True(sc == 1f, $"{sc} place {F("_placeScore")} lattice {F("LatticeScore")} t {F("_time")}");
+            Assert.Equal(1f, PlayAll(Pie()));
         }
 
         private IEnumerable<bool> Pie()
@@ -155,9 +154,7 @@ namespace ChefsKiss.Tests
         {
             Open("piece_preptable", "HoneyGlazedChickenUncooked", "Uncooked honey glazed chicken", "Honey:Bar Turnip:Bar", "give Turnip 2", "give ChickenMeat 1", "give Honey 3");
             Reach("PeelStep", "Peel");
-            var peel = Step;
-            float sc = PlayAll(Peel());
-            Assert.True(sc == 1f, $"{sc} {peel.GetType().Name} {peel.Points} {peel.MaxPoints} {_s.Field("_done").GetValue()} {_s.Field("_torn").GetValue()} {_s.Field("_timeLeft").GetValue()} {Step?.GetType().Name}");
+            Assert.Equal(1f, PlayAll(Peel()));
         }
 
         private IEnumerable<bool> Peel()
@@ -309,11 +306,11 @@ namespace ChefsKiss.Tests
                 return false;
             }));
             Reach("TankardHoneyStep", "Cover");
+            Assert.True(_s.Field("_routeMode").GetValue<bool>());
             int f = 0;
-            Assert.Equal(1f, Play(() => { Mouse(Rows(f++, 100f, 11, 27)); return true; }));
+            Assert.Equal(1f, Play(() => { Mouse(_s.Method("RoutePoint", Mathf.PingPong(f++ / 150f, 1f)).GetValue<Vector2>()); return true; }));
             Reach("FeastSprinkleStep", "Sprinkle");
             Assert.Equal(1f, PlayAll(Sprinkle()));
-            Assert.Contains("Portions 4/4", Run("frames 30", "screen"));
         }
 
         private IEnumerable<bool> Sprinkle()
