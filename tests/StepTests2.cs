@@ -49,18 +49,18 @@ namespace ChefsKiss.Tests
             Open("piece_cauldron", recipe, label, "", all.ToArray());
         }
 
-        // The knife is drawn slowly along the guide, then each bone is pulled out along its own axis.
+        // The knife is drawn slowly along the guide, then each bone is pulled out along its own axis;
+        // without the studio the step falls back to the bar, which scores nothing left alone.
         [Theory]
-        [InlineData("Screen", "FishCleanStep", 1f)]
-        [InlineData("Off", "BarStep", 0f)]
-        public void FishCleanCutsAlongTheGuideAndPullsEveryBone(string studio, string type, float expected)
+        [InlineData("Screen", "FishCleanStep")]
+        [InlineData("Off", "BarStep")]
+        public void FishCleanCutsAlongTheGuideAndPullsEveryBone(string studio, string type)
         {
             Open("piece_preptable", "FishAndBreadUncooked", "Uncooked fish 'n' bread", "BreadDough:Bar", $"set StudioMode {studio}",
                 "set StartMode Countdown", "give FishAnglerRaw 1", "give BreadDough 2");
             Reach(type, type == "BarStep" ? "Keep" : "Cut and debone");
-            if (type == "BarStep") { Assert.Equal(0f, Play(() => false)); return; }
-            float score = PlayAll(Fish());
-            Assert.True(expected == score, $"cut {_s.Property("CutScore").GetValue()} bones {_s.Property("PulledCount").GetValue()} of {((IList)_s.Field("_bones").GetValue()).Count} broken {_s.Field("_bones").Method("Find", new Predicate<object>(b => Get<bool>(b, "Broken"))).GetValue() != null} t {F("_time")} tol {F("ToleranceFraction")} speed {F("MaxSpeedFraction")} len {F("_len")}");
+            if (type == "BarStep") Assert.Equal(0f, Play(() => false));
+            else Assert.Equal(1f, PlayAll(Fish()));
         }
 
         private IEnumerable<bool> Fish()

@@ -1,3 +1,4 @@
+using HarmonyLib;
 using Xunit;
 
 namespace ChefsKiss.Tests
@@ -14,6 +15,17 @@ namespace ChefsKiss.Tests
             Open("piece_cauldron", "MinceMeatSauce", "Minced meat sauce", "RawMeat:Chop", $"set ZorlukDenemesi {tier}", $"set KolayMod {easy}", "set StartMode Instant");
             Reach("MeatChopStep", null);
             Assert.Equal(cuts, Step.MaxPoints);
+        }
+
+        [Fact]
+        public void TheTiersSpeedAndPrecisionSettingsScaleTheStep()
+        {
+            Open("piece_cauldron", "MinceMeatSauce", "Minced meat sauce", "RawMeat:Chop", "set ZorlukDenemesi Kolay", "set CookingSkillEase 0",
+                "set EasySpeed 0.5", "set EasyPrecision 2", "set StartMode Instant");
+            Reach("MeatChopStep", null);
+            var chop = Traverse.Create(typeof(CookingQTE.MeatChopStep));
+            Assert.Equal(7f, chop.Property("PassDuration").GetValue<float>(), 3);
+            Assert.Equal(0.07f, chop.Property("HitTolerance").GetValue<float>(), 3);
         }
 
         [Fact]
