@@ -69,6 +69,9 @@ namespace ChefsKiss.Tests
             var open = new[] { "pad on", "wait 2.5", "hold JoystickButton4", "use piece_cauldron", "release JoystickButton4", "frames 3", "screen" };
             Assert.DoesNotContain("] Cauldron", Run(open));
             Assert.Contains("] Cauldron", Run(new[] { "set ControllerEnabled true" }.Concat(open).ToArray()));
+            // Unplugged, the pad leaves its mode, which would otherwise keep later menus from walking.
+            Run("press Tab", "pad off", "wait 2.5", "use piece_cauldron key", "frames 2", "press Tab");
+            Assert.False(HarmonyLib.Traverse.Create(typeof(CookingQTE.Plugin).Assembly.GetType("CookingQTE.Pad")).Property("Mode").GetValue<bool>());
         }
     }
 }
