@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -120,6 +121,21 @@ namespace ChefsKiss.Tests
             Assert.Equal(0, Count(inv, "QueensJam"));
             Assert.Equal(12, Count(inv, "Raspberry"));
             Assert.Equal(20, Count(inv, "BarleyFlour"));
+        }
+
+        // BuildSteps through the controller: a step per ingredient with its minigame, the dish-level
+        // step where the dish needs one, and the finishing stir only for cauldron dishes.
+        [Theory]
+        [InlineData("piece_cauldron", "Carrot soup", "Cook", "MushroomClean Conveyor Stir")]
+        [InlineData("piece_preptable", "Unbaked lox pie", "Prepare", "Squeeze Chop Knead Pie")]
+        public void ADishIsPlayedAsOneStepAnIngredientThenItsDishStep(string station, string dish, string start, string mechanics)
+        {
+            Start();
+            Run("give Cloudberry 2", "give LoxMeat 2", $"use {station} key", "frames 3", $"click {dish}", $"click {start}", "frames 3");
+            var ui = UnityEngine.Object.FindObjectsByType<CookingQTE.CauldronUIController>(UnityEngine.FindObjectsSortMode.None)[0];
+            var steps = HarmonyLib.Traverse.Create(ui).Field("_steps").GetValue<List<CookingQTE.CauldronStepDef>>();
+            var getMechanic = typeof(CookingQTE.Plugin).Assembly.GetType("CookingQTE.CauldronRecipes").GetMethod("GetMechanic");
+            Assert.Equal(mechanics, string.Join(" ", steps.Select(d => getMechanic.Invoke(null, new object[] { d }))));
         }
     }
 }

@@ -25,6 +25,20 @@ namespace ChefsKiss.Tests
         }
 
         [Fact]
+        public void AdminSettingsAreTaggedAndTestSettingsStayOutOfTheMainFileOutsideDeveloperMode()
+        {
+            Start();
+            Assert.Contains(CookingQTE.Plugin.DoubleMax.Description.Tags, t => t is Jotunn.Configs.ConfigurationManagerAttributes a && a.IsAdminOnly == true);
+            Assert.DoesNotContain(CookingQTE.Plugin.MinigameKey.Description.Tags, t => t is Jotunn.Configs.ConfigurationManagerAttributes a && a.IsAdminOnly == true);
+            Assert.DoesNotContain("FotoModu", File.ReadAllText(CfgFile));
+
+            Host.Quit();
+            File.WriteAllText(Path.Combine(ConfigDir, "ChefsKiss_GELISTIRICI.txt"), "");
+            Start();
+            Assert.Contains("FotoModu = false", File.ReadAllText(CfgFile));
+        }
+
+        [Fact]
         public void OldDefaultsAreRaisedOnceAndUserValuesStay()
         {
             File.WriteAllText(CfgFile, "[2 - Cooking]\nDoublePortionMax = 3\n[3 - Mastery]\nGeneralMasteryRequirements = 20 50 70 100 150 180\n" +
