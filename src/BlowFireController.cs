@@ -364,9 +364,9 @@ namespace CookingQTE
 
             var track = UIFactory.CreateImage(t, Color.black, new Vector2(GaugeW, GaugeH), GaugePos);
             UIFactory.StyleTrack(track);
-            Zone(track.transform, 0f, BandMin, ColdZone);
-            Zone(track.transform, BandMin, BandMax, GoodZone);
-            Zone(track.transform, BandMax, 1f, HotZone);
+            ReheatStep.Zone(track.transform, 0f, BandMin, ColdZone);
+            ReheatStep.Zone(track.transform, BandMin, BandMax, GoodZone);
+            ReheatStep.Zone(track.transform, BandMax, 1f, HotZone);
             var needle = UIFactory.CreateImage(track.transform, Color.white, new Vector2(GaugeW + 14f, 6f), Vector2.zero);
             needle.AddComponent<Outline>().effectColor = Color.black;
             needle.GetComponent<Image>().raycastTarget = false;
@@ -392,16 +392,6 @@ namespace CookingQTE
             UpdateUI();
         }
 
-        private static void Zone(Transform track, float from, float to, Color c)
-        {
-            var go = UIFactory.CreateImage(track, c, Vector2.zero, Vector2.zero);
-            go.GetComponent<Image>().raycastTarget = false;
-            var r = (RectTransform)go.transform;
-            r.anchorMin = new Vector2(0f, Mathf.Clamp01(from));
-            r.anchorMax = new Vector2(1f, Mathf.Clamp01(to));
-            r.offsetMin = new Vector2(3f, 0f);
-            r.offsetMax = new Vector2(-3f, 0f);
-        }
 
         private IEnumerator Run()
         {
@@ -582,18 +572,7 @@ namespace CookingQTE
         private void LateUpdate()
         {
             if (!_posed || _lean <= 0f || _player == null || _finishing) return;
-            if (_bones == null)
-            {
-                _bones = new Transform[4];
-                var a = _player.GetComponentInChildren<Animator>();
-                if (a != null && a.isHuman)
-                {
-                    _bones[0] = a.GetBoneTransform(HumanBodyBones.Spine);
-                    _bones[1] = a.GetBoneTransform(HumanBodyBones.Chest);
-                    _bones[2] = a.GetBoneTransform(HumanBodyBones.Neck);
-                    _bones[3] = a.GetBoneTransform(HumanBodyBones.Head);
-                }
-            }
+            if (_bones == null) _bones = NetSync.FindBones(_player);
             float kick = Mathf.Sin(_kick * Mathf.PI);
             Vector3 right = _player.transform.right;
             for (int i = 0; i < 4; i++)

@@ -176,22 +176,13 @@ namespace CookingQTE
         }
 
         /// <summary>
-        /// Adds the items one by one and drops at the player whatever does not fit. raiseSkill
+        /// Adds the items, or drops them at the player when they don't fit (Mastery.Give). raiseSkill
         /// also raises Cooking; the spit raises it itself and passes false.
         /// </summary>
         public static void GiveItems(Player player, string prefabName, int amount, bool raiseSkill = true)
         {
             if (player == null || string.IsNullOrEmpty(prefabName) || amount <= 0) return;
-            int given = 0;
-            while (given < amount && player.GetInventory().AddItem(prefabName, 1, 1, 0, player.GetPlayerID(),
-                player.GetPlayerName(), new Vector2i(-1, -1), false, false, true) != null) given++;
-            GameObject prefab = given < amount && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(prefabName) : null;
-            if (prefab != null)
-                for (int i = given; i < amount; i++)
-                {
-                    GameObject g = UnityEngine.Object.Instantiate(prefab, player.transform.position + Vector3.up + UnityEngine.Random.insideUnitSphere * 0.3f, Quaternion.identity);
-                    ItemDrop.OnCreateNew(g.GetComponent<ItemDrop>(), false);
-                }
+            Mastery.Give(player, prefabName, amount);
             if (raiseSkill) player.RaiseSkill(Skills.SkillType.Cooking, 1f);
         }
 

@@ -551,7 +551,7 @@ namespace CookingQTE
         }
 
         // Envantere eklenemezse eşya oyuncunun yanına düşürülür
-        private static void Give(Player player, string prefabName, int amount)
+        internal static void Give(Player player, string prefabName, int amount)
         {
             // A null result from AddItem is treated as the inventory being full, and the whole
             // amount is then dropped in the world instead.

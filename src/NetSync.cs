@@ -1009,7 +1009,7 @@ namespace CookingQTE
             }
         }
 
-        private static Transform[] FindBones(Player p)
+        internal static Transform[] FindBones(Player p)
         {
             Transform[] bones = new Transform[4];
             Animator animator = p.GetComponentInChildren<Animator>();

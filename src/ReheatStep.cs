@@ -182,7 +182,7 @@ namespace CookingQTE
             _top = topGO.GetComponent<Image>(); _top.raycastTarget = false;
         }
 
-        private static void Zone(Transform track, float from, float to, Color c)
+        internal static void Zone(Transform track, float from, float to, Color c)
         {
             var go = UIFactory.CreateImage(track, c, Vector2.zero, Vector2.zero);
             go.GetComponent<Image>().raycastTarget = false;
