@@ -110,7 +110,8 @@ namespace ExampleHost
 
         private void Click(List<string> a)
         {
-            if (a.Count > 2 && float.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _))
+            if (a.Count > 2 && float.TryParse(a[1], NumberStyles.Float, CultureInfo.InvariantCulture, out _)
+                && float.TryParse(a[2], NumberStyles.Float, CultureInfo.InvariantCulture, out _))
                 Input.HostSetMousePosition(new Vector3(Float(a, 1, 0f), Float(a, 2, 0f), 0f));
             else
             {

@@ -649,6 +649,8 @@ namespace CookingQTE
             if (_feastMarks != null) _feastMarks.SetVisible(false);
             if (_studio != null) _studio.Hide();
             SetActiveStrip(-1);
+            // Each feast game scores 0..1, so the card shows the games' scores over their count.
+            _points = TotalScore; _maxPoints = FeastGames;
             ShowSummary(pct, outcome);
             yield return new WaitForSeconds(SummaryTime);
             if (_studio != null) _studio.Hide();
@@ -1357,6 +1359,7 @@ namespace CookingQTE
 
             _countdown = new CountdownOverlay(_canvasRoot.transform, root.anchoredPosition, -335f);
             BuildStudio();
+            BuildStepStrip();
         }
 
         // ADIM ÇİPLERİ

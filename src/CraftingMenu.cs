@@ -109,6 +109,7 @@ namespace CookingQTE
         {
             if (_destroyed) return;
             UIFactory.PlaceAtCraftingPanel(canvas, _menuRT, _sideRT);
+            BuildSide();
             UpdateQuantity();
             ScrollTo(_selected);
         }

@@ -216,10 +216,9 @@ namespace CookingQTE
                     int kept = zdo.GetInt(KeyPlaced, 0);
                     if (kept <= 0) return true; // taşınarak kurulmamış ziyafet — vanilla
                     int stacks = zdo.GetInt(ZDOVars.s_value, -1);
-                    // If portions changed since placement (eaten after being placed), s_value
-                    // differs from KeyPlaced and the vanilla drop is used instead of a carried
-                    // item.
-                    if (stacks != kept) return true; // robustness — vanilla
+                    // Portions eaten since placement are left out: the carried item holds what
+                    // s_value has left; without a live count the vanilla drop is used.
+                    if (stacks <= 0) return true; // robustness — vanilla
                     bool kiss = zdo.GetInt("CookingQTE_kiss", 0) != 0;
                     int def = DefaultStacks(feast);
                     // A full feast without the bonus has nothing to preserve, so the plain recipe

@@ -31,7 +31,9 @@ namespace ChefsKiss.Tests
             Bars(1, "BarleyFlour", "Barley");
             Run("set KolayMod true", "set StartMode Instant", "use piece_preptable key", "frames 3");
             Run("click Barley flour", "click Prepare", "wait 2.5");
-            Assert.Contains("Points 1/1", Run("screen"));
+            string card = Run("screen");
+            Assert.Contains("Points 1/1", card);
+            Assert.Contains("40x40] 1/1", card);
             string inv = Run("wait 4", "inv");
             Assert.Equal(7, Count(inv, "Barley"));
             Assert.Equal(22, Count(inv, "BarleyFlour"));
@@ -60,7 +62,7 @@ namespace ChefsKiss.Tests
             Bars(1, "BarleyFlour", "Barley");
             Run("set KolayMod true", "set StartMode Instant", $"set BatchKissBonus {batchKiss}", "use piece_preptable key", "frames 3");
             Assert.DoesNotContain("] x2", Run("press RightArrow", "screen"));
-            Run("press Tab", "set UnlockGeneralMastery true", "use piece_preptable key", "frames 3");
+            Assert.Contains("] 10/3", Run("press Tab", "set UnlockGeneralMastery true", "use piece_preptable key", "frames 3", "screen"));
             Assert.Contains("] x3", Run("press RightArrow", "press RightArrow", "screen"));
             string inv = Run("click Prepare", "wait 7", "inv");
             Assert.Equal(1, Count(inv, "Barley"));

@@ -72,6 +72,7 @@ namespace ChefsKiss.Tests
             OpenFeast("set RecipeMechanics true", "set Recipe1_0_RecipeID FeastMeadows", "set Recipe1_1_Ingredient NeckTailGrilled", "set Recipe1_1_Minigame Bar");
             string end = Play(150) + Run("inv");
             Assert.Contains("Game 3/4   Portions 1/4", end);
+            Assert.Contains("Points 2/4", end);
             Assert.Contains("Whole roasted meadow boar x5", end);
             Assert.Equal(5, Zdo(Placed()).GetInt(ZDOVars.s_value));
             Assert.Equal(0, Count(end, "Dandelion"));
@@ -130,7 +131,8 @@ namespace ChefsKiss.Tests
         }
 
         // A Chef's Kiss feast the table could not take leaves its kiss pending: built, it gets one
-        // portion more and the kiss; picked up and built again it keeps both; eaten, the bonus.
+        // portion more and the kiss; eaten, the bonus; picked up and built again it keeps what is
+        // left and the kiss.
         [Fact]
         public void KissedFeastIsBuiltWithAPortionMoreKeepsItWhenCarriedAndGivesTheTimedBonus()
         {
@@ -138,14 +140,14 @@ namespace ChefsKiss.Tests
             Run("give FeastMeadows 1", "set BonusDuration 120");
             Traverse.Create(Player.m_localPlayer).Field("m_customData").GetValue<Dictionary<string, string>>()["CookingQTE_feastkiss_FeastMeadows"] = "1";
             Assert.Contains("( 11/11 )", Run("build FeastMeadows_Material", "frames 1", "hover FeastMeadows_Material"));
-            Assert.Contains("inv: FeastMeadows x1", Run("remove FeastMeadows_Material", "frames 1", "inv"));
-            Assert.Contains("( 11/11 )", Run("build FeastMeadows_Material", "frames 1", "hover FeastMeadows_Material"));
-            Assert.Equal(1, Zdo(Placed()).GetInt("CookingQTE_kiss"));
 
             Assert.Contains("> Chef's Kiss feast: Running and jumping stamina cost -20% (2 min)", Run("use FeastMeadows_Material"));
             var bonus = Player.m_localPlayer.GetSEMan().GetStatusEffects().Single(e => e.name == "CookingQTE_FeastBonus");
             Assert.Equal(120f, bonus.m_ttl);
-            Assert.Equal(10, Zdo(Placed()).GetInt(ZDOVars.s_value));
+
+            Assert.Contains("inv: FeastMeadows x1", Run("remove FeastMeadows_Material", "frames 1", "inv"));
+            Assert.Contains("( 10/10 )", Run("build FeastMeadows_Material", "frames 1", "hover FeastMeadows_Material"));
+            Assert.Equal(1, Zdo(Placed()).GetInt("CookingQTE_kiss"));
         }
     }
 }
