@@ -888,6 +888,7 @@ namespace CookingQTE
             Vector3 pivot = _eggPivot.transform.position;
             _halfL = MakeGo("EggHalfL", pivot);
             _halfR = MakeGo("EggHalfR", pivot);
+            _halfL.transform.rotation = _halfR.transform.rotation = WR(Quaternion.identity);
             bool cut = false;
             foreach (MeshRenderer rboard in _eggProp.Root.GetComponentsInChildren<MeshRenderer>())
             {
@@ -980,9 +981,9 @@ namespace CookingQTE
             var go = new GameObject("EggShell") { layer = Lyr };
             go.transform.SetParent(holder.transform, false);
             go.transform.position = center;
-            // The shell is built around the pivot on world axes and at world size, so the holder
+            // The shell is built around the pivot on the holder's axes and at world size, so the holder
             // adds no scale.
-            go.transform.rotation = Quaternion.identity;
+            go.transform.localRotation = Quaternion.identity;
             var f = go.AddComponent<MeshFilter>(); f.sharedMesh = dome;
             var rr = go.AddComponent<MeshRenderer>();
             if (mat != null) rr.sharedMaterial = mat;

@@ -215,6 +215,12 @@ namespace ChefsKiss.Tests
             Reach("EggCrackStep", "Crack");
             Assert.Equal(inWorld, _s.Field("_world").GetValue<bool>());
             Assert.Equal(1f, PlayAll(Egg()));
+            // The cut halves sit on their holders' axes: against the hidden egg they turn only about the view's z.
+            Transform pivot = ((GameObject)_s.Field("_eggPivot").GetValue()).transform;
+            Transform egg = ((StudioProp)_s.Field("_eggProp").GetValue()).Root.GetComponentInChildren<MeshRenderer>(true).transform;
+            foreach (string half in new[] { "_halfL", "_halfR" })
+                foreach (Transform piece in ((GameObject)_s.Field(half).GetValue()).transform)
+                    Assert.True(Vector3.Dot(Vector3.forward, piece.localRotation * Quaternion.Inverse(egg.rotation) * pivot.rotation * Vector3.forward) > 0.999f);
         }
 
         private IEnumerable<bool> Egg()
