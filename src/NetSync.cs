@@ -235,7 +235,7 @@ namespace CookingQTE
                 ZDO zdo = LocalZdo();
                 // Only minigame acts are cleared here so a station claim in the work act survives
                 // a finished minigame.
-                if (zdo != null && Mini(zdo.GetInt(KeyAct, ActNone))) zdo.Set(KeyAct, ActNone);
+                if (zdo != null && Mini(zdo.GetInt(KeyAct, ActNone))) zdo.Set(KeyAct, _claimActive ? ActWork : ActNone);
                 if (zdo != null && zdo.GetString(KeyItem, "") != "") zdo.Set(KeyItem, "");
             }
             catch { }
@@ -258,7 +258,7 @@ namespace CookingQTE
             try
             {
                 ZDO zdo = LocalZdo();
-                if (zdo != null && Mini(zdo.GetInt(KeyAct, ActNone))) zdo.Set(KeyAct, ActNone);
+                if (zdo != null && Mini(zdo.GetInt(KeyAct, ActNone))) zdo.Set(KeyAct, _claimActive ? ActWork : ActNone);
                 if (zdo != null && zdo.GetInt(KeySlot, -1) != -1) zdo.Set(KeySlot, -1);
             }
             catch { }

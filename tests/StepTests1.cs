@@ -204,6 +204,9 @@ namespace ChefsKiss.Tests
                 return false;
             });
             Assert.Equal(1f, score);
+            // The ladle is put away; the cauldron is still claimed, so others see the work act again.
+            Run("wait 1");
+            Assert.Equal(NetSync.ActWork, Player.m_localPlayer.GetComponent<ZNetView>().GetZDO().GetInt("CookingQTE_act"));
         }
 
         // Sausages: the earlier steps' items thrown into the pot in their order (3D tray or 2D icons);
