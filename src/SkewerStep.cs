@@ -126,7 +126,7 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
         // A Unity cube is 1 unit tall, and after the 90° Z turn its Y scale runs along X, so this
         // scale gives the bar its length.
         bar.transform.localScale = new Vector3(
-            thick, _stickLen * 0.5f, thick);
+            thick, _stickLen, thick);
         var barR = bar.GetComponent<MeshRenderer>();
         Material wood = FindWoodMaterial();
         if (wood != null) barR.sharedMaterial = wood;

@@ -219,6 +219,9 @@ namespace ChefsKiss.Tests
         {
             Open(station, recipe, label, forced, $"set StudioMode {studio}", "give Entrails 4", "give Thistle 4", "give Onion 1");
             Reach(type, type == "SkewerStep" ? "Skewer" : "right order");
+            if (type == "SkewerStep")
+                Assert.Equal(Vector3.Distance(_s.Field("_stickA").GetValue<Vector3>(), _s.Field("_stickB").GetValue<Vector3>()),
+                    _s.Field("_stick").GetValue<StudioProp>().GetBounds().size.x, 3);
             Assert.Equal(studio != "Off", type == "SkewerStep" || _s.Field("_tray3D").GetValue<bool>());
             Func<Traverse, Vector2> at = t => t.Field("Prop").GetValue() is StudioProp p && p.Root != null ? Ui3D(p) : t.Field("Rect").GetValue<RectTransform>().anchoredPosition;
             Func<object> next = () => { var o = (System.Collections.IList)_s.Field("_order").GetValue(); int n = _s.Field("_next").GetValue<int>(); return n < o.Count ? o[n] : null; };
