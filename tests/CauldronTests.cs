@@ -4,8 +4,8 @@ using Xunit;
 
 namespace ChefsKiss.Tests
 {
-    // J5: a cauldron or prep-table dish from key+Use through the menu and its steps to the payout.
-    // J7: menu prep, several dishes in one session. The steps are set to the plain bar
+    // A cauldron or prep-table dish from key+Use through the menu and its steps to the payout.
+    // Menu prep, several dishes in one session. The steps are set to the plain bar
     // (RecipeMechanics): in KolayMod it scores full with no input, without it nothing.
     public class CauldronTests : HostTest
     {

@@ -7,7 +7,7 @@ using ExampleHost;
 
 namespace ChefsKiss.Tests
 {
-    // J8: a feast recipe at the cauldron (Feast Table unlocked) deals its games (to the players in the lobby), four shared
+    // A feast recipe at the cauldron (Feast Table unlocked) deals its games (to the players in the lobby), four shared
     // mistakes fail it, otherwise a Feast is placed with portions by the wins; a kissed feast gives
     // its timed bonus, is built with one portion more and keeps both when carried.
     public class FeastTests : HostTest

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ChefsKiss.Tests
 {
-    // J11: each Chef's Kiss counts for its biome; tiers are announced; a chosen perk acts on the
+    // Each Chef's Kiss counts for its biome; tiers are announced; a chosen perk acts on the
     // player once two foods of its biome are eaten; FireKeeper and Thrifty; Mastery off; general unlocks.
     public class MasteryTests : HostTest
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ChefsKiss.Tests
 {
-    // J10: the recipe menu every station opens (CraftingMenu), and its Mastery tab (J11's perk choice).
+    // The recipe menu every station opens (CraftingMenu), and its Mastery tab (the mastery perk choice).
     public class MenuTests : HostTest
     {
         private void Bars(string recipe, params string[] items)

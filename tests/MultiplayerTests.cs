@@ -4,7 +4,7 @@ using ExampleHost;
 
 namespace ChefsKiss.Tests
 {
-    // J13: another player's minigame, as its own client writes it to its ZDO, shown here while
+    // Another player's minigame, as its own client writes it to its ZDO, shown here while
     // ShowOtherPlayers is on, with its sound while OtherPlayersSound is on.
     public class MultiplayerTests : HostTest
     {

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ChefsKiss.Tests
 {
-    // J1: Plugin.Awake binds the settings, migrates old defaults once, sorts the sections and patches the game.
+    // Plugin.Awake binds the settings, migrates old defaults once, sorts the sections and patches the game.
     public class PluginStartTests : HostTest
     {
         [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ChefsKiss.Tests
 {
-    // J15-J19: the jobs that settings switch on or shape.
+    // What the settings switch on or shape.
     public class SettingsTests : HostTest
     {
         [Fact]

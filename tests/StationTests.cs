@@ -6,7 +6,7 @@ using Xunit;
 
 namespace ChefsKiss.Tests
 {
-    // J2, J3, J4, J9, J14: the stations' minigames from key+Use to the items they give.
+    // The stations' minigames from key+Use to the items they give.
     public class StationTests : HostTest
     {
         private static readonly string[] BlowFire = { "use piece_cookingstation key", "frames 3", "click Cook", "wait 1", "click 960 300", "wait 3" };

@@ -6,7 +6,7 @@ using CookingQTE;
 
 namespace ChefsKiss.Tests
 {
-    // J6: each step made by CauldronUIController.CreateStep, played to Points / MaxPoints from mouse input.
+    // Each step made by CauldronUIController.CreateStep, played to Points / MaxPoints from mouse input.
     // A player reads the step's own state each frame and sets the mouse as a player would.
     public abstract class StepTest : HostTest
     {

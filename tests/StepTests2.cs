@@ -8,7 +8,7 @@ using CookingQTE;
 
 namespace ChefsKiss.Tests
 {
-    // J6 (second half): FishClean, Pie, FeastArrange, FeastSprinkle, FeastPour, Peel, MushroomClean,
+    // FishClean, Pie, FeastArrange, FeastSprinkle, FeastPour, Peel, MushroomClean,
     // EggCrack, Grind, Stuff and Reheat, each made by CauldronUIController.CreateStep and played from
     // the mouse and keys. A player is a sequence of left-button states, one a frame.
     public class StepTests2 : StepTest

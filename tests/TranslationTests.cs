@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ChefsKiss.Tests
 {
-    // J19: every key a call in src passes to L.T as a literal has its English text in the embedded file.
+    // Every key a call in src passes to L.T as a literal has its English text in the embedded file.
     public class TranslationTests
     {
         private static string ThisFile([CallerFilePath] string path = "") => path;

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ChefsKiss.Tests
 {
-    // J12: key+Use on the trader opens Haldor's food wheel once the general mastery unlocks it:
+    // Key+Use on the trader opens Haldor's food wheel once the general mastery unlocks it:
     // Cost dishes of a reached biome go on the tray, the hammer spins, the next biome's food is won.
     public class WheelTests : HostTest
     {
