@@ -425,7 +425,7 @@ namespace CookingQTE
             // begun they are ignored so the payout is not cut off.
             if (Safety.CancelPressed || Safety.TooFar(_player, _station) || (_countdown != null && _countdown.TimedOut))
             {
-                if (!_finishing) { MenuReturn.NoteCancel(); HandleSpaceExit(); return; }
+                if (!_finishing) { MenuReturn.NoteCancel(); HandleExit(); return; }
             }
             if (_menu != null) _menu.Tick();
             if (_recipe == null) return;
@@ -585,7 +585,7 @@ namespace CookingQTE
         /// <summary>
         /// Before the game starts the raw items come back; quitting a running game counts as burnt.
         /// </summary>
-        private void HandleSpaceExit()
+        private void HandleExit()
         {
             if (_recipe == null) { Close(); return; }
             if (!_started) { RefundRawItem(); Close(); return; }

@@ -2107,7 +2107,7 @@ namespace CookingQTE
             {
                 // Cancel, walking too far away, or a countdown timeout are ignored once finishing
                 // has begun, so the payout always completes.
-                if (!_finishing) { MenuReturn.NoteCancel(); HandleSpaceExit(); return; }
+                if (!_finishing) { MenuReturn.NoteCancel(); HandleExit(); return; }
             }
             if (_menu != null) _menu.Tick();
             TickMenuAnim();
@@ -2120,7 +2120,7 @@ namespace CookingQTE
         /// Çıkış: oyunu erken bitirip o ana kadarki skoru alır; oynanmamış adımlar
         /// tahmini azami puanlarıyla sayılır.
         /// </summary>
-        private void HandleSpaceExit()
+        private void HandleExit()
         {
             if (_feast) { FeastCancel(); return; }
             // Before the first step has started nothing has been used up, so the screen just

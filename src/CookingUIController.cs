@@ -320,7 +320,7 @@ namespace CookingQTE
             _countdown = new CountdownOverlay(_canvasRoot.transform, _gamePanel != null ? _gamePanel.GetComponent<RectTransform>().anchoredPosition : Vector2.zero);
             // _state stays null until the countdown ends, so UpdateSafe ignores input before then.
             // A timed-out countdown also reaches this point, but UpdateSafe already exits through
-            // HandleSpaceExit on TimedOut.
+            // HandleExit on TimedOut.
             yield return _countdown.Run(3);
             _state = new CookingMinigameState(_selectedRecipe.m_cookTime);
             _minigameStarted = true;
@@ -339,7 +339,7 @@ namespace CookingQTE
             // begun it is ignored, so the result is not overwritten.
             if (Safety.CancelPressed || Safety.TooFar(_player, _station) || (_countdown != null && _countdown.TimedOut))
             {
-                if (!_finishing) { MenuReturn.NoteCancel(); HandleSpaceExit(); return; }
+                if (!_finishing) { MenuReturn.NoteCancel(); HandleExit(); return; }
             }
 
             if (_menu != null) _menu.Tick();
@@ -368,7 +368,7 @@ namespace CookingQTE
         /// Before the game starts the ingredients come back. Quitting a running game counts as
         /// burnt.
         /// </summary>
-        private void HandleSpaceExit()
+        private void HandleExit()
         {
             if (_selectedRecipe == null) { Close(); return; }
             if (!_minigameStarted) { RefundRawItem(); Close(); return; }

@@ -506,7 +506,7 @@ namespace CookingQTE
             if (PlayerAnim.Gone(_player)) { Close(); return; }
             if (Safety.CancelPressed || Safety.TooFar(_player, _station) || (_countdown != null && _countdown.TimedOut))
             {
-                if (!_finishing) { MenuReturn.NoteCancel(); HandleSpaceExit(); return; }
+                if (!_finishing) { MenuReturn.NoteCancel(); HandleExit(); return; }
             }
             if (_menu != null) _menu.Tick();
             if (_gameRoot == null) return;
@@ -1374,7 +1374,7 @@ namespace CookingQTE
                 new Vector2(0f, -81f), new Vector2(460f, 48f));
         }
 
-        private void HandleSpaceExit()
+        private void HandleExit()
         {
             // Before the countdown has finished, quitting simply closes. After that it scores the
             // bake, counting as raw if the item was never taken out.
