@@ -77,9 +77,9 @@ namespace CookingQTE
             // offset, which assumes a square view.
             float halfViewW = depth * tanHalf;
 
-            float halfW = b.size.x, halfH = b.size.y;
-            float x = halfViewW - halfW * 0.1f;
-            float y = halfViewW - halfH * DecorVisible;
+            float w = b.size.x, h = b.size.y;
+            float x = halfViewW - w * 0.1f;
+            float y = halfViewW - h * DecorVisible;
             Vector3 target = shot.Position + shot.Rotation * new Vector3(x, y, depth);
 
             // Moves the rack so its bounds centre lands on the target point.

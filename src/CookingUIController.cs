@@ -406,12 +406,12 @@ namespace CookingQTE
         {
             // State positions run 0..1 across the bar; for example, 0.75 gives (0.75 - 0.5) * 420
             // = 105 px above the middle.
-            float meatPixelPos = (st.TargetCenter - 0.5f) * BarPixelHeight;
-            _targetZoneRect.anchoredPosition = new Vector2(0f, meatPixelPos);
+            float targetPixelPos = (st.TargetCenter - 0.5f) * BarPixelHeight;
+            _targetZoneRect.anchoredPosition = new Vector2(0f, targetPixelPos);
             _targetZoneRect.sizeDelta = new Vector2(34f, st.TargetHalfHeight * 2f * BarPixelHeight);
 
-            float playerPixelPos = (st.MeatPosition - 0.5f) * BarPixelHeight;
-            _meatMarkerRect.anchoredPosition = new Vector2(0f, playerPixelPos);
+            float meatPixelPos = (st.MeatPosition - 0.5f) * BarPixelHeight;
+            _meatMarkerRect.anchoredPosition = new Vector2(0f, meatPixelPos);
 
             // 414 is the 420 px bar less 3 px at each end, to match the fill's 3 px offset.
             _progressFillRect.sizeDelta = new Vector2(16f, 414 * st.Progress); 

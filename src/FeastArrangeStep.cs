@@ -696,8 +696,8 @@ public class FeastArrangeStep : IMinigameStep, IGhostDemo
     private void Play(float dt)
     {
         // A new marker is only counted down when none is active and placements remain.
-        bool ringShowing = !_markerOn && _res.Count < PlaceCount;
-        if (ringShowing)
+        bool awaitingMarker = !_markerOn && _res.Count < PlaceCount;
+        if (awaitingMarker)
         {
             _gapT -= dt;
             if (_gapT <= 0f) NewMarker();

@@ -171,11 +171,11 @@ namespace CookingQTE
             _fb = _fish.GetBounds();
             if (_fb.size == Vector3.zero) return false;
 
-            float fishBack = _table.SurfaceCenter.z - _table.SurfaceSize.z * 0.5f;
+            float surfaceBack = _table.SurfaceCenter.z - _table.SurfaceSize.z * 0.5f;
             float wantZ = _table.SurfaceCenter.z - _fb.extents.z;
             // The fish is centred on the surface, but pushed forward if needed so that its back
             // edge keeps a BoardMargin gap from the back of the surface.
-            wantZ = Mathf.Max(wantZ, fishBack + _table.SurfaceSize.z * BoardMargin + _fb.extents.z);
+            wantZ = Mathf.Max(wantZ, surfaceBack + _table.SurfaceSize.z * BoardMargin + _fb.extents.z);
             _fish.Root.transform.position += new Vector3(0f, 0f, wantZ - _fb.center.z);
             _fb = _fish.GetBounds();
             _cutY = _fb.center.y;

@@ -194,7 +194,7 @@ namespace CookingQTE
         void UseFragments()
         {
             if (_surface.Piece == null || _surface.Piece.Root == null) return;
-            var franksList = new List<Renderer>();
+            var lodBodies = new List<Renderer>();
             var shatteredList = new List<Renderer>();
             foreach (var m in _surface.Piece.Root.GetComponentsInChildren<MeshRenderer>(true))
             {
@@ -203,7 +203,7 @@ namespace CookingQTE
                 bool lod = false;
                 foreach (var w in LodNames)
                     if (nm == w || nm.StartsWith(w)) { lod = true; break; }
-                if (lod) { if (m.enabled && m.gameObject.activeInHierarchy) franksList.Add(m); continue; }
+                if (lod) { if (m.enabled && m.gameObject.activeInHierarchy) lodBodies.Add(m); continue; }
                 bool skip = false;
                 foreach (var w in SkipFragWords) if (nm.Contains(w)) { skip = true; break; }
                 if (skip) continue;
@@ -211,14 +211,14 @@ namespace CookingQTE
             }
             // Fragments are used only when there are at least two inactive parts and at least one
             // visible LOD body to hide. Otherwise the piece is left untouched.
-            if (shatteredList.Count < 2 || franksList.Count == 0)
+            if (shatteredList.Count < 2 || lodBodies.Count == 0)
             {
-                Log.Info("[ChefsKiss] Havan: kırılma parçası kullanılmadı (parça " + shatteredList.Count + ", LOD " + franksList.Count + ")");
+                Log.Info("[ChefsKiss] Havan: kırılma parçası kullanılmadı (parça " + shatteredList.Count + ", LOD " + lodBodies.Count + ")");
                 return;
             }
-            foreach (var m in franksList) { m.enabled = false; _hiddenDups.Add(m); }
+            foreach (var m in lodBodies) { m.enabled = false; _hiddenDups.Add(m); }
             var root = _surface.Piece.Root.transform;
-            var sb = new StringBuilder("[ChefsKiss] Havan: LOD gizlendi (" + franksList.Count + "), açılan parçalar: ");
+            var sb = new StringBuilder("[ChefsKiss] Havan: LOD gizlendi (" + lodBodies.Count + "), açılan parçalar: ");
             foreach (var m in shatteredList)
             {
                 // Every inactive ancestor up to the piece root is activated and recorded, so
@@ -380,12 +380,12 @@ namespace CookingQTE
         void ApplyPestle()
         {
             if (_pestlePivot == null) return;
-            float angle = _pestleAmp * Mathf.Sin(_phase) * _dir;
-            _pestlePivot.transform.position = _pestleHome + _pestleSide * angle;
+            float offset = _pestleAmp * Mathf.Sin(_phase) * _dir;
+            _pestlePivot.transform.position = _pestleHome + _pestleSide * offset;
             // Roll angle equals distance travelled over radius in radians, so the pestle rolls
             // without sliding. Example: 0.05 m sideways with a 0.025 m radius turns it 2 rad,
             // about 115°.
-            _pestlePivot.transform.rotation = Quaternion.AngleAxis(RollSign * angle / _pestleRadius * Mathf.Rad2Deg, _pestleAxis) * _pestleBaseRot;
+            _pestlePivot.transform.rotation = Quaternion.AngleAxis(RollSign * offset / _pestleRadius * Mathf.Rad2Deg, _pestleAxis) * _pestleBaseRot;
         }
 
         /// <summary>
@@ -577,13 +577,13 @@ namespace CookingQTE
 
         void EndStage()
         {
-            // Despite its name this is average speed in rev/s: three revolutions over the stage
+            // This is the average speed in rev/s: three revolutions over the stage
             // time. Example: 3 revs in 1.5 s gives 2.0, which beats a GoldRps of 1.72 on the base
             // tier. The 0.05 s floor keeps the division finite.
-            float timeSec = RevsPerStage / Mathf.Max(0.05f, _stageT);
+            float revsPerSec = RevsPerStage / Mathf.Max(0.05f, _stageT);
             // Stage scores are 1 for gold, 0.75 for good, 0.5 otherwise. A finished stage never
             // scores 0; only stages left unfinished by Finish do.
-            float mult = timeSec >= GoldRps ? 1f : timeSec >= GoodRps ? 0.75f : 0.5f;
+            float mult = revsPerSec >= GoldRps ? 1f : revsPerSec >= GoodRps ? 0.75f : 0.5f;
             _res.Add(mult);
             Vector2 at = _ringCenter;
             if (mult >= 1f) Juice.Golden(_root.transform, at, UIFactory.GetItemIcon(_item));
@@ -652,14 +652,14 @@ namespace CookingQTE
             if (_prog != null) _prog.Set(Mathf.Clamp01(Progress));
             if (_marks != null)
             {
-                int bg = 0, good = 0, bad = 0;
+                int gold = 0, good = 0, bad = 0;
                 foreach (var r in _res)
                 {
                     // Gold entries count as gold, any non-zero score as good, and zero as bad. A
                     // 0.5 stage therefore shows as good.
-                    if (r >= 1f) bg++; else if (r > 0f) good++; else bad++;
+                    if (r >= 1f) gold++; else if (r > 0f) good++; else bad++;
                 }
-                _marks.Sync(bg + good, bg, bad, 0);
+                _marks.Sync(gold + good, gold, bad, 0);
                 _marks.Tick(Time.deltaTime);
             }
         }

@@ -229,11 +229,11 @@ namespace CookingQTE
             _hammerLength = db.size.x;
             // The strike point is 12% in from the head end along the length, on the bottom face,
             // so that is what touches the berry.
-            Vector3 ui = new Vector3(db.min.x + _hammerLength * 0.12f, db.min.y, db.center.z);
+            Vector3 strikePoint = new Vector3(db.min.x + _hammerLength * 0.12f, db.min.y, db.center.z);
             // It lands a quarter of the berry height above the base, so the head meets the berry
             // instead of the table.
             Vector3 fixAnchor = new Vector3(meyveMerkezi.x, meyveMerkezi.y + _berryHeight * 0.25f, meyveMerkezi.z);
-            ct.position += fixAnchor - ui;
+            ct.position += fixAnchor - strikePoint;
 
             // Pivot, çubuğun arka ucunda olacak,
             // Böylece sallanarak meyvenin merkezine iniyor

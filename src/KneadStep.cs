@@ -466,8 +466,8 @@ namespace CookingQTE
             if (_info == null) return;
             string tail = "";
             if (_finished) {
-                float pct = Points;
-                tail = pct >= MaxPoints * 0.9f ? L.T("knead.smooth_dough") : pct >= MaxPoints * 0.5f ? L.T("knead.bit_lumpy") : L.T("knead.dough_fell_apart");
+                float points = Points;
+                tail = points >= MaxPoints * 0.9f ? L.T("knead.smooth_dough") : points >= MaxPoints * 0.5f ? L.T("knead.bit_lumpy") : L.T("knead.dough_fell_apart");
             }
             _info.text = L.T("hud.strokes", (_strokes + "/" + KneadStrokes)) + "    " + L.T("hud.arrows", (ArrowScore + "/" + FlickCount)) + "    " + L.T("hud.time", Mathf.CeilToInt(Mathf.Max(0, TimeLimit - _time))) + "    " + tail;
         }

@@ -497,14 +497,14 @@ namespace CookingQTE
             // access inside it safe.
             if (ObjectDB.instance == null) return null;
             Sprite lox = Icon("TrophyLox");
-            Sprite goblin = Icon("TrophyWolf");
-            Sprite bonemaw = Icon("TrophyBoar");
+            Sprite wolf = Icon("TrophyWolf");
+            Sprite boar = Icon("TrophyBoar");
             // The three icons are laid out on a 64-pixel canvas using the offset and size arrays
             // in order; if composition gives nothing, a single trophy is used instead.
-            Sprite pack = PixelArt.Combine(new[] { lox, goblin, bonemaw },
+            Sprite pack = PixelArt.Combine(new[] { lox, wolf, boar },
                 new[] { 0, 30, 15 }, new[] { 26, 26, 0 }, new[] { 38, 34, 38 }, 64);
             if (pack != null) return pack;
-            return bonemaw != null ? bonemaw : (goblin != null ? goblin : (lox != null ? lox : Icon("KnifeButcher")));
+            return boar != null ? boar : (wolf != null ? wolf : (lox != null ? lox : Icon("KnifeButcher")));
         }
 
         // FireKeeper yanmayı önlediğinde oyuncuya bildirim

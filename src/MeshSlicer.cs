@@ -39,10 +39,10 @@ internal static class MeshSlicer
             s.D[i] = plane.GetDistanceToPoint(s.V[i]);
 
         int sc = mesh.subMeshCount;
-        // B collects the non-negative side and P the negative side; each has one extra submesh, at
+        // posSide collects the non-negative side and negSide the negative side; each has one extra submesh, at
         // index sc, for its cap.
-        var B = new Builder(s, sc) { UvPerUnit = uvPerUnit };
-        var P = new Builder(s, sc) { UvPerUnit = uvPerUnit };
+        var posSide = new Builder(s, sc) { UvPerUnit = uvPerUnit };
+        var negSide = new Builder(s, sc) { UvPerUnit = uvPerUnit };
         var segs = new List<int[]>();
         var points = new List<Vector3>();
         var ids = new Dictionary<Vector3Int, int>();
@@ -60,9 +60,9 @@ internal static class MeshSlicer
                 // split when one side has a strictly negative distance.
                 bool pa = s.D[a] >= 0f, pb = s.D[b] >= 0f, pc = s.D[c] >= 0f;
                 if (pa && pb && pc)
-                { B.Tri(sub, B.Orig(a), B.Orig(b), B.Orig(c)); continue; }
+                { posSide.Tri(sub, posSide.Orig(a), posSide.Orig(b), posSide.Orig(c)); continue; }
                 if (!pa && !pb && !pc)
-                { P.Tri(sub, P.Orig(a), P.Orig(b), P.Orig(c)); continue; }
+                { negSide.Tri(sub, negSide.Orig(a), negSide.Orig(b), negSide.Orig(c)); continue; }
                 // With a mixed triangle exactly one vertex differs from the other two; lone is its
                 // slot (0, 1 or 2), and o, n1, n2 keep the original winding order.
                 int lone = pa == pb ? 2 : (pa == pc ? 1 : 0);
@@ -70,7 +70,7 @@ internal static class MeshSlicer
                 int n1 = (lone == 0) ? b : (lone == 1 ? c : a);
                 int n2 = (lone == 0) ? c : (lone == 1 ? a : b);
                 bool oPos = s.D[o] >= 0f;
-                Builder big = oPos ? B : P, small = oPos ? P : B;
+                Builder big = oPos ? posSide : negSide, small = oPos ? negSide : posSide;
                 int bc1 = big.Cut(o, n1), bc2 = big.Cut(o, n2);
                 int sc1 = small.Cut(o, n1), sc2 = small.Cut(o, n2);
                 // The lone vertex side yields one triangle and the pair side a quad split into
@@ -90,11 +90,11 @@ internal static class MeshSlicer
         var loops = BuildLoops(points, segs);
         // Each half's cap faces away from its own side: the positive half's cap points along
         // -normal into the cut.
-        B.Cap(loops, -plane.normal);
-        P.Cap(loops, plane.normal);
+        posSide.Cap(loops, -plane.normal);
+        negSide.Cap(loops, plane.normal);
         bool hasColors = s.C != null;
-        if (B.TriCount > 0) pos = B.Build(mesh.name + "_pos", hasColors);
-        if (P.TriCount > 0) neg = P.Build(mesh.name + "_neg", hasColors);
+        if (posSide.TriCount > 0) pos = posSide.Build(mesh.name + "_pos", hasColors);
+        if (negSide.TriCount > 0) neg = negSide.Build(mesh.name + "_neg", hasColors);
         return pos != null || neg != null;
     }
 

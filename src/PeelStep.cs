@@ -254,8 +254,8 @@ public class PeelStep : IMinigameStep, IGhostDemo
                 float w = (col - 4f + 0.5f) / 4f;
                 // w is −1 to 1 across a feather. The top pixel rows become edge colour, and the
                 // band widens toward the feather's sides, giving a rounded tip.
-                bool ignored = t + 4f * w * w < 1.5f;
-                c = ignored ? FeatherEdge : Color.Lerp(FeatherBase, FeatherEdge, 0.15f * (float)r.NextDouble());
+                bool onEdge = t + 4f * w * w < 1.5f;
+                c = onEdge ? FeatherEdge : Color.Lerp(FeatherBase, FeatherEdge, 0.15f * (float)r.NextDouble());
                 if (col == 4 && t > 2) c = Color.Lerp(c, FeatherEdge, 0.4f);
             }
             px[y * size + x] = c;
