@@ -131,17 +131,16 @@ namespace CookingQTE
                 p = drop;
                 pour = 1f;
             }
-            bool holdingNow = holding;
             if (_tray3D && item.Prop != null)
             {
                 Vector3 mouth = new Vector3(_mouth.x, _mouth.y + _potRadius * 0.9f, _mouth.z);
-                SetCenter(item.Prop, holdingNow
+                SetCenter(item.Prop, holding
                     ? Vector3.Lerp(item.HomeCenter, mouth, pour * pour * (3f - 2f * pour))
                     : item.HomeCenter);
             }
             else if (item.Rect != null)
             {
-                item.Rect.anchoredPosition = holdingNow ? p : item.Home;
+                item.Rect.anchoredPosition = holding ? p : item.Home;
             }
             hand.Set(_rootRT, p, holding);
         }

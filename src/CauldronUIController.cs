@@ -1452,7 +1452,7 @@ namespace CookingQTE
 
         private void BuildStudio()
         {
-            Studio3DMode mode = Plugin.StudioMode != null ? (Studio3DMode)Plugin.StudioMode.Value : Studio3DMode.Screen;
+            Studio3DMode mode = Plugin.StudioMode != null ? Plugin.StudioMode.Value : Studio3DMode.Screen;
             _studio = Studio.Create(_gameRoot.transform, mode);
             if (_studio == null) return;
             if (CauldronRecipes.IsPrepTable(_station))

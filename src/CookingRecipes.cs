@@ -82,11 +82,10 @@ public static class CookingSwitchInteractPatch
         if (__0 is not Player player)
             return true;
 
-        var fireStation = station;
-        if (fireStation == null)
+        if (station == null)
             return true;
 
-        __result = CookingEntry.Open(fireStation, player);
+        __result = CookingEntry.Open(station, player);
         return false;
     }
 }

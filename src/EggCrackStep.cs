@@ -256,7 +256,7 @@ namespace CookingQTE
             if (p.Root != null) UnityEngine.Object.Destroy(p.Root);                                          // the caller still owns its references
         }
         /// <summary>Loose built bits (the halves, the yolk, the pool) parent here.</summary>
-        Transform PropRoot { get { return _world ? (Transform)null : _studio.Root; } }
+        Transform PropRoot { get { return _world ? null : _studio.Root; } }
 
         int Lyr { get { return _world ? 0 : 3; } }
 
@@ -707,8 +707,7 @@ namespace CookingQTE
             _particles.Tick(dt);
             // The mouse is read in _root's local space, the same space UI() returns, so pick
             // distances compare directly.
-            Vector2 pos; RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)_root.transform, (Vector2)Input.mousePosition, null, out pos);
-            _mouse = pos;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)_root.transform, (Vector2)Input.mousePosition, null, out _mouse);
             if (_running && !_finished) Play(dt);
             _prevMouse = _mouse;
             if (_endT >= 0f) _endT += dt;

@@ -662,9 +662,7 @@ public class FeastArrangeStep : IMinigameStep, IGhostDemo
     {
         if (_root == null) return;
         _particles.Tick(dt);
-        Vector2 m;
-        RectTransformUtility.ScreenPointToLocalPointInRectangle(_root.transform as RectTransform, (Vector2)Input.mousePosition, null, out m);
-        _mouse = m;
+        RectTransformUtility.ScreenPointToLocalPointInRectangle(_root.transform as RectTransform, (Vector2)Input.mousePosition, null, out _mouse);
         if (Pad.KeyDown(NextPartKey) && _held == null)
         {
             if (_dish)

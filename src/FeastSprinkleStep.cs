@@ -347,9 +347,7 @@ namespace CookingQTE
             if (_root == null) return;
             _particles.Tick(dt);
 
-            Vector2 m;
-            RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)_root.transform, Input.mousePosition, null, out m);
-            _mouse = m;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)_root.transform, Input.mousePosition, null, out _mouse);
             Vector2 rel = _mouse - new Vector2(0f, AreaY);
             _mouseIn = Mathf.Abs(rel.x) <= AreaSize / 2f && Mathf.Abs(rel.y) <= AreaSize / 2f;
 

@@ -1012,7 +1012,7 @@ namespace CookingQTE
                         if (!Easy.NoCost) Give(_recipe.m_from.gameObject.name, 1);
                         ResultShowcase.Show(UIFactory.GetItemIcon(_recipe.m_from),
                             L.T("blowfire.not_burned_ingredients_refunded"), ShowcaseTier.Refund,
-                            new System.Nullable<Color>(new Color(1f, 1f, 1f, 0.5f)));
+                            new Color(1f, 1f, 1f, 0.5f));
                         Mastery.TellSaved(biome);
                     }
                     else

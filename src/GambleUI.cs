@@ -331,7 +331,7 @@ namespace CookingQTE
             // than closing the window.
             try
             {
-                Studio3DMode mode = Plugin.StudioMode != null ? (Studio3DMode)Plugin.StudioMode.Value : Studio3DMode.Screen;
+                Studio3DMode mode = Plugin.StudioMode != null ? Plugin.StudioMode.Value : Studio3DMode.Screen;
                 if (mode == Studio3DMode.Off) return false;
                 _studio = Studio.Create(root, mode);
                 if (_studio == null) return false;

@@ -443,9 +443,8 @@ namespace CookingQTE
 
         private void StampPaint(Vector2 p, float radius, float alpha)
         {
-            float okY = 1f;
             float cx = (p.x / TargetSize + 0.5f) * TexSize, cy = (p.y / TargetSize + 0.5f) * TexSize;
-            float rr = radius * okY;
+            float rr = radius;
             int minX = Mathf.Max(0, (int)(cx - rr)), maxX = Mathf.Min(TexSize - 1, (int)(cx + rr));
             int minY = Mathf.Max(0, (int)(cy - rr)), maxY = Mathf.Min(TexSize - 1, (int)(cy + rr));
             for (int y = minY; y <= maxY; y++)

@@ -23,8 +23,7 @@ internal static class ModFoods
     {
         try
         {
-            var jm = typeof(Jotunn.Main).Assembly;
-            var t = jm.GetType("Jotunn.Utils.ModQuery");
+            var t = typeof(Jotunn.Main).Assembly.GetType("Jotunn.Utils.ModQuery");
             if (t == null) { Warn("ModQuery yok"); return; }
             // Called by reflection with no arguments so the call does not depend on a compile-time
             // signature.

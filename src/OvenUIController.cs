@@ -441,7 +441,7 @@ namespace CookingQTE
 
         private void BuildStudio()
         {
-            var mode = (Studio3DMode)(Plugin.StudioMode != null ? (int)Plugin.StudioMode.Value : 0);
+            var mode = Plugin.StudioMode != null ? Plugin.StudioMode.Value : Studio3DMode.Screen;
             _studio = Studio.Create(_gameRoot.transform, mode);
             if (_studio == null) return;
             _scene = OvenScene.Build(_studio, _station);

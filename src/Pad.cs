@@ -450,7 +450,7 @@ namespace CookingQTE
             if (Plugin.PadEnabled != null && !Plugin.PadEnabled.Value) return false;
             Tick();
             // An unset config reads as 0 and falls to the default case, LB.
-            switch ((PadButton)(Plugin.PadMenuButton != null ? (int)Plugin.PadMenuButton.Value : 0))
+            switch (Plugin.PadMenuButton != null ? Plugin.PadMenuButton.Value : PadButton.LB)
             {
                 case PadButton.RB: return _held[(int)B.RB];
                 case PadButton.LT: return _held[(int)B.LT];
@@ -465,7 +465,7 @@ namespace CookingQTE
         {
             get
             {
-                switch ((PadButton)(Plugin.PadMenuButton != null ? (int)Plugin.PadMenuButton.Value : 0))
+                switch (Plugin.PadMenuButton != null ? Plugin.PadMenuButton.Value : PadButton.LB)
                 {
                     case PadButton.RB: return "RB";
                     case PadButton.LT: return "LT";

@@ -30,7 +30,7 @@ namespace CookingQTE
                     return;
                 }
                 // P is the fallback key when the config entry has not been bound.
-                if (Input.GetKeyDown((KeyCode)(Plugin.PhotoPauseKey == null ? (int)KeyCode.P : (int)Plugin.PhotoPauseKey.Value))) {
+                if (Input.GetKeyDown(Plugin.PhotoPauseKey == null ? KeyCode.P : Plugin.PhotoPauseKey.Value)) {
                     if (PhotoMode.Frozen) PhotoMode.Unfreeze();
                     else PhotoMode.Freeze();
                 }
