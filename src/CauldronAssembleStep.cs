@@ -290,8 +290,7 @@ namespace CookingQTE
 
             // The tray length is three pot radii, and LayFlatAndFit scales the longer horizontal
             // side to this length.
-            const float TrayLength = 3f;
-            float length = _potRadius * TrayLength;
+            float length = _potRadius * TrayLengthFactor;
             // The tray is spawned 2 units above the mouth only so it can be measured.
             // SetBottomCenter moves it into place later.
             _trayProp = _studio.AddPrefab(prefab, _studio.ToLocal(_mouth + Vector3.up * 2f), Quaternion.identity, "ServingTray");
@@ -308,7 +307,7 @@ namespace CookingQTE
             // The tray is placed left of the ring, with a gap of 0.2 pot radii. Its base sits 0.8
             // pot radii above the mouth (0.9 - 0.1).
             Vector3 point = _mouth + new Vector3(-(_potRadius * RingOuter + tb.size.x * 0.5f + _potRadius * 0.2f),
-                -_potRadius * 0.1f + _potRadius * 0.9f, 0f);
+                -_potRadius * 0.1f + _potRadius * TrayLift, 0f);
             SetBottomCenter(_trayProp, point);
             _trayBounds = _trayProp.GetBounds();
             Log.Info("[ChefsKiss] Servis tepsisi stüdyoya kondu: " + prefab.name);

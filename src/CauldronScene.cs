@@ -356,7 +356,7 @@ namespace CookingQTE
             var pivotTarget = new Vector3(_mouth.x, baseY - b.size.y * 0.5f, _mouth.z);
             t.position += pivotTarget - b.center;
             _dishPivot = new GameObject("DishPivot");
-            _dishPivot.layer = 3;
+            _dishPivot.layer = Studio.Layer;
             _dishPivot.transform.SetParent(_studio.Root, false);
             _dishPivot.transform.position = pivotTarget;
             // worldPositionStays keeps the dish where it was placed, so the pivot's later rotation
@@ -431,7 +431,7 @@ namespace CookingQTE
             _root = new GameObject("CauldronStirStep", typeof(RectTransform));
             _root.transform.SetParent(parent, false);
             _rootRT = (RectTransform)_root.transform;
-            _studio.SetArea(new Vector2(420f, 420f), new Vector2(0f, -10f));
+            _studio.SetArea(new Vector2(AreaSize, AreaSize), new Vector2(0f, AreaY));
             _studio.SetShot(MakeShot(0f, 1f), CameraBlend);
             _studio.Show();
             UpdateEllipse(0f);
@@ -535,11 +535,11 @@ namespace CookingQTE
 
                 // Kamera ilerlemeyle birlikte çorba etrafında döner ve hafifçe
                 // yaklaşır.
-                float orbit = Fraction * 30f;
+                float orbit = Fraction * CameraOrbit;
                 // The orbit grows to 30° and the zoom factor to 0.88 as progress goes from 0 to 1.
                 // Blend 0 snaps the camera, so the ellipse recomputed next matches this frame's
                 // view.
-                _studio.SetShot(MakeShot(orbit, 1f - Fraction * 0.12f), 0f);
+                _studio.SetShot(MakeShot(orbit, 1f - Fraction * CameraZoomIn), 0f);
                 // The ellipse must be recomputed after SetShot, because WorldToUI projects through
                 // the current camera.
                 UpdateEllipse(orbit);

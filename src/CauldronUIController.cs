@@ -78,10 +78,10 @@ namespace CookingQTE
         {
             if (_feastMarks == null && _canvasRoot != null)
             {
-                _feastMarks = new ResultMarks(_canvasRoot.transform, new Vector2(MistakeX, MistakeY), 0, 4, false);
+                _feastMarks = new ResultMarks(_canvasRoot.transform, new Vector2(MistakeX, MistakeY), 0, FeastMode.FailMistakes, false);
                 _feastMarks.SetScale(MistakeScale);
             }
-            if (_feastMarks != null) _feastMarks.Sync(0, 0, 0, Mathf.Clamp(mistakes, 0, 4));
+            if (_feastMarks != null) _feastMarks.Sync(0, 0, 0, Mathf.Clamp(mistakes, 0, FeastMode.FailMistakes));
         }
 
         /// <summary>
@@ -223,12 +223,12 @@ namespace CookingQTE
         }
 
         /// <summary>Kurucu 4. hatada yattıysa katılanın oyunu da biter.</summary>
-        private bool HostFailed { get { return _feastGuest && FeastNet.HostStateOf(_feastHostId) == 5; } }
+        private bool HostFailed { get { return _feastGuest && FeastNet.HostStateOf(_feastHostId) == FeastNet.StateFailed; } }
 
         private static bool OthersNear(Vector3 at)
         {
             foreach (Player other in Player.GetAllPlayers())
-                if (other != null && other != Player.m_localPlayer && Vector3.Distance(other.transform.position, at) <= 12f) return true;
+                if (other != null && other != Player.m_localPlayer && Vector3.Distance(other.transform.position, at) <= FeastNet.JoinRange) return true;
             return false;
         }
 
@@ -276,7 +276,7 @@ namespace CookingQTE
                 }
                 string plan = FeastNet.MakePlan(players, parts);
                 FeastNet.HostPlan(plan);
-                FeastNet.HostState(2);
+                FeastNet.HostState(FeastNet.StatePlaying);
                 Log.Info("[ChefsKiss] Ziyafet ağ: " + players.Count + " oyuncu, plan " + plan);
             }
             foreach (int r in mine)
@@ -284,13 +284,13 @@ namespace CookingQTE
                 yield return PlayFeastGame(title, r);
                 // Four shared mistakes end the feast; later games, the wait and the sprinkle are
                 // all skipped.
-                if (SharedMistakes(false) >= 4) break;
+                if (SharedMistakes(false) >= FeastMode.FailMistakes) break;
             }
             // The sprinkle is held back until every guest has finished, so it always comes last.
-            if (_feastPeers.Count > 0 && SharedMistakes(false) < 4) yield return WaitPeers(title);
-            if (sprinkle >= 0 && SharedMistakes(false) < 4) yield return PlayFeastGame(title, sprinkle);
+            if (_feastPeers.Count > 0 && SharedMistakes(false) < FeastMode.FailMistakes) yield return WaitPeers(title);
+            if (sprinkle >= 0 && SharedMistakes(false) < FeastMode.FailMistakes) yield return PlayFeastGame(title, sprinkle);
             // Guests are waiting on this state: 4 means the feast succeeded, 5 means it failed.
-            if (_feastPeers.Count > 0) FeastNet.HostState(SharedMistakes(false) >= 4 ? 5 : 4);
+            if (_feastPeers.Count > 0) FeastNet.HostState(SharedMistakes(false) >= FeastMode.FailMistakes ? FeastNet.StateFailed : FeastNet.StateDone);
             yield return FinishFeast();
         }
 
@@ -311,7 +311,7 @@ namespace CookingQTE
                 // host.
                 if (joiners.Count > 2) joiners.RemoveRange(2, joiners.Count - 2);
                 _statusText.color = Color.white;
-                _statusText.text = L.T("cauldronfeast.setting_up_feast_players", joiners.Count + 1, 3) + "\n"
+                _statusText.text = L.T("cauldronfeast.setting_up_feast_players", joiners.Count + 1, FeastNet.MaxPlayers) + "\n"
                     + "<size=20><color=#B0B0B0>" + (joiners.Count >= 2 ? L.T("cauldronfeast.table_full") : L.T("cauldronfeast.nearby_players_join_table", Plugin.GetKeyLabel() + "+E")) + " " + L.T("cauldronfeast.start_left_click") + "</color></size>";
                 if (_feastTable != null) _feastTable.Tick(Time.deltaTime);
                 // The 0.6 s grace period stops the click that opened the screen from starting the
@@ -362,7 +362,7 @@ namespace CookingQTE
                 if (fillT <= 0f) { fillT = 0.5f; FillTable(); }
                 // The wait ends when everyone is done, at the fourth mistake, or after 300 s
                 // regardless.
-                if (all || mistakes >= 4 || t > 300f) break;
+                if (all || mistakes >= FeastMode.FailMistakes || t > 300f) break;
                 yield return null;
             }
             _statusText.text = "";
@@ -399,14 +399,14 @@ namespace CookingQTE
                 int mistakes = SharedMistakes(true);
                 if (mistakes != shown) { shown = mistakes; FeastHeader(title, r, mistakes); }
                 // 4. hata ya da kurucunun yenilgisi oyunu keser
-                if (mistakes >= 4 || HostFailed) { aborted = true; break; }
+                if (mistakes >= FeastMode.FailMistakes || HostFailed) { aborted = true; break; }
                 yield return null;
             }
             // The tiny floor keeps a step that reports zero max points from dividing by zero.
             float max = Mathf.Max(0.0001f, _activeStep.MaxPoints);
             float pts = Mathf.Clamp01(Mathf.Max(0f, _activeStep.Points) / max);
             // When no tally is running, a score under half counts as one mistake.
-            int misses = ResultMarks.TallyActive ? ResultMarks.TallyMisses() : (pts < 0.5f ? 1 : 0);
+            int misses = ResultMarks.TallyActive ? ResultMarks.TallyMisses() : (pts < FeastMode.MistakeBelow ? 1 : 0);
             ResultMarks.EndTally();
             _feastMistakes += misses;
             _feastPlayed++;
@@ -425,7 +425,7 @@ namespace CookingQTE
             }
             else
             {
-                _statusText.text = L.T("cauldronfeast.mistakes", Mathf.Min(SharedMistakes(false), 4) + "/" + 4);
+                _statusText.text = L.T("cauldronfeast.mistakes", Mathf.Min(SharedMistakes(false), FeastMode.FailMistakes) + "/" + FeastMode.FailMistakes);
                 _statusText.color = new Color(0.91f, 0.38f, 0.30f);
                 Sfx.Play(SfxKind.Miss, 1f, 0.08f);
             }
@@ -495,7 +495,7 @@ namespace CookingQTE
             float t = 0f;
             // State 1 means the host is still in the lobby. The guest waits up to GuestWaitMax,
             // 600 s, for the plan.
-            while (FeastNet.HostStateOf(_feastHostId) == 1 && t < GuestWaitMax)
+            while (FeastNet.HostStateOf(_feastHostId) == FeastNet.StateLobby && t < GuestWaitMax)
             {
                 t += Time.deltaTime;
                 _feastWait.text = L.T("cauldronfeast.joined_s_feast_waiting", hostName, Safety.CancelLabel);
@@ -509,7 +509,7 @@ namespace CookingQTE
                     if (r != null && r.m_item != null && r.m_item.gameObject.name == itemName) { recipe = r; break; }
             // Joining fails if the host has left the lobby without state 2, if this player is not
             // in the plan, or if the dish is not known locally.
-            if (FeastNet.HostStateOf(_feastHostId) != 2 || !plan.ContainsKey(FeastNet.MyId) || recipe == null)
+            if (FeastNet.HostStateOf(_feastHostId) != FeastNet.StatePlaying || !plan.ContainsKey(FeastNet.MyId) || recipe == null)
             {
                 _feastWait.text = L.T("cauldronfeast.couldn_t_join_feast");
                 yield return new WaitForSeconds(1.5f);
@@ -553,7 +553,7 @@ namespace CookingQTE
             for (int r = 0; r < _steps.Count; r++)
             {
                 yield return PlayFeastGame(title, r);
-                if (SharedMistakes(false) >= 4 || HostFailed) break;
+                if (SharedMistakes(false) >= FeastMode.FailMistakes || HostFailed) break;
             }
             // kendi sonucunu gönderir, kurucunun tabağı tamamlamasını bekler
             FeastNet.WriteMine(_feastPlayed, _feastScore, _feastWins, _feastMistakes, 0, true);
@@ -564,7 +564,7 @@ namespace CookingQTE
             int gate = FeastNet.HostStateOf(_feastHostId);
             // The guest waits up to 240 s for the host to close the feast. Anything other than
             // state 4 is shown as a failure.
-            while (gate == 2 && t < 240f)
+            while (gate == FeastNet.StatePlaying && t < 240f)
             {
                 t += Time.deltaTime;
                 _statusText.color = Color.white;
@@ -574,7 +574,7 @@ namespace CookingQTE
                 yield return null;
                 gate = FeastNet.HostStateOf(_feastHostId);
             }
-            bool ok = gate == 4;
+            bool ok = gate == FeastNet.StateDone;
             _statusText.text = ok ? L.T("cauldronfeast.feast_ready") : L.T("cauldronfeast.feast_failed");
             yield return new WaitForSeconds(2f);
             Close();
@@ -628,18 +628,18 @@ namespace CookingQTE
             float pct = Mathf.Clamp01(TotalScore / FeastGames);
             CauldronOutcome outcome = CauldronRecipes.EvaluateOutcome(pct);
             // Four or more mistakes always refund, whatever the score.
-            if (mistakes >= 4) outcome = CauldronOutcome.Refund;
+            if (mistakes >= FeastMode.FailMistakes) outcome = CauldronOutcome.Refund;
             else
             {
                 // Three mistakes cap the result at Good.
-                if (mistakes >= 3 && outcome == CauldronOutcome.Perfect) outcome = CauldronOutcome.Good;
+                if (mistakes >= FeastMode.GoodCapMistakes && outcome == CauldronOutcome.Perfect) outcome = CauldronOutcome.Good;
                 // Below four mistakes a low score never burns or refunds; it still yields Good.
                 if (outcome == CauldronOutcome.Lost || outcome == CauldronOutcome.Refund) outcome = CauldronOutcome.Good;
                 // Hiç porsiyon kazanılmadıysa malzemeler iade edilir.
                 if (wins == 0) outcome = CauldronOutcome.Refund;
             }
             _feastFinalWins = wins;
-            yield return FeastResult(pct, outcome, mistakes >= 4);
+            yield return FeastResult(pct, outcome, mistakes >= FeastMode.FailMistakes);
         }
 
         private IEnumerator FeastResult(float pct, CauldronOutcome outcome, bool failed = false)
@@ -722,7 +722,7 @@ namespace CookingQTE
             if (_feastGuest) { Close(); return; }
             // Telling guests about the failure comes first, because StopAllCoroutines below ends
             // the host's own coroutines.
-            if (_feastPeers.Count > 0) FeastNet.HostState(5);
+            if (_feastPeers.Count > 0) FeastNet.HostState(FeastNet.StateFailed);
             StopAllCoroutines();
             if (_countdown != null) _countdown.Hide();
             if (_activeStep != null) { _activeStep.Dispose(); _activeStep = null; }
@@ -785,8 +785,6 @@ namespace CookingQTE
                 foreach (CauldronRecipeEntry e in _recipes)
                     if (MenuAllowed(e.Recipe)) rows.Add(e);
 
-            const float rowH = 44f;
-            const float slotH = 54f;
             float listTop = top - 48f;
             float listH = h - 48f - 14f;
 
@@ -805,7 +803,7 @@ namespace CookingQTE
             cont.anchoredPosition = Vector2.zero;
             // The content is at least as tall as the view, so the Clamped scroll does not jump
             // when there are few rows.
-            cont.sizeDelta = new Vector2(listW, Mathf.Max(listH, rows.Count * rowH + 6f));
+            cont.sizeDelta = new Vector2(listW, Mathf.Max(listH, rows.Count * MenuRowH + 6f));
             var scroll = view.GetComponent<ScrollRect>();
             scroll.content = cont;
             scroll.viewport = list;
@@ -819,11 +817,11 @@ namespace CookingQTE
             {
                 CauldronRecipeEntry entry = rows[i];
                 Button b = UIFactory.CreateListRow(cont, CauldronRecipes.DisplayName(entry.Recipe),
-                    new Vector2(listW - 10f, rowH - 4f), UIFactory.GetItemIcon(entry.Recipe.m_item));
+                    new Vector2(listW - 10f, MenuRowH - 4f), UIFactory.GetItemIcon(entry.Recipe.m_item));
                 Transform row = b.transform;
                 var rt = (RectTransform)row;
                 rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 1f);
-                rt.anchoredPosition = new Vector2(0f, -3f - i * rowH - rowH / 2f);
+                rt.anchoredPosition = new Vector2(0f, -3f - i * MenuRowH - MenuRowH / 2f);
                 foreach (Text t in row.GetComponentsInChildren<Text>())
                 {
                     t.fontSize = 17;
@@ -837,8 +835,8 @@ namespace CookingQTE
 
             for (int i = 0; i < MenuMax; i++)
             {
-                float sy = listTop - 6f - i * (slotH + 8f) - slotH / 2f;
-                GameObject slot = UIFactory.CreateImage(page, UIFactory.PanelColor, new Vector2(listW, slotH), new Vector2(slotsX, sy));
+                float sy = listTop - 6f - i * (MenuSlotH + 8f) - MenuSlotH / 2f;
+                GameObject slot = UIFactory.CreateImage(page, UIFactory.PanelColor, new Vector2(listW, MenuSlotH), new Vector2(slotsX, sy));
                 UIFactory.StyleSlot(slot);
                 if (i < _menuRecipes.Count)
                 {
@@ -860,7 +858,7 @@ namespace CookingQTE
                         new Color(0.55f, 0.5f, 0.45f), Vector2.zero, new Vector2(listW - 20f, 40f)).raycastTarget = false;
             }
 
-            float afterSlots = listTop - 6f - MenuMax * (slotH + 8f);
+            float afterSlots = listTop - 6f - MenuMax * (MenuSlotH + 8f);
             Button hazirla = UIFactory.CreateButton(page, L.T(CauldronRecipes.IsPrepTable(_station) ? "menu.prepare_menu" : "menu.cook_menu"),
                 new Vector2(slotsX, afterSlots - 30f), new Vector2(listW, 44f));
             hazirla.interactable = _menuRecipes.Count > 0;
@@ -889,7 +887,7 @@ namespace CookingQTE
             int n = slots.Count;
             // Only the first three row slots hold menu dishes; any slots after them are covered by
             // the start button.
-            int cap = Mathf.Min(3, Mathf.Max(1, n));
+            int cap = Mathf.Min(MenuMax, Mathf.Max(1, n));
 
             // Porsiyon düğmesi ilk slotun soluna konur.
             if (n > 0 && GeneralMastery.Unlocked(GeneralPerk.Double))
@@ -2170,7 +2168,7 @@ namespace CookingQTE
                 // the player is nearly still.
                 want = !_animDone && _world == null && _player != null
                     && CauldronRecipes.IsPrepTable(_station)
-                    && (_player.GetVelocity().magnitude < 0.5f);
+                    && (_player.GetVelocity().magnitude < MenuAnimStopSpeed);
             }
             catch { want = false; }
             // The animation is switched only when its state changes, not every frame.

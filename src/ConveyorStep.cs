@@ -11,7 +11,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
     private readonly Sprite _cauldronIcon;
     private readonly Studio     _studio;
     private readonly CauldronScene _scene;
-    private float _mouthY = -25f;
+    private float _mouthY = MouthY;
     private bool _use3D;
     private readonly Vector3? _worldMouth;
     private const float WorldMouthY = -110f;

@@ -258,7 +258,7 @@ namespace CookingQTE
         /// <summary>Loose built bits (the halves, the yolk, the pool) parent here.</summary>
         Transform PropRoot { get { return _world ? null : _studio.Root; } }
 
-        int Lyr { get { return _world ? 0 : 3; } }
+        int Lyr { get { return _world ? 0 : Studio.Layer; } }
 
         /// <summary>
         /// Scene points are worked out in an unrotated frame and turned about _origin by _yaw only
@@ -299,7 +299,7 @@ namespace CookingQTE
             // Scale multiplies the current scale. The 0.001 floor keeps a flat or empty pan from
             // dividing by zero.
             t.localScale *= SurfW * PanFrac / size;
-            Vector3 c = _world ? _origin + Vector3.up * 0.02f : _table.SurfaceCenter;
+            Vector3 c = _world ? _origin + Vector3.up * WorldPanLift : _table.SurfaceCenter;
             b = _pan.GetBounds();
             // The pan's lowest point lands 0.004 above the surface centre, with its middle over
             // the centre.
@@ -329,7 +329,7 @@ namespace CookingQTE
             // The floor height for the pool and bits is 30% up from the pan's lowest point.
             _bowlY = b.min.y + b.size.y * 0.3f;
             // The strike point is 88% of the radius out from the bowl centre, on the -x side.
-            _rim = _bowl + Vector3.left * (_diam * 0.5f * 0.88f);          // near lip, a little in from the bowl's edge
+            _rim = _bowl + Vector3.left * (_diam * 0.5f * RimInset);          // near lip, a little in from the bowl's edge
 
             // The egg is a copy of the real egg prefab, stood up on its longest axis.
             _eggProp = AddPrefabAt(_egg.gameObject, _rim + Vector3.up, "CrackEgg");
@@ -345,14 +345,14 @@ namespace CookingQTE
             if (me.size == Vector3.zero) return false;
             // The egg's height becomes 22% of the pan's diameter in the world and 42% in the
             // studio. With a 0.6 pan in the world that is 0.132.
-            _eggProp.Root.transform.localScale *= _diam * (_world ? 0.22f : 0.42f) / Mathf.Max(0.001f, me.size.y);
+            _eggProp.Root.transform.localScale *= _diam * (_world ? WorldEggFrac : EggFrac) / Mathf.Max(0.001f, me.size.y);
             me = _eggProp.GetBounds();
             _eggH = me.size.y;
             // The egg's centre sits half its height plus 1% of the diameter above the rim, so its
             // base just meets the lip.
             _eggContact = _rim + Vector3.up * (_eggH * 0.5f + _diam * 0.01f);
             // In the world the raised egg is pushed toward the front instead of sideways.
-            _eggRest = _bowl + new Vector3(_world ? 0f : _diam * -0.12f, _diam * 0.55f + _eggH * 0.5f, _world ? -_diam * 0.15f : 0f);
+            _eggRest = _bowl + new Vector3(_world ? WorldRestShiftX : _diam * RestShiftX, _diam * RestAbove + _eggH * 0.5f, _world ? -_diam * WorldRestFront : 0f);
             // The pivot sits at the egg's centre so tilting turns it in place; reparenting keeps
             // the egg's world pose.
             _eggPivot = MakeGo("EggPivot", me.center);
@@ -433,7 +433,7 @@ namespace CookingQTE
                 // Without word or config bonuses a part scores at most about 2 + 1 + 0.3 + 1 =
                 // 4.3, so the +100 below always wins when the named part exists.
                 float sc = 2f * round + 1f * lens + 0.3f * flat + Mathf.Clamp01(verts / 300f);
-                if (verts < 40) sc -= 4f;            // a plain sheet or box
+                if (verts < MinPanVerts) sc -= 4f;            // a plain sheet or box
                 if (ratio > 0.75f) sc -= 2f;         // square, no handle
                 if (ratio < 0.2f) sc -= 2f;          // very long, a beam or shelf
                 // Only the first matching word counts in each list. A name containing "ladle" hits
@@ -591,16 +591,16 @@ namespace CookingQTE
             wb.Encapsulate(_eggContact);
             if (_world)
             {
-                if (_view != null) _view.Zoom = 0.45f;
+                if (_view != null) _view.Zoom = WorldZoom;
             }
             else
             {
-                _studio.SetArea(new Vector2(440f, 440f), new Vector2(0f, -10f));
-                _studio.SetShot(Studio.ShotSide(wb, CameraPitch, 0f, CameraPadding), 0.6f);
+                _studio.SetArea(new Vector2(AreaSize, AreaSize), new Vector2(0f, AreaY));
+                _studio.SetShot(Studio.ShotSide(wb, CameraPitch, 0f, CameraPadding), CameraBlend);
                 _studio.Show();
             }
             // Vertical gauge: too soft (bottom), green band with a gold middle, too hard (top).
-            var gauge = UIFactory.CreateImage(_root.transform, UIFactory.PanelColor, new Vector2(30f, 300f), new Vector2(250f, 10f));
+            var gauge = UIFactory.CreateImage(_root.transform, UIFactory.PanelColor, new Vector2(GaugeW, GaugeH), new Vector2(GaugeX, GaugeY));
             UIFactory.StyleTrack(gauge);
             Band(gauge.transform, 0f, GreenLo, new Color(0.45f, 0.38f, 0.3f, 0.9f));                      // too soft
             Band(gauge.transform, GreenLo, GreenHi, new Color(0.44f, 0.75f, 0.29f, 0.9f));                 // right
@@ -766,7 +766,7 @@ namespace CookingQTE
                     {
                         // The remaining time counts down, so a perfect press is a late one. With a
                         // 1.1 s window, only presses with 0.275 s or less left are perfect.
-                        bool perfect = _qeT / Mathf.Max(0.01f, QeTime) <= 0.25f;
+                        bool perfect = _qeT / Mathf.Max(0.01f, QeTime) <= QePerfectFrac;
                         _qeScore += perfect ? 1f : 0.6f;
                         Flash(waiting, perfect ? Gold : Good);
                         var cp = _qeBg[waiting].rectTransform.anchoredPosition;
@@ -1066,7 +1066,7 @@ namespace CookingQTE
                 Vector2 off = UnityEngine.Random.insideUnitCircle * reach;
                 // Bit positions are built in the unrotated frame, so W is applied here.
                 chip.transform.position = W(new Vector3(_bowl.x + off.x, _bowlY + _diam * 0.03f, _bowl.z + off.y));
-                float s = _eggH * 0.24f;
+                float s = _eggH * ShellBitSize;
                 chip.transform.localScale = new Vector3(s, s * 0.3f, s * 0.8f);          // flattened
                 chip.transform.rotation = Quaternion.Euler(UnityEngine.Random.Range(-20f, 20f), UnityEngine.Random.Range(0f, 360f), UnityEngine.Random.Range(-20f, 20f));
                 MeshRenderer mr = chip.GetComponent<MeshRenderer>();
@@ -1140,7 +1140,7 @@ namespace CookingQTE
             // The bounce runs from 1 to 0 in 1/3 s, and the sine makes a single hop of up to 10%
             // of the diameter.
             _bounce = Mathf.Max(0f, _bounce - dt * 3f);
-            if (_returnT < 1f) _returnT = Mathf.Min(1f, _returnT + dt / 0.25f);
+            if (_returnT < 1f) _returnT = Mathf.Min(1f, _returnT + dt / ReturnTime);
 
             float b = Mathf.Sin(_bounce * Mathf.PI) * _diam * 0.1f;         // bounce off the rim
             Vector3 pos;
@@ -1207,7 +1207,7 @@ namespace CookingQTE
             {
                 // The gauge's egg icon only shows while the tap is still to come.
                 _eggIcon.gameObject.SetActive(_phase == Phase.Tap);
-                _eggIcon.anchoredPosition = new Vector2(-26f, 3f + gh * pp);
+                _eggIcon.anchoredPosition = new Vector2(EggIconX, 3f + gh * pp);
             }
 
             if (_flashT > 0f) _flashT -= Time.deltaTime;
@@ -1235,7 +1235,7 @@ namespace CookingQTE
                     float frac = Mathf.Clamp01(_qeT / Mathf.Max(0.01f, QeTime));
                     float rsz = Mathf.Lerp(62f, 102f, frac);
                     _qeRing[i].rectTransform.sizeDelta = new Vector2(rsz, rsz);
-                    _qeRing[i].color = frac <= 0.25f ? Gold : Good;
+                    _qeRing[i].color = frac <= QePerfectFrac ? Gold : Good;
                 }
                 cr.localScale = Vector3.one * (active ? 1.08f + 0.04f * Mathf.Sin(Time.time * 6f) : 1f);
             }

@@ -37,7 +37,7 @@ namespace CookingQTE
         private Text _statusText;
         private CursorHider _cursor;
         private Image _hand;
-        private readonly Image[] _gauge = new Image[8];
+        private readonly Image[] _gauge = new Image[Sides];
         private Image _guide;
         private Image _heat;
         private Image _mouseDot;
@@ -71,7 +71,7 @@ namespace CookingQTE
         /// Cook progress per side, starting at 0. A side is cooked from 1 up to BurnAt, and burnt
         /// at BurnAt or above.
         /// </summary>
-        private readonly float[] _done = new float[8];
+        private readonly float[] _done = new float[Sides];
 
         private CountdownOverlay _countdown;
         private GhostHand _ghostHint;
@@ -486,7 +486,7 @@ namespace CookingQTE
             {
                 // Browning is capped at 1 per side, so overcooking does not keep browning. Burnt
                 // sides instead shift the colour toward char.
-                avg += Mathf.Min(_done[s], 1f);
+                avg += Mathf.Min(_done[s], CookedAt);
                 if (_done[s] >= BurnAt) burnt++;
             }
             avg /= Sides;
@@ -658,7 +658,7 @@ namespace CookingQTE
             bool blink = Mathf.Sin(Time.time * WarnBlink * Mathf.PI) > 0f;
             // Blinking starts 60% of the way from cooked to burnt. For example, BurnAt 1.45 gives
             // a warning threshold of 1.27.
-            float burnWarn = Mathf.Lerp(1f, BurnAt, WarnFrom);
+            float burnWarn = Mathf.Lerp(CookedAt, BurnAt, WarnFrom);
 
             int donePieces = 0;
             for (int s = 0; s < Sides; s++)
@@ -673,20 +673,20 @@ namespace CookingQTE
                 slot.anchoredPosition = ringC + dir.normalized * ringR;
 
                 float v = _done[s];
-                bool done = v >= 1f && v < BurnAt;
+                bool done = v >= CookedAt && v < BurnAt;
                 if (done) donePieces++;
                 Color c = v >= BurnAt
                     ? BurntColor
-                    : v >= 1f
+                    : v >= CookedAt
                         ? DoneColor
                         : v >= 0.5f
-                            ? Color.Lerp(HalfColor, DoneColor, (v / 1f - 0.5f) * 2f * 0.6f)
+                            ? Color.Lerp(HalfColor, DoneColor, (v / CookedAt - 0.5f) * 2f * 0.6f)
                             : Color.Lerp(RawColor, HalfColor, v / 0.5f);
                 if (v >= burnWarn && v < BurnAt && blink) c = WarnColor;
                 if (_marks != null)
                 {
                     _marks.SetState(s, v >= BurnAt ? ResultMarks.Burnt
-                        : v >= 1f ? (v < burnWarn ? ResultMarks.Done
+                        : v >= CookedAt ? (v < burnWarn ? ResultMarks.Done
                             : ResultMarks.Stopped) : ResultMarks.Idle);
                     _marks.SetProgress(s, (v >= burnWarn && v < BurnAt && blink)
                         ? WarnColor : c);
@@ -856,7 +856,7 @@ namespace CookingQTE
                 if (effects && prev < BurnAt && _done[s] >= BurnAt) BurnPuff();
                 // All sides reaching 1 ends the game even if some have passed BurnAt. Evaluate
                 // does not count those as cooked.
-                if (_done[s] < 1f) allDone = false;
+                if (_done[s] < CookedAt) allDone = false;
             }
             TintMeat(MeatColor());
             return allDone;
@@ -922,7 +922,7 @@ namespace CookingQTE
         {
             int done = 0;
             for (int s = 0; s < Sides; s++)
-                if (_done[s] >= 1f && _done[s] < BurnAt) done++;
+                if (_done[s] >= CookedAt && _done[s] < BurnAt) done++;
             if (done == Sides) return MinigameResult.Perfect;
             if (done * 2 >= Sides) return MinigameResult.Success;
             return MinigameResult.Burnt;

@@ -309,7 +309,7 @@ namespace CookingQTE
             // The knife is pitched, so its tip is pulled back in z in proportion to how far above
             // the line height it sits, using the 60 degree camera pitch. The tip therefore lands
             // visually on the guide line from the camera's view.
-            float tipZ = z - (bottomY - _worldA.y) / Mathf.Tan(60f * Mathf.Deg2Rad) + _fb.size.z * KnifeTipOver;
+            float tipZ = z - (bottomY - _worldA.y) / Mathf.Tan(CameraPitch * Mathf.Deg2Rad) + _fb.size.z * KnifeTipOver;
             // This moves the knife by its bounds rather than its pivot, so imported knife models
             // with any pivot placement line up the same way.
             t.position += new Vector3(x - b.center.x, bottomY - b.min.y, tipZ - b.max.z);
@@ -752,7 +752,7 @@ namespace CookingQTE
             go.transform.SetParent(half.Root.transform, true);
             // Layer 3 is set on the whole piece hierarchy so the studio camera renders it the same
             // as the other props.
-            foreach (var x in go.GetComponentsInChildren<Transform>(true)) x.gameObject.layer = 3;
+            foreach (var x in go.GetComponentsInChildren<Transform>(true)) x.gameObject.layer = Studio.Layer;
         }
 
         private void MakeFallbackHalves()
@@ -948,7 +948,7 @@ namespace CookingQTE
             var go = GameObject.CreatePrimitive(PrimitiveType.Cylinder);
             var col = go.GetComponent<Collider>(); if (col != null) UnityEngine.Object.Destroy(col);
             go.name = "FishBone";
-            go.layer = 3;
+            go.layer = Studio.Layer;
             float thick = len * BoneThickRatio;
             // Unity's cylinder primitive is 2 units tall, so a y scale of half the length gives
             // the requested length.

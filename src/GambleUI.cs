@@ -87,7 +87,7 @@ namespace CookingQTE
         float _raiseSign = -1f;
         Vector3 _buttonTop;
         Vector3 _buttonScale;
-        float _angle = 20f;
+        float _angle = RestRaise;
         float _squashT = 1f;
         float _winPulse;
         bool _has3D, _drums3D;
@@ -387,7 +387,7 @@ namespace CookingQTE
                 hb = _hammer.GetBounds();
                 Vector3 pivotWorld = new Vector3(hb.max.x, hb.center.y, hb.center.z);
                 _hammerPivot = new GameObject("SlotHammerPivot");
-                _hammerPivot.layer = 3;
+                _hammerPivot.layer = Studio.Layer;
                 _hammerPivot.transform.SetParent(_studio.Root, false);
                 _hammerPivot.transform.position = pivotWorld;
                 ht.SetParent(_hammerPivot.transform, true);
@@ -473,11 +473,11 @@ namespace CookingQTE
                     float x = surf.x - size * 0.75f - len / 2f - (2 - h) * (len + gap);
                     Vector3 center = new Vector3(x, y, surf.z);
                     r.Pivot = new GameObject("SlotDrum" + h);
-                    r.Pivot.layer = 3;
+                    r.Pivot.layer = Studio.Layer;
                     r.Pivot.transform.SetParent(_studio.Root, false);
                     r.Pivot.transform.position = center;
                     GameObject holder = new GameObject("DrumLog");
-                    holder.layer = 3;
+                    holder.layer = Studio.Layer;
                     holder.transform.SetParent(r.Pivot.transform, false);
 
                     StudioProp prop = null;
@@ -521,7 +521,7 @@ namespace CookingQTE
                     float pitch = 360f / DrumSyms;
                     for (int k = 0; k < DrumSyms; k++)
                     {
-                        GameObject sym = new GameObject("Sym" + k) { layer = 3 };
+                        GameObject sym = new GameObject("Sym" + k) { layer = Studio.Layer };
                         sym.transform.SetParent(r.Pivot.transform, false);
                         Quaternion q = Quaternion.Euler(k * pitch, 0f, 0f);
                         sym.transform.localRotation = q;
@@ -924,19 +924,19 @@ namespace CookingQTE
             // Which symbol faces front now. Mod 8 with +8 keeps the index non-negative for
             // negative angles.
             int cur = Mathf.RoundToInt(-r.Angle / pitch);
-            int cur8 = ((cur % 8) + 8) % 8;
+            int cur8 = ((cur % DrumSyms) + DrumSyms) % DrumSyms;
             // The landing symbol is the one half a turn away. The current symbol and its
             // neighbours on the visible side are left alone, so nothing changes in view.
-            int front = (cur8 + 4) % 8;
+            int front = (cur8 + 4) % DrumSyms;
             for (int k = 0; k < DrumSyms; k++)
             {
-                bool near = Mathf.Min((k - cur8 + 8) % 8, (cur8 - k + 8) % 8) <= 1;
+                bool near = Mathf.Min((k - cur8 + DrumSyms) % DrumSyms, (cur8 - k + DrumSyms) % DrumSyms) <= 1;
                 if (!near)
                 {
                     SetSym(r.Syms[k], k == front && r.Final != null ? r.Final : RandomSymbol());
                 }
             }
-            if (r.Front >= 0 && r.Front < 8) RescaleSym(r.Syms[r.Front]);
+            if (r.Front >= 0 && r.Front < DrumSyms) RescaleSym(r.Syms[r.Front]);
             r.Front = front;
             r.A0 = r.Angle;
             float fa = -front * pitch;
@@ -1225,7 +1225,7 @@ namespace CookingQTE
                             // Symbols on the far side (cos < -0.6, facing away from the camera)
                             // and away from the landing one are swapped at random now and then, so
                             // the drum does not visibly repeat.
-                            if (Mathf.Min((k - r.Front + 8) % 8, (r.Front - k + 8) % 8) > 1
+                            if (Mathf.Min((k - r.Front + DrumSyms) % DrumSyms, (r.Front - k + DrumSyms) % DrumSyms) > 1
                                 && Mathf.Cos((k * pitch + r.Angle) * Mathf.Deg2Rad) < -0.6f
                                 && UnityEngine.Random.value < 0.15f)
                             {

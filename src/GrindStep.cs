@@ -139,7 +139,7 @@ namespace CookingQTE
             {
                 var bb = _block.bounds;
                 _barleyHolder = new GameObject("GrindBarleyHolder");
-                _barleyHolder.layer = 3;
+                _barleyHolder.layer = Studio.Layer;
                 _barleyHolder.transform.SetParent(_studio.Root, false);
                 _barleyHolder.transform.position = new Vector3(b.center.x, b.min.y, b.center.z);
                 _barley.Root.transform.SetParent(_barleyHolder.transform, true);
@@ -279,7 +279,7 @@ namespace CookingQTE
             _pestleLocalRot = _pestle.localRotation;
             _pestleLocalScale = _pestle.localScale;
             _pestlePivot = new GameObject("GrindPestlePivot");
-            _pestlePivot.layer = 3;
+            _pestlePivot.layer = Studio.Layer;
             _pestlePivot.transform.SetParent(_studio.Root, false);
             _pestlePivot.transform.position = target.center;
             // The pestle is reparented under the pivot with world position kept, so the pivot can

@@ -251,7 +251,7 @@ namespace CookingQTE
 
         private GameObject CreatePivot(string name, Vector3 worldPos)
         {
-            GameObject pivot = new GameObject(name) { layer = 3 };
+            GameObject pivot = new GameObject(name) { layer = Studio.Layer };
             pivot.transform.SetParent(_studio.Root, false);
             pivot.transform.position = worldPos;
             return pivot;

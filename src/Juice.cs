@@ -38,7 +38,7 @@ namespace CookingQTE
                 case "None":
                     break;
                 default:
-                    Sfx.Play(SfxKind.Ding, 0.7f, .08f);
+                    Sfx.Play(SfxKind.Ding, FinishDing, .08f);
                     break;
             }
         }

@@ -81,11 +81,11 @@ namespace CookingQTE
             if (_item == null) return false;
             _b = _item.GetBounds();
             // The squash sits on a pivot whose base stays planted while the shape squashes toward the knuckles
-            _pivot = new GameObject("KneadPivot") { layer = 3 };
+            _pivot = new GameObject("KneadPivot") { layer = Studio.Layer };
             _pivot.transform.SetParent(_studio.Root, false);
             _pivotBase = new Vector3(_b.center.x, _b.min.y, _b.center.z);
             _pivot.transform.position = _pivotBase;
-            _spin = new GameObject("KneadSpin") { layer = 3 };
+            _spin = new GameObject("KneadSpin") { layer = Studio.Layer };
             _spin.transform.SetParent(_pivot.transform, false);
             _spin.transform.position = _b.center;   // turns happen at the dough's own center
             // With worldPositionStays true, the dough keeps the placement PlaceItem gave it under
@@ -230,7 +230,7 @@ namespace CookingQTE
             // Each loop idles for 0.4s at the start and 0.7s at the end, so the demo hand is
             // visibly lifted between cycles.
             float lt = GhostHand.Loop(t, period); bool active = lt >= 0.4f && lt < period - 0.7f;
-            float press = active ? 0.5f - 0.5f * Mathf.Cos((lt - 0.4f) * 3.1415927f * 2 * 1.3f) : 0f;
+            float press = active ? 0.5f - 0.5f * Mathf.Cos((lt - 0.4f) * Mathf.PI * 2 * 1.3f) : 0f;
             Vector2 pos = new Vector2(_anchor, Mathf.Lerp(_topUI.y + 24, _topUI.y - HandSize, press));
             // This uses the same 12px/52px press mapping as UpdateVisuals, so the demo squash
             // matches what a player would see.
@@ -373,7 +373,7 @@ namespace CookingQTE
                 // p*p*(3−2p) is a smoothstep ease. The hop peaks at mid-turn, p = 0.5.
                 _turnT += dt; float p = Mathf.Clamp01(_turnT / TurnTime); float e = p * p * (3f - 2f * p);
                 _spin.transform.rotation = Quaternion.Slerp(_spinFrom, _spinTo, e);
-                float hop = Mathf.Sin(p * 3.1415927f); off += new Vector3(_turnDir.x, 0, _turnDir.y) * (hop * TurnShift * _b.size.x);
+                float hop = Mathf.Sin(p * Mathf.PI); off += new Vector3(_turnDir.x, 0, _turnDir.y) * (hop * TurnShift * _b.size.x);
                 sy += hop * 0.12f;
                 if (p >= 1f) _turnT = -1f;
             }

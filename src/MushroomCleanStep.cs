@@ -322,7 +322,7 @@ namespace CookingQTE
         /// </summary>
         private GameObject MakeGo(string name, Vector3 world, Transform parent)
         {
-            GameObject go = new GameObject(name) { layer = 3 };
+            GameObject go = new GameObject(name) { layer = Studio.Layer };
             go.transform.SetParent(parent != null ? parent : _studio.Root, false);
             go.transform.position = world;
             return go;
@@ -460,7 +460,7 @@ namespace CookingQTE
 
             rr.sharedMaterials = sharedMats;
             go.transform.SetParent(holder.transform, true);
-            go.layer = 3;
+            go.layer = Studio.Layer;
         }
 
         /// <summary>
@@ -577,7 +577,7 @@ namespace CookingQTE
                     GameObject part = GameObject.CreatePrimitive(PrimitiveType.Sphere);
                     var col = part.GetComponent<Collider>();
                     if (col != null) UnityEngine.Object.Destroy(col);
-                    part.layer = 3;
+                    part.layer = Studio.Layer;
                     MeshRenderer mr = part.GetComponent<MeshRenderer>();
                     if (mr != null && _dirtMat != null) mr.sharedMaterial = _dirtMat;
                     part.transform.SetParent(spot.Go.transform, false);
@@ -706,7 +706,7 @@ namespace CookingQTE
             Sprite icon = drop != null ? UIFactory.GetItemIcon(drop) : null;
             if (icon != null)
             {
-                _cloth = UIFactory.CreateIcon(_root.transform, icon, new Vector2(64f, 64f), Vector2.zero);
+                _cloth = UIFactory.CreateIcon(_root.transform, icon, new Vector2(ClothSize, ClothSize), Vector2.zero);
                 _cloth.preserveAspect = true;
             }
             else

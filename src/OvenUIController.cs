@@ -26,7 +26,7 @@ namespace CookingQTE
         private static float BandMin => Easy.F(210f - Tier.Tol(34f), 100f);
         private static float BandMax => Easy.F(210f + Tier.Tol(34f), 300f);
         private static float Ambient => Easy.F(LogHeat, 200f);
-        private static float StartTemp => BandMin + 3f;
+        private static float StartTemp => BandMin + StartAboveBand;
         private const float StartAboveBand = 3f;
         private const int MaxLogs = 4;
         // Bir fırında en fazla 4 odun
@@ -464,7 +464,7 @@ namespace CookingQTE
         /// <summary>
         /// Maps 60–320° onto 0–1 of the track, clamped. For example, 210° → 150/260 ≈ 0.58.
         /// </summary>
-        private static float Pos(float temp) => Mathf.Clamp01((temp - 60f) / 260f);
+        private static float Pos(float temp) => Mathf.Clamp01((temp - TMin) / (TMax - TMin));
 
         private static void Zone(Transform track, float from, float to, Color c, string label)
         {
@@ -604,7 +604,7 @@ namespace CookingQTE
         private bool MouseOnPie()
         {
             var m = MouseUI();
-            return m.y >= _pieUI.y - _pieR * 0.9f && Mathf.Abs(m.x - _pieUI.x) <= _pieR * 2.2f && m.y <= _pieUI.y + _pieR * 3f;
+            return m.y >= _pieUI.y - _pieR * PieZoneBelow && Mathf.Abs(m.x - _pieUI.x) <= _pieR * PieZoneWide && m.y <= _pieUI.y + _pieR * 3f;
         }
 
         /// <summary>
@@ -671,8 +671,8 @@ namespace CookingQTE
         {
             // Flame size above the band goes from 1 to 2.2 over 60° of excess. Below the band it
             // goes from 0.55 at Ambient up to 1 at BandMin.
-            if (_temp > BandMax) return 1f + Mathf.Clamp01((_temp - BandMax) / 60f) * 1.2f;
-            if (_temp < BandMin) return Mathf.Lerp(0.55f, 1f, Mathf.Clamp01((_temp - Ambient) / (BandMin - Ambient)));
+            if (_temp > BandMax) return 1f + Mathf.Clamp01((_temp - BandMax) / HotRange) * 1.2f;
+            if (_temp < BandMin) return Mathf.Lerp(ColdFireMin, 1f, Mathf.Clamp01((_temp - Ambient) / (BandMin - Ambient)));
             return 1f;
         }
 
@@ -763,7 +763,7 @@ namespace CookingQTE
                     {
                         var b = t.Prop.GetBounds();
                         float big = Mathf.Max(b.size.x, Mathf.Max(b.size.y, b.size.z));
-                        float want = Mathf.Min(_scene.Frame.size.x, _scene.Frame.size.z) * 0.4f;
+                        float want = Mathf.Min(_scene.Frame.size.x, _scene.Frame.size.z) * LogSizeFactor;
                         t.Prop.Root.transform.localScale *= Mathf.Clamp(want / Mathf.Max(0.01f, big), 0.05f, 5f);
                     }
                 }
@@ -894,7 +894,7 @@ namespace CookingQTE
                     var back = BackEdgeUI();
                     var o = back + new Vector2(Random.Range(-_pieR * HoverScale, _pieR * HoverScale), 0f);
                     AddPuff(o, new Vector2(Random.Range(-14f, 14f), Random.Range(45f, 85f)), new Color(gray, gray, gray, 1f),
-                        Random.Range(1.1f, 1.8f), 0f, 22f, 20f * Random.Range(HoverScale, 1.5f), DotSprite, 0.9f);
+                        Random.Range(1.1f, 1.8f), 0f, 22f, SmokeSize * Random.Range(HoverScale, 1.5f), DotSprite, SmokeAlpha);
                 }
             }
         }
@@ -947,7 +947,7 @@ namespace CookingQTE
                 ScatterCoal(_pieUI);
                 for (int i = 0; i < 14; i++)
                     AddPuff(back + Random.insideUnitCircle * _pieR * HeatResponse, new Vector2(Random.Range(-40f, 40f), Random.Range(50f, 110f)), new Color(0.1f, 0.09f, 0.08f, 1f),
-                        Random.Range(0.9f, 1.4f), 0f, CoalSize, 20f * Random.Range(1f, 1.8f), DotSprite, 0.9f);
+                        Random.Range(0.9f, 1.4f), 0f, CoalSize, SmokeSize * Random.Range(1f, 1.8f), DotSprite, SmokeAlpha);
                 Message(L.T("oven.one_side_scorched"), new Color(1f, 0.55f, 0.45f));
                 return;
             }
@@ -1014,7 +1014,7 @@ namespace CookingQTE
         {
             if (age < CatchTime) return age / CatchTime;
             if (age < LogBurnTime + CatchTime) return 1f;
-            return Mathf.Clamp01(1f - (age - CatchTime - LogBurnTime) / 2f);
+            return Mathf.Clamp01(1f - (age - CatchTime - LogBurnTime) / FadeTime);
         }
         private float FirePower()
         {
@@ -1108,7 +1108,7 @@ namespace CookingQTE
             if (_fireFill != null)
             {
                 // The fire bar is full at 4 units of power, one for each firebox slot.
-                float p = Mathf.Clamp01(FirePower() / 4f);
+                float p = Mathf.Clamp01(FirePower() / MaxLogs);
                 SetFill(_fireFill, p, false);
                 _fireImg.color = Color.Lerp(new Color(0.55f, 0.22f, 0.08f), new Color(1f, 0.82f, 0.3f), p);
             }

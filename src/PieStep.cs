@@ -749,7 +749,7 @@ namespace CookingQTE
             s.Go.transform.SetParent(_rootGo.transform, false);
             // Layer 3 puts the strip on the layer the studio view renders; without it the new mesh
             // might be invisible in that camera.
-            foreach (Transform t in s.Go.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = 3;
+            foreach (Transform t in s.Go.GetComponentsInChildren<Transform>(true)) t.gameObject.layer = Studio.Layer;
             BuildStrip(s, TrayPose(s));
         }
 

@@ -223,7 +223,7 @@ namespace CookingQTE
             cb = _tankard.GetBounds();
             // Dönme merkezi: kupanın sol-üst kenarı (ağız)
             Vector3 dockBottom = new Vector3(cb.min.x, cb.max.y, cb.center.z);
-            _tankardPivot = new GameObject("TankardPivot"); _tankardPivot.layer = 3;
+            _tankardPivot = new GameObject("TankardPivot"); _tankardPivot.layer = Studio.Layer;
             _tankardPivot.transform.SetParent(_studio.Root, false);
             _tankardPivot.transform.position = dockBottom;
             // The tankard is reparented with worldPositionStays set to true, so it keeps its place
@@ -273,7 +273,7 @@ namespace CookingQTE
             vesselRoot.localScale = vesselRoot.localScale * s;
             vb = _tankard.GetBounds();
             Vector3 vesselBottom = new Vector3(vb.min.x, vb.max.y, vb.center.z);
-            _tankardPivot = new GameObject("TankardPivot"); _tankardPivot.layer = 3;
+            _tankardPivot = new GameObject("TankardPivot"); _tankardPivot.layer = Studio.Layer;
             _tankardPivot.transform.SetParent(_studio.Root, false);
             _tankardPivot.transform.position = vesselBottom;
             vesselRoot.SetParent(_tankardPivot.transform, true);
