@@ -111,11 +111,11 @@ namespace CookingQTE
             _arc.fillAmount = 0f;
 
             // Small marker above the ring.
-            const float DateLabelOffsetY = 175f;
-            var dateLabel = UIFactory.CreateImage(_root.transform, Color.white,
-                new Vector2(10f, 10f), new Vector2(0f, DateLabelOffsetY));
-            ((Graphic)dateLabel.GetComponent<Image>()).raycastTarget = false;
-            dateLabel.transform.localRotation = Quaternion.Euler(0f, 0f, 45f); // drawn as a diamond
+            const float MarkerOffsetY = 175f;
+            var marker = UIFactory.CreateImage(_root.transform, Color.white,
+                new Vector2(10f, 10f), new Vector2(0f, MarkerOffsetY));
+            ((Graphic)marker.GetComponent<Image>()).raycastTarget = false;
+            marker.transform.localRotation = Quaternion.Euler(0f, 0f, 45f); // drawn as a diamond
 
             // Food icon in a masked round bowl window; the icon inside turns as progress climbs.
             var bowlContainer = UIFactory.CreateImage(_root.transform, Color.white,
@@ -255,7 +255,7 @@ namespace CookingQTE
             // The lap count is not capped, while the displayed laps are capped at RequiredLaps.
             // Progress can overshoot on the last frame, for example 4.1π still shows 2.0.
             int completedLaps = Mathf.FloorToInt(_progress / (Mathf.PI * 2f));
-            float lapProgressRaw = Mathf.Min(_progress / (Mathf.PI * 2f), RequiredLaps);
+            float lapsShown = Mathf.Min(_progress / (Mathf.PI * 2f), RequiredLaps);
 
             // Arc is the current lap's progress; snaps to full when finished-success.
             if (_finished && _success)
@@ -292,7 +292,7 @@ namespace CookingQTE
             else
                 status = "";
 
-            _info.text = L.T("hud.laps", lapProgressRaw.ToString("0.0") + " / " + RequiredLaps)
+            _info.text = L.T("hud.laps", lapsShown.ToString("0.0") + " / " + RequiredLaps)
                        + "    "
                        + L.T("hud.time", L.T("hud.seconds", _timeLeft.ToString("0.0")))
                        + "    "

@@ -194,7 +194,7 @@ namespace CookingQTE
             System.Random rnd = new System.Random(1717);
             // The center lies between pixels ((32-1)/2 = 15.5), so the rings stay symmetrical on
             // an even-sized grid; radius is 16, the edge of the texture.
-            float inner = (n - 1) * 0.5f;
+            float center = (n - 1) * 0.5f;
             float radius = n * 0.5f;
             // Merkezden dışa uzanan iki çatlağın açıları.
             float a0 = (float)rnd.NextDouble() * Mathf.PI * 2f;
@@ -203,8 +203,8 @@ namespace CookingQTE
             for (int yi = 0; yi < n; yi++)
                 for (int xi = 0; xi < n; xi++)
                 {
-                    float dx = xi - inner;
-                    float dy = yi - inner;
+                    float dx = xi - center;
+                    float dy = yi - center;
                     float r = Mathf.Sqrt(dx * dx + dy * dy);
                     // Adding a three-lobed sine to the radius makes the rings wavy instead of
                     // perfect circles; a ring is drawn wherever this value falls in the first 0.9

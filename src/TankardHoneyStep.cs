@@ -222,17 +222,17 @@ namespace CookingQTE
             // the scaled size.
             cb = _tankard.GetBounds();
             // Dönme merkezi: kupanın sol-üst kenarı (ağız)
-            Vector3 dockBottom = new Vector3(cb.min.x, cb.max.y, cb.center.z);
+            Vector3 mouthEdge = new Vector3(cb.min.x, cb.max.y, cb.center.z);
             _tankardPivot = new GameObject("TankardPivot"); _tankardPivot.layer = Studio.Layer;
             _tankardPivot.transform.SetParent(_studio.Root, false);
-            _tankardPivot.transform.position = dockBottom;
+            _tankardPivot.transform.position = mouthEdge;
             // The tankard is reparented with worldPositionStays set to true, so it keeps its place
             // while the pivot becomes its rotation centre; rotating the pivot tips the cup around
             // its mouth edge.
             tankardRoot.SetParent(_tankardPivot.transform, true);
             // If the body lies to the right of the pivot, the tilt is positive; otherwise it is
             // negated, so that the cup always tips its body over the mouth.
-            _tiltSign = cb.center.x > dockBottom.x ? 1f : -1f;
+            _tiltSign = cb.center.x > mouthEdge.x ? 1f : -1f;
             return true;
         }
 
@@ -272,12 +272,12 @@ namespace CookingQTE
             float s = Mathf.Clamp(_itemBounds.size.x * sizeFactor / Mathf.Max(0.01f, vMax), 0.05f, 30f);
             vesselRoot.localScale = vesselRoot.localScale * s;
             vb = _tankard.GetBounds();
-            Vector3 vesselBottom = new Vector3(vb.min.x, vb.max.y, vb.center.z);
+            Vector3 vesselMouth = new Vector3(vb.min.x, vb.max.y, vb.center.z);
             _tankardPivot = new GameObject("TankardPivot"); _tankardPivot.layer = Studio.Layer;
             _tankardPivot.transform.SetParent(_studio.Root, false);
-            _tankardPivot.transform.position = vesselBottom;
+            _tankardPivot.transform.position = vesselMouth;
             vesselRoot.SetParent(_tankardPivot.transform, true);
-            _tiltSign = vb.center.x > vesselBottom.x ? 1f : -1f;
+            _tiltSign = vb.center.x > vesselMouth.x ? 1f : -1f;
             return true;
         }
 
@@ -843,14 +843,14 @@ namespace CookingQTE
                 Vector2 rightU = _studio.WorldToUI(new Vector3(_itemBounds.max.x, _itemBounds.max.y, _itemBounds.center.z));
                 // The fallback ellipse is centred between the top-left and top-right edge points.
                 // It is half as wide as their texel span (at least 8) and 0.45 times as tall.
-                ToTexel(leftU, out int margin, out _);
-                ToTexel(rightU, out int noMargin, out _);
-                ToTexel((leftU + rightU) * 0.5f, out int midT, out int midP);
-                float pouringRadius = Mathf.Max(8f, Mathf.Abs(noMargin - margin) * 0.5f), sculptRadius = pouringRadius * 0.45f;
+                ToTexel(leftU, out int leftX, out _);
+                ToTexel(rightU, out int rightX, out _);
+                ToTexel((leftU + rightU) * 0.5f, out int midX, out int midY);
+                float radiusX = Mathf.Max(8f, Mathf.Abs(rightX - leftX) * 0.5f), radiusY = radiusX * 0.45f;
                 for (int y = 0; y < TexSize; y++)
                     for (int x = 0; x < TexSize; x++)
                     {
-                        float bdx = (x - midT) / pouringRadius, bdy = (y - midP) / sculptRadius;
+                        float bdx = (x - midX) / radiusX, bdy = (y - midY) / radiusY;
                         _mask[y * TexSize + x] = bdx * bdx + bdy * bdy <= 1f;
                     }
             }

@@ -362,15 +362,15 @@ namespace CookingQTE
             FitDish(_dish, _mouth, _potRadius, _scorch ? ScorchDishFill : DishFill);
 
             var b = Studio.GetRendererBounds(_dish);
-            var pive = new Vector3(_mouth.x, b.center.y, _mouth.z);
+            var pivotPos = new Vector3(_mouth.x, b.center.y, _mouth.z);
             // 包一层负责围着锅心转
             _dishPivot = new GameObject("CookingQTE_StirDishPivot");
-            _dishPivot.transform.position = pive;
+            _dishPivot.transform.position = pivotPos;
             // The dish keeps its world pose under the pivot, so AnimateDish can spin it around the
             // pot axis and not its own bounds centre.
             _dish.transform.SetParent(_dishPivot.transform, true);
             _dishBaseRot = _dishPivot.transform.rotation;
-            _baseDishY = pive.y;
+            _baseDishY = pivotPos.y;
         }
 
         private void BuildLadle()

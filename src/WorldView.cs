@@ -353,12 +353,12 @@ namespace CookingQTE
             _pose = _pose < 0f || dt <= 0f ? want
                 : Mathf.Lerp(_pose, want, Mathf.Clamp01(dt * Follow));
 
-            float backs = Mathf.Lerp(_sit.Back, _stand.Back, _pose);
-            float sides = Mathf.Lerp(_sit.Side, _stand.Side, _pose);
-            float heig = Mathf.Lerp(_sit.Height, _stand.Height, _pose);
+            float back = Mathf.Lerp(_sit.Back, _stand.Back, _pose);
+            float side = Mathf.Lerp(_sit.Side, _stand.Side, _pose);
+            float height = Mathf.Lerp(_sit.Height, _stand.Height, _pose);
 
-            Vector3 pos = _standSpot + _axis * backs + _side * sides;
-            pos.y = _standSpot.y + heig;
+            Vector3 pos = _standSpot + _axis * back + _side * side;
+            pos.y = _standSpot.y + height;
             pos = Vector3.Lerp(pos, _look, Mathf.Clamp01(Zoom));
 
             Vector3 to = pos - _look;
