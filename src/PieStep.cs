@@ -540,8 +540,7 @@ namespace CookingQTE
         {
             if (_root == null) return;
             _particles.Tick(dt);
-            RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)_root.transform, Input.mousePosition, null, out Vector2 m);
-            _mouse = m;
+            RectTransformUtility.ScreenPointToLocalPointInRectangle((RectTransform)_root.transform, Input.mousePosition, null, out _mouse);
 
             if (_running && !_finished)
             {

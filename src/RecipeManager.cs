@@ -107,9 +107,7 @@ namespace CookingQTE
 
             slot.Delete = _cfg.Bind(Section, p + "9_Delete", false, new ConfigDescription(
                 "Tick to delete recipe " + (s + 1) + ". The recipes below it move up. It unticks itself.", null, Tag(slot, top - 1)));
-            Slot me = slot;
-            // Captured in a local so each handler deletes its own block.
-            slot.Delete.SettingChanged += (o, e) => DeleteSlot(me);
+            slot.Delete.SettingChanged += (o, e) => DeleteSlot(slot);
 
             return slot;
         }

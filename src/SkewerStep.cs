@@ -658,7 +658,7 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
             _info.text = "";
             return;
         }
-        string left = L.T("hud.skewered", _next + " / " + _order.Count)
+        _info.text = L.T("hud.skewered", _next + " / " + _order.Count)
             + "    "
             + L.T("hud.mistakes", "<color="
                 + (_mistakes > 0 ? "#FF8080" : "#FFFFFF") + ">"
@@ -666,7 +666,6 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
             + "    "
             + L.T("hud.time", L.T("hud.seconds",
                 Mathf.Max(0f, _timeLeft).ToString("0.0")));
-        _info.text = left;
     }
 
     private void Finish(bool success) {

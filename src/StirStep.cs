@@ -114,7 +114,7 @@ namespace CookingQTE
             const float MarkerOffsetY = 175f;
             var marker = UIFactory.CreateImage(_root.transform, Color.white,
                 new Vector2(10f, 10f), new Vector2(0f, MarkerOffsetY));
-            ((Graphic)marker.GetComponent<Image>()).raycastTarget = false;
+            marker.GetComponent<Image>().raycastTarget = false;
             marker.transform.localRotation = Quaternion.Euler(0f, 0f, 45f); // drawn as a diamond
 
             // Food icon in a masked round bowl window; the icon inside turns as progress climbs.
@@ -124,7 +124,7 @@ namespace CookingQTE
             // Mask clips by the graphic's alpha, so the solid disc makes the square dish show as a
             // round window. The mask graphic itself is hidden.
             bowlImg.sprite = BowlMaskSprite; // circle gives Mask something to clip to
-            ((Graphic)bowlImg).raycastTarget = false;
+            bowlImg.raycastTarget = false;
             bowlContainer.AddComponent<Mask>().showMaskGraphic = false;
 
             var dishImg = UIFactory.CreateIcon(bowlContainer.transform, _dishIcon,
@@ -149,7 +149,7 @@ namespace CookingQTE
             var img = UIFactory.CreateImage(_root.transform, color, new Vector2(size, size), pos)
                 .GetComponent<Image>();
             img.sprite = sprite;
-            ((Graphic)img).raycastTarget = false;
+            img.raycastTarget = false;
             return img;
         }
 

@@ -944,7 +944,7 @@ namespace CookingQTE
         /// </summary>
         public static void DisableFireGlow(StudioProp fire)
         {
-            FireGlowMode mode = Plugin.FireGlow != null ? (FireGlowMode)(int)Plugin.FireGlow.Value : FireGlowMode.Soft;
+            FireGlowMode mode = Plugin.FireGlow != null ? Plugin.FireGlow.Value : FireGlowMode.Soft;
             if (mode == FireGlowMode.Full || fire == null || fire.Root == null) return;
 
             Bounds b = fire.GetBounds();

@@ -524,8 +524,7 @@ namespace CookingQTE
             if (_root == null) return;
             _particles.Tick(deltaTime);
             RectTransformUtility.ScreenPointToLocalPointInRectangle(
-                (RectTransform)_root.transform, Input.mousePosition, null, out Vector2 mouse);
-            _mouse = mouse;
+                (RectTransform)_root.transform, Input.mousePosition, null, out _mouse);
 
             if (_running && !_finished)
             {
