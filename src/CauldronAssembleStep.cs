@@ -474,7 +474,7 @@ namespace CookingQTE
             {
                 Position = center - rotation * Vector3.forward * back,
                 Rotation = rotation,
-                Fov = 30f,
+                Fov = Studio.DefaultFov,
                 BackdropDistance = back + _potRadius * 6f
             };
         }

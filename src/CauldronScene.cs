@@ -393,7 +393,7 @@ namespace CookingQTE
 
         StudioShot MakeShot(float orbit, float zoom)
         {
-            float vFov = 30f;
+            float vFov = Studio.DefaultFov;
             // Distance that fits the outer ring plus a 25% margin in half the vertical FOV. With
             // radius 0.5 it is 0.5 × 1.5 × 1.25 / tan 15° ≈ 3.5 m, before zoom.
             float fitDistance = _potRadius * RingOuter * ViewMargin

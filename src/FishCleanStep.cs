@@ -466,7 +466,7 @@ namespace CookingQTE
             {
                 Position = b.center - rot * Vector3.forward * dist,
                 Rotation = rot,
-                Fov = 30f,
+                Fov = Studio.DefaultFov,
                 BackdropDistance = dist + 6f,
             }, CameraBlend);
         }

@@ -442,7 +442,7 @@ namespace CookingQTE
             {
                 Position = frame.center - rot * Vector3.forward * dist,
                 Rotation = rot,
-                Fov = 30f,
+                Fov = Studio.DefaultFov,
                 BackdropDistance = dist + e.z + 0.5f
             };
         }

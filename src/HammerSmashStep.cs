@@ -299,7 +299,7 @@ namespace CookingQTE
             {
                 Position = center - rot * Vector3.forward * siginmalik,
                 Rotation = rot,
-                Fov = 30f,
+                Fov = Studio.DefaultFov,
                 BackdropDistance = siginmalik + 4f
             };
 

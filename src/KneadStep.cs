@@ -144,7 +144,7 @@ namespace CookingQTE
             _root = new GameObject("KneadStep", typeof(RectTransform));
             _root.transform.SetParent(parent, false);
             _cursor = _root.AddComponent<CursorHider>();   // real pointer — the hand cursor stands in during play
-            float halfFov = 30f * 0.5f * Mathf.Deg2Rad;
+            float halfFov = Studio.DefaultFov * 0.5f * Mathf.Deg2Rad;
             // The camera is pulled back far enough that the wider horizontal half-extent fills
             // about ViewFill of a 30° field of view, plus the half-height so the top face is not
             // clipped.
@@ -153,7 +153,7 @@ namespace CookingQTE
             Vector3 center = _b.center + Vector3.forward * _b.size.z * 0.5f;
             _studio.SetArea(new Vector2(AreaSize, AreaSize), new Vector2(0f, AreaY));
             _studio.SetShot(new StudioShot { Position = center - rot * Vector3.forward * distance,
-                Rotation = rot, Fov = 30f, BackdropDistance = distance + 6f }, CameraBlend);
+                Rotation = rot, Fov = Studio.DefaultFov, BackdropDistance = distance + 6f }, CameraBlend);
             _studio.Show();
             // The UI anchors come from the dough's projected top-near and bottom-far edges. The
             // hand, the rails, the arrow and the particles are all placed relative to them.

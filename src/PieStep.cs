@@ -482,7 +482,7 @@ namespace CookingQTE
             float dist = _R * 1.55f / ViewFill / Mathf.Tan(halfFov);
             var rot = Quaternion.Euler(CameraPitch, 0, 0);
             _studio.SetArea(new Vector2(AreaSize, AreaSize), new Vector2(0, AreaY));
-            _studio.SetShot(new StudioShot { Position = aim - rot * Vector3.forward * dist, Rotation = rot, Fov = 30f, BackdropDistance = dist + 6f }, CameraBlend);
+            _studio.SetShot(new StudioShot { Position = aim - rot * Vector3.forward * dist, Rotation = rot, Fov = Studio.DefaultFov, BackdropDistance = dist + 6f }, CameraBlend);
             _studio.Show();
 
             _meatPileRing = PixelArt.Img(_root.transform, PixelArt.Ring, new Color(1f, 0.95f, 0.84f, 0.35f), new Vector2(70, 70), Vector2.zero);

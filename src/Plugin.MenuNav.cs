@@ -354,11 +354,11 @@ namespace CookingQTE
 
                     try
                     {
-                        // Priority 800 runs this before LockMovePrefix at Priority.Last, so the
+                        // Priority.First runs this before LockMovePrefix at Priority.Last, so the
                         // movement is recorded before any later mod can change it.
                         harmony.Patch(setControls,
                             prefix: new HarmonyMethod(typeof(MenuWalk),
-                                nameof(CaptureMovePrefix), null) { priority = 800 });
+                                nameof(CaptureMovePrefix), null) { priority = Priority.First });
                     }
                     catch (Exception e)
                     {
@@ -422,7 +422,7 @@ namespace CookingQTE
             if (_reordered) return;
             _reordered = true;
 
-            Harmony h = new Harmony("Garravia.ChefsKiss");
+            Harmony h = new Harmony(Plugin.PluginGUID);
             int reordered = 0;
 
             MethodInfo[] all = typeof(PlayerController).GetMethods(
@@ -470,7 +470,7 @@ namespace CookingQTE
                 {
                     // Only patches from other owners count; if there are none, our patch stays as
                     // it is.
-                    if (p.owner != "Garravia.ChefsKiss" && p.PatchMethod != m)
+                    if (p.owner != Plugin.PluginGUID && p.PatchMethod != m)
                         others.Add(p.owner);
                 }
                 if (others.Count == 0) return false;

@@ -243,7 +243,7 @@ namespace CookingQTE
                 // Doneness fills at full rate in or above the band; below it, once
                 // started, it creeps at a reduced rate.
                 if (in_band || _temp > BandMax) _done += dt / WarmTime;
-                else if (_started) _done += 0.35f * dt / WarmTime;
+                else if (_started) _done += ColdWarmRate * dt / WarmTime;
 
                 if (_temp > BandMax)
                 {

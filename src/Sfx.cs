@@ -384,11 +384,10 @@ namespace CookingQTE
             // Normalizing boosted kinds to a 0.95 peak means Gain adjusts loudness relative to a
             // full-scale clip, not to the raw synthesis level.
             if (Gain.ContainsKey(kind)) Normalize(data, 0.95f); // boosted sounds are held at a similar peak level
-            const int rate = 44100;
             // This creates a mono, non-streamed clip whose sample count equals the array length,
             // at the same rate the synthesis used.
             clip = (UnityEngine.Object)ClipType.GetMethod("Create", new[] { typeof(string), typeof(int), typeof(int), typeof(int), typeof(bool) })
-                .Invoke(null, new object[] { "CookingQTE_" + kind, data.Length, 1, rate, false });
+                .Invoke(null, new object[] { "CookingQTE_" + kind, data.Length, 1, Rate, false });
             ClipType.GetMethod("SetData", new[] { typeof(float[]), typeof(int) }).Invoke(clip, new object[] { data, 0 });
             Clips[kind] = clip;
             return clip;

@@ -279,19 +279,19 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
 
         Vector3 c = _table.SurfaceCenter;
         Vector3 sz = _table.SurfaceSize;
-        float halfAngle = 30f * Mathf.Deg2Rad * 0.5f;
+        float halfAngle = Studio.DefaultFov * Mathf.Deg2Rad * 0.5f;
         // The distance is chosen so that the wider of the stick span and the table depth fills
         // ViewFill of the 30° field of view. halfAngle must stay in step with the Fov given below.
         float dist = Mathf.Max(sz.x * 0.5f * StickLength * 1.1f,
             sz.z * 0.5f * 1.2f) / ViewFill / Mathf.Tan(halfAngle);
         Quaternion rot = Quaternion.Euler(CameraPitch, 0f, 0f);
         _studio.SetArea(new Vector2(AreaSize, AreaSize),
-            new Vector2(0, 0));
+            new Vector2(0f, AreaY));
         _studio.SetShot(
             new StudioShot {
                 Position = c - rot * Vector3.forward * dist,
                 Rotation = rot,
-                Fov = 30f,
+                Fov = Studio.DefaultFov,
                 BackdropDistance = dist + 6f,
             },
             CameraBlend);
@@ -483,7 +483,7 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
         // Maps a root-space point to viewport 0..1 by dividing by AreaSize and shifting by half,
         // so this holds only while the area set in Build stays AreaSize square and centred at
         // zero.
-        Vector2 vp = (_mouse - new Vector2(0, 0))
+        Vector2 vp = (_mouse - new Vector2(0f, AreaY))
             / AreaSize + new Vector2(0.5f, 0.5f);
         Ray ray = _studio.ViewportRay(vp);
         // A ray almost parallel to the plane would give a huge or infinite distance; in that case

@@ -308,7 +308,7 @@ namespace CookingQTE
             Quaternion rot = Quaternion.Euler(CameraPitch, CameraYaw, 0f);
             _studio.SetArea(new Vector2(AreaSize, AreaSize), new Vector2(0f, AreaY));
             _studio.SetShot(new StudioShot { Position = pivotWorld - rot * Vector3.forward * distance,
-                Rotation = rot, Fov = 30f, BackdropDistance = distance + 6f }, CameraBlend);
+                Rotation = rot, Fov = Studio.DefaultFov, BackdropDistance = distance + 6f }, CameraBlend);
             _studio.Show();
             // The mask has to exist before BuildRoute, which reads it to find the route's bounds
             // and band pixels.

@@ -123,7 +123,7 @@ namespace CookingQTE
                 // off (1 or 0.5), otherwise all 10 zones.
                 if (!ScorchOn || (Plugin.WorldStir != null && !Plugin.WorldStir.Value))
                     return Easy.I(2, 1) * LapPoints;
-                return 10f;
+                return ScorchZones;
             }
         }
 
@@ -140,7 +140,7 @@ namespace CookingQTE
         float _potRadius;
         float _timeLeft = TimeLimit;
         float _mouseAngle = -Mathf.PI / 2f;
-        float _reach = 0.6f;
+        float _reach = LadleReach;
         int _spoonZone = -1;   // 勺子正覆盖的那格，-1 = 没搅到
 
         GameObject _dishPivot;

@@ -31,8 +31,7 @@ namespace CookingQTE
         const float ThickRatio = 0.014f;            // kalınlık uzunluğa göre
         const float LayerGap = 0.35f;               // üst ve alt katman arasındaki aralık, kalınlığa göre
         /// <summary>
-        /// The vertex columns are FlapSeg + CenterSeg + FlapSeg segments wide; Setup hard-codes
-        /// that sum as 12, so change both together.
+        /// The vertex columns are FlapSeg + CenterSeg + FlapSeg segments wide.
         /// </summary>
         const int CenterSeg = 6;
         const int FlapSeg = 3;

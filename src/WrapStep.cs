@@ -52,13 +52,13 @@ namespace CookingQTE
         float _roll;        // yuvarlama
         float _rollSpeed;
 
-        readonly float[] _fold = new float[2]; // kapakların katlanma oranı; 0 açık, 1 kapalı
-        readonly bool[] _foldDone = new bool[2];
-        readonly float[] _foldScore = new float[2];
+        readonly float[] _fold = new float[FlapCount]; // kapakların katlanma oranı; 0 açık, 1 kapalı
+        readonly bool[] _foldDone = new bool[FlapCount];
+        readonly float[] _foldScore = new float[FlapCount];
         readonly float[] _foldTarget = new float[] { -1f, -1f };    // -1: hedef yok
         int _grab = -1;
 
-        readonly Image[] _flapArrow = new Image[2];
+        readonly Image[] _flapArrow = new Image[FlapCount];
         readonly List<Image>[] _dash = new List<Image>[] { new List<Image>(), new List<Image>() };
 
         bool _running;
@@ -123,9 +123,8 @@ namespace CookingQTE
             if (_L <= 0.01f) return false;
 
             _thick = _L * ThickRatio;
-            // Must equal FlapSeg + CenterSeg + FlapSeg, because U maps column indices by those
-            // constants.
-            _nx = 12;               // 3 + 6 + 3
+            // U maps column indices by these same constants.
+            _nx = FlapSeg + CenterSeg + FlapSeg;
             _nz = SegZ;
             _perLayer = (_nx + 1) * (_nz + 1);
 
@@ -476,7 +475,7 @@ namespace CookingQTE
             {
                 Position = target - rot * Vector3.forward * dist,
                 Rotation = rot,
-                Fov = 30f,
+                Fov = Studio.DefaultFov,
                 BackdropDistance = dist + 6f
             }, CameraBlend);
             _studio.Show();
@@ -633,7 +632,7 @@ namespace CookingQTE
             // Only a flap that is neither done nor still animating back can be grabbed, with a
             // margin around its area.
             if (Input.GetMouseButtonDown(0) && hit)
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < FlapCount; i++)
                     if (!_foldDone[i] && _foldTarget[i] < 0f)
                     {
                         float s = i == 0 ? -1f : 1f;
@@ -692,7 +691,7 @@ namespace CookingQTE
 
         void AnimateFolds(float dt)
         {
-            for (int i = 0; i < 2; i++)
+            for (int i = 0; i < FlapCount; i++)
             {
                 if (_foldTarget[i] < 0f || _grab == i) continue;
                 _fold[i] = Mathf.MoveTowards(_fold[i], _foldTarget[i], dt * FoldAnimSpeed);
@@ -880,7 +879,7 @@ namespace CookingQTE
             get
             {
                 float sum = 0f;
-                for (int i = 0; i < 2; i++) sum += _foldScore[i];
+                for (int i = 0; i < FlapCount; i++) sum += _foldScore[i];
                 return Mathf.RoundToInt(sum);
             }
         }
@@ -906,7 +905,7 @@ namespace CookingQTE
             if (_marks != null)
             {
                 List<bool> rule = new List<bool>();
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < FlapCount; i++)
                     if (_foldDone[i]) rule.Add(_foldScore[i] > 0f);
                 int kept = KeptCount;
                 int torn = 0;
@@ -927,7 +926,7 @@ namespace CookingQTE
                 verdict = points >= MaxPoints * 0.9f ? L.T("wrap.wrapped_tight") : points >= MaxPoints * 0.5f ? L.T("wrap.bit_loose") : L.T("wrap.wrap_fell_apart");
             }
             float q = _foldScore[0] + _foldScore[1];
-            _info.text = L.T("hud.folds", new object[] { q.ToString("0.#") + "/" + 2 })
+            _info.text = L.T("hud.folds", new object[] { q.ToString("0.#") + "/" + FlapCount })
                 + "    " + L.T("hud.fish", new object[] { KeptCount + "/" + PieceCount })
                 + "    " + L.T("hud.time", new object[] { Mathf.CeilToInt(Mathf.Max(0f, TimeLimit - _time)) })
                 + "    " + verdict;
