@@ -120,7 +120,7 @@ namespace CookingQTE
             {
                 p = rect + new Vector2(40f, -40f) * (1f - sub / 0.5f);
             }
-            else if (sub < CarrotBoost)
+            else if (sub < 1.6f)
             {
                 holding = true;
                 pour = (sub - 0.5f) / 1.1f;
@@ -243,7 +243,7 @@ namespace CookingQTE
 
             _info = UIFactory.CreateText(_root.transform, "", 20, TextAnchor.MiddleCenter, Color.white,
                 new Vector2(0f, StripY - 33f), new Vector2(480f, 30f));
-            _clock = new HudBar(_root.transform, new Vector2(0f, AreaY + _areaSize / 2f + 18f), 300f, ReturnSpeed,
+            _clock = new HudBar(_root.transform, new Vector2(0f, AreaY + _areaSize / 2f + 18f), 300f, 12f,
                 HudBar.GoodFill).AddClock();
             _message = UIFactory.CreateText(_root.transform, "", 22, TextAnchor.MiddleCenter, Color.white,
                 new Vector2(0f, AreaY + _areaSize / 2f - 20f), new Vector2(480f, 30f));
@@ -321,7 +321,7 @@ namespace CookingQTE
             float rowH = _trayBounds.size.z / rows;
             // Items rest on a plane set a fixed fraction of the tray height above its bottom, so
             // they sit on the surface and not in its base.
-            float packTop = _trayBounds.min.y + _trayBounds.size.y * FallTime;
+            float packTop = _trayBounds.min.y + _trayBounds.size.y * 0.4f;
             for (int i = 0; i < total; i++)
             {
                 CauldronStepDef def = shuffled[i];
@@ -796,7 +796,7 @@ namespace CookingQTE
                 _mistakes++;
                 // A wrong item shakes and returns to its slot. It stays available, but the mistake
                 // still counts.
-                it.Shake = CauldronAssembleStep.FallTime;
+                it.Shake = 0.4f;
                 it.Returning = _tray3D;
                 it.ReturnT = 0f;
                 _shakeT = 0.3f;
@@ -944,7 +944,7 @@ namespace CookingQTE
                 // units/s².
                 float a = Random.Range(20f, 160f) * Mathf.Deg2Rad;
                 float speed = Random.Range(90f, 180f);
-                float life = Random.Range(FallTime, CameraBlend);
+                float life = Random.Range(0.4f, 0.6f);
                 _drops.Add(new Drop
                 {
                     Rect = (RectTransform)obj.transform,

@@ -166,7 +166,7 @@ namespace CookingQTE
                     target.Zone.color = clean ? new Color(1f, 0.84f, 0.3f, 0.3f) : new Color(0.4f, 0.95f, 0.4f, 0.25f);
                     // A clean hit pops the blade harder than an edge hit. The pop decays at 5 per
                     // second, so 1.3 fades out in about 0.26 s.
-                    _punch = clean ? 1.3f : EdgeScore;
+                    _punch = clean ? 1.3f : 0.6f;
                     ChopFeedback(_root.transform, new Vector2(target.X, 0f), _ingredientIcon, clean);
                 }
                 else

@@ -56,8 +56,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
     private const float SplashIconMin =    40f;
     private const float SplashIconMax =    64f;
     /// <summary>
-    /// This value also serves as the partial score, the splash sideways damping, the light-water
-    /// chance, the ghost cycle tail and the longest splash life. Changing it changes all of them.
+    /// Blend time, in seconds, of the camera move to the side shot.
     /// </summary>
     private const float CameraBlend   =   0.6f;
     private const float InfoY       = -240f;
@@ -349,7 +348,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
         UIFactory.CreateIcon(badgeGo.transform, _targetIcon, new Vector2(60f, 60f), Vector2.zero).raycastTarget = false;
         {
             GameObject lblGo = UIFactory.CreateText(badgeGo.transform, "<b>" + L.T("conveyor.throw") + "</b>", 18,
-                TextAnchor.MiddleCenter, new Color(1f, 0.85f, 0.4f), new Vector2(0f, -50f), new Vector2(TargetBadgeX, 24f)).gameObject;
+                TextAnchor.MiddleCenter, new Color(1f, 0.85f, 0.4f), new Vector2(0f, -50f), new Vector2(120f, 24f)).gameObject;
             UIFactory.AddOutline(lblGo, new Color(0, 0, 0, 0.9f));
         }
         // Created after the badge so splash particles draw over the belt, the hand and the badge.
@@ -500,7 +499,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
         const float endX   = TrackWidth * 0.5f + ItemSize;
         int   targetIdx    = Mathf.Min(3, _items.Count - 1);
         float anticipation = Mathf.Min(7f, (endX - _items[targetIdx].X) / Speed);
-        float cycle        = anticipation + CameraBlend;
+        float cycle        = anticipation + 0.6f;
         float nt           = GhostHand.Loop(t, cycle);
         float pt           = GhostHand.Loop(t - dt, cycle);
         bool pressing = false;
@@ -524,7 +523,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
             it.Rect.gameObject.SetActive(!caught && x <= endX);
             it.Rect.anchoredPosition = new Vector2(x, 0f);
         }
-        hand.Set(_rootRT, new Vector2(HandPress, 144f), pressing);
+        hand.Set(_rootRT, new Vector2(34f, 144f), pressing);
     }
 
     /// <summary>
@@ -609,7 +608,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
             bool pure = Mathf.Abs(item.X) <= goldenRadius;
             // A golden catch scores 1 and any other catch 0.6. The total is capped at Need in
             // Points.
-            _score += pure ? 1f : CameraBlend;
+            _score += pure ? 1f : 0.6f;
             if (pure) Juice.Golden(_root.transform, new Vector2(0f, TrackY), _targetIcon);
             else      Juice.Good(_root.transform, new Vector2(0f, TrackY), _targetIcon);
         }
@@ -738,16 +737,16 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
         for (int i = 0; i < 18; i++)
         {
             float ang = Mathf.PI * Random.Range(0.15f, 0.85f);
-            float vel = Random.Range(TrackY, 320f);
+            float vel = Random.Range(150f, 320f);
             Vector2 pos = new Vector2(Random.Range(-30f, 30f), _mouthY);
             Image img = CreateDisc(_particleLayer,
-                Random.value < CameraBlend ? WaterLight : WaterDark,
+                Random.value < 0.6f ? WaterLight : WaterDark,
                 Random.Range(6f, 13f), pos);
-            float life = Random.Range(0.35f, CameraBlend);
+            float life = Random.Range(0.35f, 0.6f);
             _particles.Add(new Particle
             {
                 Rect = (RectTransform)img.transform, Img = img, Pos = pos,
-                Vel = new Vector2(Mathf.Cos(ang) * vel * CameraBlend, Mathf.Sin(ang) * vel),
+                Vel = new Vector2(Mathf.Cos(ang) * vel * 0.6f, Mathf.Sin(ang) * vel),
                 Life = life, MaxLife = life
             });
         }
@@ -755,7 +754,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
         for (int i = 0; i < 14; i++)
         {
             float ang = Mathf.PI * Random.Range(0.1f, 0.9f);
-            float vel = Random.Range(80f, MaxSpacing);
+            float vel = Random.Range(80f, 190f);
             Vector2 pos = new Vector2(Random.Range(-24f, 24f), _mouthY);
             Image img;
             if (_targetIcon != null)
@@ -769,7 +768,7 @@ public class ConveyorStep : IMinigameStep, IGhostDemo
                 Color chunk = Random.value < 0.5f ? SplashGreen : SplashBrown;
                 img = CreateDisc(_particleLayer, chunk, Random.Range(5f, 9f), pos);
             }
-            float life = Random.Range(FallTime, 0.65f);
+            float life = Random.Range(0.45f, 0.65f);
             _particles.Add(new Particle
             {
                 Rect = (RectTransform)img.transform, Img = img, Pos = pos,

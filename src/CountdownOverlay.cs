@@ -74,9 +74,8 @@ namespace CookingQTE
             if (mode == "Click") { MusicDuck.Begin(); _root.SetActive(false); yield break; }    // no count, just the start
             _number.gameObject.SetActive(true);
             for (var i = count; i > 0; i--) yield return Pop(i.ToString(), Color.white, NumberDuration);
-            // GoDuration (0.45) is used here as the red and blue part of the colour, which gives a
-            // light green.
-            yield return Pop(L.T("countdownoverlay.go"), new Color(GoDuration, 1f, GoDuration), GoDuration);
+            // Red and blue at 0.45 with full green give a light green.
+            yield return Pop(L.T("countdownoverlay.go"), new Color(0.45f, 1f, 0.45f), GoDuration);
             MusicDuck.Begin();
             _root.SetActive(false);
         }

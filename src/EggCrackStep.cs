@@ -718,7 +718,7 @@ namespace CookingQTE
         void Play(float dt)
         {
             // The egg clock runs during Tap and Open; running out there fails the rest of the step.
-            if ((_phase == Phase.Tap || _phase == Phase.Open) && (_timeLeft -= dt) <= 0f) { _timeLeft = 0f; if (_phase == Phase.Tap) _bad++; _bad++; Sfx.Play(SfxKind.Miss, 0.6f, StrikeTime); Finish(); return; }
+            if ((_phase == Phase.Tap || _phase == Phase.Open) && (_timeLeft -= dt) <= 0f) { _timeLeft = 0f; if (_phase == Phase.Tap) _bad++; _bad++; Sfx.Play(SfxKind.Miss, 0.6f, 0.08f); Finish(); return; }
 
             switch (_phase)
             {
@@ -772,7 +772,7 @@ namespace CookingQTE
                         var cp = _qeBg[waiting].rectTransform.anchoredPosition;
                         if (perfect) _particles.Burst(cp, 10, Gold, 100f, 60f, 0.4f, 160f, 4f);
                         else _particles.Burst(cp, 8, Good, 90f, 60f, 0.4f, 160f, 4f);
-                        Sfx.Play(SfxKind.Chop, 0.45f, StrikeTime);
+                        Sfx.Play(SfxKind.Chop, 0.45f, 0.08f);
                         if (_qeStage == 0)                              // one opened, now the other
                         {
                             _qeStage = 1;
@@ -811,7 +811,7 @@ namespace CookingQTE
                                 // go by activeSelf.
                                 b.SetActive(false);
                                 _particles.Burst(bp, 6, new Color(0.49f, 0.91f, 0.49f), 80f, 60f, 0.35f, 160f, 4f);
-                                Sfx.Play(SfxKind.Pop, 0.5f, StrikeTime);
+                                Sfx.Play(SfxKind.Pop, 0.5f, 0.08f);
                                 break;
                             }
                         }
@@ -827,7 +827,7 @@ namespace CookingQTE
                     else if (_pickLeft <= 0f)
                     {
                         _bad++;
-                        Sfx.Play(SfxKind.Miss, 0.6f, StrikeTime);
+                        Sfx.Play(SfxKind.Miss, 0.6f, 0.08f);
                         // Leaving bits behind costs a bad mark but still moves on to the drop.
                         ToDrop();                                                // whatever is left stays where it fell
                     }
@@ -851,13 +851,13 @@ namespace CookingQTE
             if (p < GreenLo)                       // too early: the egg bounces off the rim
             {
                 _bounce = 1f;
-                Sfx.Play(SfxKind.Thud, 0.35f, StrikeTime);
+                Sfx.Play(SfxKind.Thud, 0.35f, 0.08f);
                 return;
             }
             if (p > GreenHi)                       // too late: hard into the pan, it shatters, go and pick the pieces out
             {
                 _bad++;
-                Sfx.Play(SfxKind.Thud, 0.8f, StrikeTime);
+                Sfx.Play(SfxKind.Thud, 0.8f, 0.08f);
                 _particles.Burst(crackAt, 14, new Color(1f, 0.47f, 0.4f), 140f, 100f, 0.5f, 240f, 5f);
                 // The shatter path never calls Crack or Opened, so the step can score at most the
                 // 0.5 from picking. That stays under the 1 that Succeeded needs.
@@ -883,7 +883,7 @@ namespace CookingQTE
         /// </summary>
         void Crack()
         {
-            Sfx.Play(SfxKind.Chop, 0.5f, StrikeTime);
+            Sfx.Play(SfxKind.Chop, 0.5f, 0.08f);
             Vector3 pivot = _eggPivot.transform.position;
             _halfL = MakeGo("EggHalfL", pivot);
             _halfR = MakeGo("EggHalfR", pivot);
@@ -1016,7 +1016,7 @@ namespace CookingQTE
             // Gold needs 0.99 or more, which only two perfect presses reach (2 / 2 = 1).
             if (clean && pts >= 0.99f) { _gold++; Juice.Golden(_root.transform, UI(W(_bowl)), UIFactory.GetItemIcon(_egg)); }
             else if (clean) { _good++; Juice.Good(_root.transform, UI(W(_bowl)), UIFactory.GetItemIcon(_egg), true); }
-            else { _bad++; Sfx.Play(SfxKind.Squish, 0.6f, StrikeTime); _particles.Burst(UI(W(_bowl)), 12, new Color(0.95f, 0.66f, 0.13f), 120f, OpenNeed, 0.5f, 220f, 5f); }
+            else { _bad++; Sfx.Play(SfxKind.Squish, 0.6f, 0.08f); _particles.Burst(UI(W(_bowl)), 12, new Color(0.95f, 0.66f, 0.13f), 120f, 80f, 0.5f, 220f, 5f); }
             MakePool(_eggPivot.transform.position);
             ToDrop();
         }
@@ -1028,13 +1028,13 @@ namespace CookingQTE
             _qeT = QeTime;
             _qeScore = 0f;
             _sep = _sepGoal = 0f;
-            Sfx.Play(SfxKind.Pop, 0.3f, StrikeTime);
+            Sfx.Play(SfxKind.Pop, 0.3f, 0.08f);
         }
 
         void QeFail(int key)
         {
             Flash(key, Bad);
-            Sfx.Play(SfxKind.Miss, 0.6f, StrikeTime);
+            Sfx.Play(SfxKind.Miss, 0.6f, 0.08f);
             _sepGoal = OpenNeed;
             Opened(false, FailOpenScore);
         }
@@ -1131,7 +1131,7 @@ namespace CookingQTE
             _endT = 0f;
             // The ding needs 1.8 or more, for example a gold tap (1) plus a perfect and good
             // opening (0.8).
-            if (_score >= Questions - 0.2f) Sfx.Play(SfxKind.Ding, 0.6f, StrikeTime);
+            if (_score >= Questions - 0.2f) Sfx.Play(SfxKind.Ding, 0.6f, 0.08f);
         }
 
         void ApplyPose(float dt)
@@ -1277,7 +1277,7 @@ namespace CookingQTE
             float fill = FillTime * mid;
             // One loop is a 0.3 s pause, the fill up to the band's middle, the strike, and 0.9 s
             // of rest.
-            float c = GhostHand.Loop(t, FailOpenScore + fill + StrikeTime + 0.9f);
+            float c = GhostHand.Loop(t, 0.3f + fill + StrikeTime + 0.9f);
             bool click = false;
             if (c < 0.3f) { _p = 0f; _strikeT = -1f; }
             else if (c < 0.3f + fill) { _p = (c - 0.3f) / FillTime; _strikeT = -1f; click = c > 0.3f + fill - 0.12f; }

@@ -186,7 +186,7 @@ public class FeastArrangeStep : IMinigameStep, IGhostDemo
         {
             for (int i = 0; i < copies; i++)
             {
-                float a = i * GreenMul, rr = _R * (count == 1 ? 0.3f : 0.18f) * (i == 0 ? 0f : 1f);
+                float a = i * 2.1f, rr = _R * (count == 1 ? 0.3f : 0.18f) * (i == 0 ? 0f : 1f);
                 Bit pb = SpawnPiece(_items[g], _pilePos[g] + new Vector3(Mathf.Cos(a) * rr, 0f, Mathf.Sin(a) * rr), UnityEngine.Random.Range(0f, 360f), false);
                 if (pb != null) _piles.Add(pb);
             }
@@ -503,7 +503,7 @@ public class FeastArrangeStep : IMinigameStep, IGhostDemo
         // The result size is a fraction of the table width; a radius of 0.3 on a 1.2 wide table
         // gives 0.5.
         float resultDiameter = 2f * _R / Mathf.Max(0.01f, _table.SurfaceSize.x);
-        _resultProp = _table.PlaceItem(_studio, _result.gameObject, "PlateResult", 2.5f, resultDiameter * ResultHold, resultDiameter * 1.1f, ResultHold);
+        _resultProp = _table.PlaceItem(_studio, _result.gameObject, "PlateResult", 2.5f, resultDiameter * 0.9f, resultDiameter * 1.1f, 0.9f);
         if (_resultProp == null) return;
         Transform rt = _resultProp.Root.transform;
         Bounds rb = _resultProp.GetBounds();
@@ -624,9 +624,9 @@ public class FeastArrangeStep : IMinigameStep, IGhostDemo
         _studio.Show();
 
         _pileRing = PixelArt.Img(_root.transform, PixelArt.Ring, new Color(1f, 0.95f, 0.84f, 0.3f), new Vector2(76f, 76f), Vector2.zero);
-        _goldRing = PixelArt.Img(_root.transform, PixelArt.Ring, new Color(1f, 0.84f, 0.3f, 0.45f), new Vector2(AreaX, AreaX), Vector2.zero);
+        _goldRing = PixelArt.Img(_root.transform, PixelArt.Ring, new Color(1f, 0.84f, 0.3f, 0.45f), new Vector2(60f, 60f), Vector2.zero);
         _goldRing.raycastTarget = false; _goldRing.gameObject.SetActive(false);
-        _ring = PixelArt.Img(_root.transform, PixelArt.Ring, Guide, new Vector2(AreaX, AreaX), Vector2.zero);
+        _ring = PixelArt.Img(_root.transform, PixelArt.Ring, Guide, new Vector2(60f, 60f), Vector2.zero);
         _ring.raycastTarget = false;
         UIFactory.AddOutline(_ring.gameObject, new Color(0f, 0f, 0f, 0.6f));
         _icon = UIFactory.CreateIcon(_root.transform, UIFactory.GetItemIcon(_meat), new Vector2(MarkerIconSize, MarkerIconSize), Vector2.zero);
@@ -784,7 +784,7 @@ public class FeastArrangeStep : IMinigameStep, IGhostDemo
         for (int t = 0; t < 30; t++)
         {
             // Markers land within 0.75 of the radius so the ring stays mostly on the dish.
-            Vector2 c = UnityEngine.Random.insideUnitCircle * _R * GreenScore;
+            Vector2 c = UnityEngine.Random.insideUnitCircle * _R * 0.75f;
             Vector3 cand = new Vector3(_center.x + c.x, _planeY, _center.z + c.y);
             bool ok = true;
             foreach (Bit b in _bits)
@@ -843,7 +843,7 @@ public class FeastArrangeStep : IMinigameStep, IGhostDemo
             _ring.color = mul <= GoldMul ? Gold : mul <= GreenMul ? Good : new Color(1f, 0.97f, 0.9f, 0.9f);
             _goldRing.rectTransform.anchoredPosition = c; _goldRing.rectTransform.sizeDelta = Vector2.one * radius * GoldMul * 2f;
             _icon.rectTransform.anchoredPosition = c;
-            _icon.color = new Color(1f, 1f, 1f, GreenScore + ArrangeFill * pulse);
+            _icon.color = new Color(1f, 1f, 1f, 0.75f + 0.25f * pulse);
         }
         _pileRing.gameObject.SetActive(play);
         if (play)
@@ -865,11 +865,11 @@ public class FeastArrangeStep : IMinigameStep, IGhostDemo
     public void GhostTick(float t, float dt, GhostHand hand)
     {
         if (_root == null || _running) return;
-        // The demo repeats every MaxLong seconds, and each loop moves to the next pile and a new
+        // The demo repeats every 2.2 seconds, and each loop moves to the next pile and a new
         // angle.
-        int g = Mathf.FloorToInt(t / MaxLong);
-        float local = GhostHand.Loop(t, MaxLong);
-        float a = g * GreenMul;
+        int g = Mathf.FloorToInt(t / 2.2f);
+        float local = GhostHand.Loop(t, 2.2f);
+        float a = g * 2.1f;
         Vector2 pile = UI(_pilePos.Count > 0 ? _pilePos[g % _pilePos.Count] : _pile);
         Vector2 target = UI(_center + new Vector3(Mathf.Cos(a), 0f, Mathf.Sin(a)) * _R * 0.45f);
         bool placing = local >= 0.5f && local < 1.6f;

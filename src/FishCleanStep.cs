@@ -156,9 +156,9 @@ namespace CookingQTE
         /// halves.
         /// </summary>
         public static int MaxQuestions => CutSegments + 2 * BonesPerHalf;
-        private static float ToleranceFraction => Easy.F(Tier.Tol(0.035f), CapTileWorld);
+        private static float ToleranceFraction => Easy.F(Tier.Tol(0.035f), 0.2f);
         private static float MaxSpeedFraction => Easy.F(Tier.Tol(0.6f), 5f);
-        private static float LoseFraction => Easy.F(BoneThickRatio, 0.5f);
+        private static float LoseFraction => Easy.F(0.13f, 0.5f);
         private static float MaxPullSpeed => Easy.F(Tier.Tol(1.6f), 50f);
         private static float PullTolerance => Easy.F(Tier.Tol(0.22f), 2f);
         private static float TimeLimit => Easy.F(Tier.Time(35f), 120f);
@@ -290,9 +290,9 @@ namespace CookingQTE
             var size = _knife.GetBounds();
             if (size.size == Vector3.zero) return false;
             // The knife is scaled so its length along z is KnifeLengthFactor of the fish length.
-            // The factor is clamped between CapTileWorld and 8, so tiny or huge models stay
+            // The factor is clamped between 0.2 and 8, so tiny or huge models stay
             // usable.
-            float s2 = Mathf.Clamp(_fb.size.x * KnifeLengthFactor / Mathf.Max(0.01f, size.size.z), CapTileWorld, 8f);
+            float s2 = Mathf.Clamp(_fb.size.x * KnifeLengthFactor / Mathf.Max(0.01f, size.size.z), 0.2f, 8f);
             t.localScale = _knifeBaseScale * s2;
 
             return true;
@@ -364,8 +364,8 @@ namespace CookingQTE
                 filterMode = FilterMode.Point, wrapMode = TextureWrapMode.Repeat, name = "CookingQTE_FishCapTex",
             };
             var rnd = new System.Random(911);
-            Color cracked = Color.Lerp(c, Color.white, BrokenStub);
-            Color fatty = c * FilletLength;
+            Color cracked = Color.Lerp(c, Color.white, 0.35f);
+            Color fatty = c * 0.85f;
             var pix = new Color[CapTexSize * CapTexSize];
             for (int y = 0; y < CapTexSize; y++)
                 for (int x = 0; x < CapTexSize; x++)
@@ -426,7 +426,7 @@ namespace CookingQTE
             for (int i = 0; i < PathDots; i++)
             {
                 var d = PixelArt.Img(_root.transform, PixelArt.Dot, GuideColor, new Vector2(13f, 13f), Vector2.zero);
-                UIFactory.AddOutline(d.gameObject, new Color(0f, 0f, 0f, FilletLength));
+                UIFactory.AddOutline(d.gameObject, new Color(0f, 0f, 0f, 0.85f));
                 d.gameObject.SetActive(false);
                 _path.Add(d);
             }
@@ -885,7 +885,7 @@ namespace CookingQTE
                     // The tip sits slightly above the half's top surface, offset to that half's
                     // side. The rest centre is half a bone back along Dir from the tip.
                     var restTip = new Vector3(x, rb.max.y + boneLen * BoneThickRatio * 0.6f,
-                                               rb.center.z + side * boneLen * KnifeLengthFactor);
+                                               rb.center.z + side * boneLen * 0.45f);
                     var restCenter = restTip - dir * boneLen * 0.5f;
 
                     var b = MakeBone(boneLen, dir);
@@ -1057,7 +1057,7 @@ namespace CookingQTE
             // next to the previous one along z, offset by its ordinal.
             foreach (var bb in _bones) if (bb.Out) order++;
             b.FlyTo = new Vector3(tx, _table.SurfaceCenter.y + b.Length * BoneThickRatio * 0.5f,
-                                  _fb.center.z + (order - ItemScale) * b.Length * BoneThickRatio * 3f);
+                                  _fb.center.z + (order - 2.5f) * b.Length * BoneThickRatio * 3f);
             b.FlyT = 0f;
 
             _particles.Burst(_studio.WorldToUI(b.FlyFrom), 8, Color.white, 100f, 90f, 0.45f, 160f, 4f);

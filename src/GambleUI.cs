@@ -277,13 +277,13 @@ namespace CookingQTE
 
             // --- Makine: üç makara ---
             float sx = SideX;
-            for (int i = 0; i < 3; i++) _reels[i] = MakeReel(root, new Vector2(sx - 230 + i * 132, ShotPitch));
+            for (int i = 0; i < 3; i++) _reels[i] = MakeReel(root, new Vector2(sx - 230 + i * 132, 10f));
 
-            GameObject pay = UIFactory.CreateImage(root, new Color(1f, 0.82f, 0.29f, 0.45f), new Vector2(ReelW * 3 + 36, 2), new Vector2(sx - 98, ShotPitch));
+            GameObject pay = UIFactory.CreateImage(root, new Color(1f, 0.82f, 0.29f, 0.45f), new Vector2(ReelW * 3 + 36, 2), new Vector2(sx - 98, 10f));
             pay.GetComponent<Image>().raycastTarget = false;
             _payline = (RectTransform)pay.transform;
 
-            _hammerUI = new Vector2(sx + 215, ShotPitch);
+            _hammerUI = new Vector2(sx + 215, 10f);
             // A failed 3D build leaves _has3D false, and a flat 2D hammer button with an icon is
             // drawn instead.
             _has3D = Build3D(root);
@@ -376,9 +376,8 @@ namespace CookingQTE
                 // size cannot blow it up or shrink it away.
                 ht.localScale *= Mathf.Clamp(sz * 0.7f / Mathf.Max(0.01f, hb.size.x), 0.05f, 30f);
                 hb = _hammer.GetBounds();
-                // DrumGap (0.12) is reused as the fraction along the hammer length that lands on
-                // the button top.
-                Vector3 gp = new Vector3(hb.min.x + hb.size.x * DrumGap, hb.min.y, hb.center.z);
+                // The point 0.12 of the way along the hammer length lands on the button top.
+                Vector3 gp = new Vector3(hb.min.x + hb.size.x * 0.12f, hb.min.y, hb.center.z);
                 // This shift and the repeated GetBounds calls must come before the pivot is
                 // placed, because the pivot is taken from the moved bounds.
                 ht.position += _buttonTop - gp;
@@ -403,9 +402,9 @@ namespace CookingQTE
 
                 // When 3D drums are used, the studio area stretches left to cover the UI reel
                 // frames as well as the hammer.
-                float makaraL = _drums3D ? _reels[0].Frame.anchoredPosition.x - 60f - ShotPitch : _hammerUI.x - 85f;
+                float makaraL = _drums3D ? _reels[0].Frame.anchoredPosition.x - 60f - 10f : _hammerUI.x - 85f;
                 float makaraR = _hammerUI.x + 85f;
-                float gridH = Mathf.Max(ReelH, StudioArea) + RestRaise;
+                float gridH = Mathf.Max(ReelH, StudioArea) + 20f;
                 Vector2 size = new Vector2(makaraR - makaraL, gridH);
                 Vector2 pos = new Vector2((makaraL + makaraR) / 2f, _hammerUI.y);
                 _studio.SetArea(size, pos);
@@ -592,8 +591,8 @@ namespace CookingQTE
                 float left = l.anchoredPosition.x - l.sizeDelta.x / 2;
                 float right = r.anchoredPosition.x + r.sizeDelta.x / 2;
                 _payline.anchoredPosition = new Vector2((left + right) / 2, l.anchoredPosition.y);
-                // Widened by ShotPitch (10) as extra margin past the outer frames.
-                _payline.sizeDelta = new Vector2(right - left + ShotPitch, 2f);
+                // Widened by 10 as extra margin past the outer frames.
+                _payline.sizeDelta = new Vector2(right - left + 10f, 2f);
                 _payline.SetAsLastSibling();
             }
         }
