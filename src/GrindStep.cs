@@ -248,11 +248,11 @@ namespace CookingQTE
                 if (d[2] <= 0f) continue;
                 string nm = m.gameObject.name.ToLowerInvariant();
                 // The score is elongation: the longest side over the middle side. Name matches and
-                // oversize penalties reuse RingBelow (10) as a flat bonus or malus.
+                // oversize penalties use 10 as a flat bonus or malus.
                 float score = d[2] / Mathf.Max(0.001f, d[1]);
-                if (d[2] > maxOnSurface * CameraPadding) score -= RingBelow;
+                if (d[2] > maxOnSurface * 0.9f) score -= 10f;
                 foreach (var w in PestleWords)
-                    if (nm.Contains(w)) { score += RingBelow; break; }
+                    if (nm.Contains(w)) { score += 10f; break; }
                 if (score > bestScore) { bestScore = score; best = m; }
             }
             Log.Info(roleLog.ToString());
@@ -322,7 +322,7 @@ namespace CookingQTE
                 if (excluded) continue;
                 // The block must span the anchor in x and z. Its top must sit no more than 5 cm
                 // above the anchor height, which rules out the pestle's own neighbours above it.
-                bool covers = anchor.x >= b.min.x && anchor.x <= b.max.x && anchor.z >= b.min.z && anchor.z <= b.max.z && b.max.y <= anchor.y + FlourHeight;
+                bool covers = anchor.x >= b.min.x && anchor.x <= b.max.x && anchor.z >= b.min.z && anchor.z <= b.max.z && b.max.y <= anchor.y + 0.05f;
                 float area = b.size.x * b.size.z;
                 if (covers && area > best) { best = area; _block = m; }
             }
@@ -405,7 +405,7 @@ namespace CookingQTE
                     var bs = _barleyHolder.transform.localScale;
                     _barleyHolder.transform.localScale = new Vector3(bs.x, BarleyHeightMul * hMul, bs.z);
                 }
-                else _barley.Root.transform.localScale = new Vector3(_barleyScale.x * Mathf.Lerp(1f, CameraBlend, p), _barleyScale.y * hMul, _barleyScale.z * Mathf.Lerp(1f, CameraBlend, p));
+                else _barley.Root.transform.localScale = new Vector3(_barleyScale.x * Mathf.Lerp(1f, 0.6f, p), _barleyScale.y * hMul, _barleyScale.z * Mathf.Lerp(1f, 0.6f, p));
                 // At 98% progress the grain is hidden, since its height has fallen to about 15%.
                 _barley.Root.SetActive(p < 0.98f);
             }
@@ -475,14 +475,14 @@ namespace CookingQTE
             anchorUi.y = Mathf.Clamp(anchorUi.y, -148f, 128f);
             _ringCenter = anchorUi;
 
-            _ring = PixelArt.Img(_root.transform, PixelArt.Ring, new Color(1f, 0.95f, 0.84f, BarleyOnPath), new Vector2(124f, 124f), _ringCenter);
+            _ring = PixelArt.Img(_root.transform, PixelArt.Ring, new Color(1f, 0.95f, 0.84f, 0.55f), new Vector2(124f, 124f), _ringCenter);
             _ring.raycastTarget = false;
-            UIFactory.AddOutline(_ring.gameObject, new Color(0f, 0f, 0f, CameraBlend));
+            UIFactory.AddOutline(_ring.gameObject, new Color(0f, 0f, 0f, 0.6f));
             for (int i = 0; i < ArrowCount; i++)
             {
                 var a = PixelArt.Img(_root.transform, PixelArt.Arrow, Gold, new Vector2(18f, 18f), _ringCenter);
                 a.raycastTarget = false;
-                UIFactory.AddOutline(a.gameObject, new Color(0f, 0f, 0f, CameraBlend));
+                UIFactory.AddOutline(a.gameObject, new Color(0f, 0f, 0f, 0.6f));
                 _arrows.Add(a);
             }
             _dirIcon = UIFactory.CreateIcon(_root.transform, UIFactory.GetItemIcon(_item), new Vector2(34f, 34f), _ringCenter);
@@ -548,10 +548,10 @@ namespace CookingQTE
             _rps += ((holding ? inst : 0f) - _rps) * k;
             // Releasing the button decays the speed extra fast, so the ring colour drops soon
             // after the player lets go.
-            if (!holding) _rps *= Mathf.Exp(-dt / ReverseWarn);
+            if (!holding) _rps *= Mathf.Exp(-dt / 0.15f);
             // Reverse turning faster than 0.15 rev/s starts the direction warning. Its timer
-            // borrows CameraBlend, so it shows for 0.6 s.
-            if (_rps < -ReverseWarn) _warnT = CameraBlend;
+            // is 0.6 s.
+            if (_rps < -ReverseWarn) _warnT = 0.6f;
             if (_warnT > 0f) _warnT -= dt;
             float gain = move * _dir / (Mathf.PI * 2f);
             // Only forward motion adds progress. Reverse turning never lowers stage progress, it
@@ -566,9 +566,9 @@ namespace CookingQTE
                     Vector3 burstAt = _pestlePivot != null ? _pestlePivot.transform.position - Vector3.up * _pestleRadius : _center + Vector3.up * _barleyH * 0.5f;
                     _particles.Burst(_studio.WorldToUI(burstAt), 1, FlourColor, 50f, 30f, 0.5f, 160f, 3f);
                 }
-                if (UnityEngine.Random.value < DupSize)
-                    _particles.Burst(_studio.WorldToUI(_center + Vector3.up * _barleyH * 0.5f), 1, new Color(0.85f, 0.68f, 0.3f, 1f), CameraPitch, 30f, 0.35f, 140f, 2f);
-                if (UnityEngine.Random.value < 0.08f) Sfx.Play(SfxKind.Swish, DupSize, 0.08f);
+                if (UnityEngine.Random.value < 0.25f)
+                    _particles.Burst(_studio.WorldToUI(_center + Vector3.up * _barleyH * 0.5f), 1, new Color(0.85f, 0.68f, 0.3f, 1f), 40f, 30f, 0.35f, 140f, 2f);
+                if (UnityEngine.Random.value < 0.08f) Sfx.Play(SfxKind.Swish, 0.25f, 0.08f);
                 if (_stageProg >= 1f) EndStage();
             }
             ApplyPestle();
@@ -613,7 +613,7 @@ namespace CookingQTE
             _running = false;
             while (_res.Count < StageCount) _res.Add(0f);   // bitmemiş bölüm sıfır puan
             _stageProg = 0f;
-            if (Points >= MaxPoints * CameraPadding) Sfx.Play(SfxKind.Ding, CameraBlend, 0.08f);
+            if (Points >= MaxPoints * 0.9f) Sfx.Play(SfxKind.Ding, 0.6f, 0.08f);
             if (Succeeded)
             {
                 if (_barley != null && _barley.Root != null) _barley.Root.SetActive(false);   // tüm tahıl un olur
@@ -621,7 +621,7 @@ namespace CookingQTE
                 {
                     _flour.Root.transform.localScale = new Vector3(_flourScale.x, _flourScale.y * 0.5f, _flourScale.z);
                 }
-                _particles.Burst(_studio.WorldToUI(_flourBase + UnityEngine.Vector3.up * _flourScale.y * 0.3f), 14, FlourColor, RingOffsetX, 90f, 0.6f, 160f, 4f);
+                _particles.Burst(_studio.WorldToUI(_flourBase + UnityEngine.Vector3.up * _flourScale.y * 0.3f), 14, FlourColor, 120f, 90f, 0.6f, 160f, 4f);
             }
             _endT = 0f;
         }
@@ -643,9 +643,9 @@ namespace CookingQTE
             }
             if (_ring != null)
                 _ring.color = !holding ? new Color(1f, 0.95f, 0.84f, 0.45f)
-                    : _rps >= GoldRps ? new Color(Gold.r, Gold.g, Gold.b, CameraPadding)
-                    : _rps >= GoodRps ? new Color(Good.r, Good.g, Good.b, BarleyCoverX)
-                    : new Color(1f, 0.95f, 0.84f, CameraBlend);
+                    : _rps >= GoldRps ? new Color(Gold.r, Gold.g, Gold.b, 0.9f)
+                    : _rps >= GoodRps ? new Color(Good.r, Good.g, Good.b, 0.85f)
+                    : new Color(1f, 0.95f, 0.84f, 0.6f);
             if (_warnText != null)
                 _warnText.text = holding && _warnT > 0f ? (_dir < 0 ? L.T("grind.turn_clockwise") : L.T("grind.turn_counterclockwise")) : "";
             if (_clock != null) _clock.Set(TotalTime > 0f ? _timeLeft / TotalTime : 0f);

@@ -332,7 +332,7 @@ namespace CookingQTE
             float uiY = -180f;
             _counter = UIFactory.CreateText(_root.transform, "", 20, TextAnchor.MiddleCenter, Color.white, new Vector2(AreaX, uiY - 18f), new Vector2(460f, 30f));
             _marks = new ResultMarks(_root.transform, new Vector2(AreaX, uiY - 18f), BerryCount, 0, true);
-            _message = UIFactory.CreateText(_root.transform, "", 24, TextAnchor.MiddleCenter, Color.white, new Vector2(AreaX, uiY - 50f), new Vector2(460f, GaugeWidth));
+            _message = UIFactory.CreateText(_root.transform, "", 24, TextAnchor.MiddleCenter, Color.white, new Vector2(AreaX, uiY - 50f), new Vector2(460f, 34f));
             _message.fontStyle = FontStyle.Bold;
 
             _state = State.Waiting;

@@ -136,7 +136,7 @@ namespace CookingQTE
         public static int FlickCount => Easy.I(Tier.Count(1, 2, 3), 1);
         static float DriftLimit => Easy.F(Tier.Tol(28f), 200f);
         static float ArrowWindow => Easy.F(Tier.Time(1.5f), 5f);
-        static float TimeLimit => Easy.F(15f, ArrowAbove);
+        static float TimeLimit => Easy.F(15f, 120f);
         static float LaneFreq => Tier.Speed(1.2f);
 
         public void Build(Transform parent)
@@ -316,7 +316,7 @@ namespace CookingQTE
             _arrows.Add(ok); _arrowOn = false;
             if (ok) StartTurn(key);      // the 90°/180° rotation already is the response; no flourish
             else {
-                _particles.Burst(_topUI, 5, new Color(1f, .45f, .35f, 1f), 60f, StrokeMin, 0.4f, 150f, 4f);
+                _particles.Burst(_topUI, 5, new Color(1f, .45f, .35f, 1f), 60f, 40f, 0.4f, 150f, 4f);
                 Sfx.Play(SfxKind.Miss, 1f, .08f);
             }
         }
@@ -352,7 +352,7 @@ namespace CookingQTE
             // Multiplying on the left applies the turn in world axes, not the dough's own turned
             // axes.
             _spinTo = q * _spinFrom; _turnT = 0f; _turnDir = dir;
-            _particles.Burst(_topUI, RailDashes, FlourColor, ArrowAbove, TurnSideDegrees, 0.5f, 200f, 4f);
+            _particles.Burst(_topUI, 12, FlourColor, 120f, 90f, 0.5f, 200f, 4f);
         }
 
         // One pass per frame: the pivot (squash, turn, slip), the hand,

@@ -19,8 +19,8 @@ namespace CookingQTE
         private const float PerfectFrac = 0.25f;
 
         /// <summary>
-        /// Also reused for the pause between keys, the scrub sound interval and the dirt spot
-        /// offset off the surface. Changing it shifts all three.
+        /// Also reused for the pause between keys, and the scrub sound interval. Changing it shifts
+        /// both.
         /// </summary>
         private const float KeyGap = 0.15f;
         private const float WipeMinSpeed = 220f;
@@ -506,7 +506,7 @@ namespace CookingQTE
 
                     // Keeps only vertices whose world normal has y of at least 0.55, meaning faces
                     // that point mostly upward.
-                    if (normal.y < MushLength)
+                    if (normal.y < 0.55f)
                     {
                         continue;
                     }
@@ -568,7 +568,7 @@ namespace CookingQTE
 
                 // Lifted along the normal by radius × 0.15 so the blob sits on the surface, not
                 // inside it.
-                Spot spot = new Spot { Go = MakeGo("MushDirt", world + n * radius * KeyGap, _capHolder.transform) };
+                Spot spot = new Spot { Go = MakeGo("MushDirt", world + n * radius * 0.15f, _capHolder.transform) };
                 spot.Go.transform.rotation = Quaternion.FromToRotation(Vector3.up, n);
                 // One centre blob plus three smaller random ones. Colliders are removed so the
                 // blobs never block anything.
@@ -585,7 +585,7 @@ namespace CookingQTE
                     part.transform.localPosition = d == 0
                         ? Vector3.zero
                         : new Vector3(UnityEngine.Random.Range(-radius, radius), 0f, UnityEngine.Random.Range(-radius, radius)) * 0.8f;
-                    part.transform.localScale = new Vector3(scale * 2f, scale * OutTime, scale * 2f);
+                    part.transform.localScale = new Vector3(scale * 2f, scale * 0.45f, scale * 2f);
                 }
                 // Stored relative to the cap holder so the spot follows the cap when the pivot
                 // moves.
@@ -942,7 +942,7 @@ namespace CookingQTE
                 else
                 {
                     _flashColor = Good;
-                    _particles.Burst(at, 8, Good, 90f, StemPitch, MushMaxDepth, 160f, 4f);
+                    _particles.Burst(at, 8, Good, 90f, 60f, 0.4f, 160f, 4f);
                     Sfx.Play(SfxKind.Good, 0.5f, 0.08f);
                 }
             }
@@ -951,7 +951,7 @@ namespace CookingQTE
                 _bad++;
                 _shakeT = ShakeTime;
                 _flashColor = Bad;
-                _particles.Burst(at, 8, Bad, 80f, 50f, MushMaxDepth, 160f, 4f);
+                _particles.Burst(at, 8, Bad, 80f, 50f, 0.4f, 160f, 4f);
                 Sfx.Play(SfxKind.Miss, 0.6f, 0.08f);
             }
 
@@ -1021,7 +1021,7 @@ namespace CookingQTE
                 else
                 {
                     _score += 0.6f;
-                    _particles.Burst(spotUi, 8, Good, 90f, StemPitch, MushMaxDepth, 160f, 4f);
+                    _particles.Burst(spotUi, 8, Good, 90f, 60f, 0.4f, 160f, 4f);
                     Sfx.Play(SfxKind.Good, 0.5f, 0.08f);
                 }
 
@@ -1032,7 +1032,7 @@ namespace CookingQTE
                 _bad++;
                 // A missed spot stays at full size instead of shrinking.
                 spot.Missed = true;
-                _particles.Burst(spotUi, 8, Bad, 80f, 50f, MushMaxDepth, 160f, 4f);
+                _particles.Burst(spotUi, 8, Bad, 80f, 50f, 0.4f, 160f, 4f);
                 Sfx.Play(SfxKind.Miss, 0.6f, 0.08f);
                 NextSpot();
             }

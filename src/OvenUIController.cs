@@ -367,7 +367,7 @@ namespace CookingQTE
 
             // The fire bar sits left of the thermometer: 23 px track, 10 px gap, and half of its
             // own 23 px width.
-            float bx = tx - 23f - PieClickSlack - 23f / 2f;
+            float bx = tx - 23f - 10f - 23f / 2f;
             var bar = UIFactory.CreateImage(g, Color.black, new Vector2(23f, TrackH), new Vector2(bx, 0f));
             UIFactory.StyleTrack(bar);
             _fireFill = Fill(bar.transform, new Color(0.95f, 0.55f, 0.15f), false);
@@ -402,7 +402,7 @@ namespace CookingQTE
 
             if (_detail)
             {
-                float mx = ThermoX + 23f + PieClickSlack + 23f / 2f;
+                float mx = ThermoX + 23f + 10f + 23f / 2f;
                 var mbar = UIFactory.CreateImage(g, Color.black, new Vector2(23f, TrackH), new Vector2(mx, 0f));
                 UIFactory.StyleTrack(mbar);
                 _bandFill = Fill(mbar.transform, new Color(0.44f, 0.75f, 0.29f), false);
@@ -586,7 +586,7 @@ namespace CookingQTE
                 _hover.gameObject.SetActive(true);
                 _hover.anchoredPosition = onPie ? _pieUI : _fireUI;
                 float r = onPie ? _pieR : _fireR;
-                _hover.sizeDelta = new Vector2(r * 2f, r * CatchTime) * HoverScale;
+                _hover.sizeDelta = new Vector2(r * 2f, r * 1.2f) * HoverScale;
                 _hoverImg.color = new Color(1f, 0.9f, 0.6f, HoverAlpha);
             }
         }
@@ -689,8 +689,8 @@ namespace CookingQTE
             if (_hover.gameObject.activeSelf != show) _hover.gameObject.SetActive(show);
             if (!show) return;
             _hover.anchoredPosition = a;
-            _hover.sizeDelta = new Vector2(r * 2f, r * CatchTime) * HoverScale;
-            _hoverImg.color = new Color(1f, 0.9f, 0.6f, HoverAlpha * (HoverScale + (0.2f * Mathf.Sin(Time.unscaledTime * 4f))));
+            _hover.sizeDelta = new Vector2(r * 2f, r * 1.2f) * HoverScale;
+            _hoverImg.color = new Color(1f, 0.9f, 0.6f, HoverAlpha * (0.8f + (0.2f * Mathf.Sin(Time.unscaledTime * 4f))));
         }
 
         private void Tick(float dt)
@@ -874,7 +874,7 @@ namespace CookingQTE
             if (_studio != null && _item != null && _scene != null)
             {
                 var b = _item.GetBounds();
-                float big = Mathf.Max(b.extents.x, b.extents.z) * HoverScale;
+                float big = Mathf.Max(b.extents.x, b.extents.z) * 0.8f;
                 return _studio.WorldToUI(new Vector3(b.center.x, b.max.y, b.center.z) + _scene.Back * big);
             }
             return _pieUI + new Vector2(0f, _pieR * 0.4f);
@@ -892,9 +892,9 @@ namespace CookingQTE
                 for (int i = 0; i < 2; i++)
                 {
                     var back = BackEdgeUI();
-                    var o = back + new Vector2(Random.Range(-_pieR * HoverScale, _pieR * HoverScale), 0f);
+                    var o = back + new Vector2(Random.Range(-_pieR * 0.8f, _pieR * 0.8f), 0f);
                     AddPuff(o, new Vector2(Random.Range(-14f, 14f), Random.Range(45f, 85f)), new Color(gray, gray, gray, 1f),
-                        Random.Range(1.1f, 1.8f), 0f, 22f, SmokeSize * Random.Range(HoverScale, 1.5f), DotSprite, SmokeAlpha);
+                        Random.Range(1.1f, 1.8f), 0f, 22f, SmokeSize * Random.Range(0.8f, 1.5f), DotSprite, SmokeAlpha);
                 }
             }
         }
@@ -946,8 +946,8 @@ namespace CookingQTE
                 ScatterCoal(back);
                 ScatterCoal(_pieUI);
                 for (int i = 0; i < 14; i++)
-                    AddPuff(back + Random.insideUnitCircle * _pieR * HeatResponse, new Vector2(Random.Range(-40f, 40f), Random.Range(50f, 110f)), new Color(0.1f, 0.09f, 0.08f, 1f),
-                        Random.Range(0.9f, 1.4f), 0f, CoalSize, SmokeSize * Random.Range(1f, 1.8f), DotSprite, SmokeAlpha);
+                    AddPuff(back + Random.insideUnitCircle * _pieR * 0.6f, new Vector2(Random.Range(-40f, 40f), Random.Range(50f, 110f)), new Color(0.1f, 0.09f, 0.08f, 1f),
+                        Random.Range(0.9f, 1.4f), 0f, 26f, SmokeSize * Random.Range(1f, 1.8f), DotSprite, SmokeAlpha);
                 Message(L.T("oven.one_side_scorched"), new Color(1f, 0.55f, 0.45f));
                 return;
             }
@@ -1142,7 +1142,7 @@ namespace CookingQTE
             float far = Mathf.Clamp01(_flipOpen / FlipWindow);
             float s = BubbleSize;
             float shake = far > 0.7f ? Mathf.Sin(Time.unscaledTime * 40f) * 1.5f : 0f;
-            _bubble.sizeDelta = new Vector2(s, s * HoverScale);
+            _bubble.sizeDelta = new Vector2(s, s * 0.8f);
             _bubble.anchoredPosition = _bubbleUI + new Vector2(shake, s * 0.25f);
         }
 

@@ -468,7 +468,7 @@ public class PeelStep : IMinigameStep, IGhostDemo
         _lane.rectTransform.pivot = new Vector2(0.5f, 1f);
         _lane.gameObject.SetActive(false);
 
-        _clock = new HudBar(_root.transform, new Vector2(0f, 228f), 300f, MarkerFollow, HudBar.GoodFill, null, null).AddClock();
+        _clock = new HudBar(_root.transform, new Vector2(0f, 228f), 300f, 12f, HudBar.GoodFill, null, null).AddClock();
 
         float gy = -254f;
         var track = UIFactory.CreateImage(_root.transform, UIFactory.PanelColor, new Vector2(GaugeW, GaugeH), new Vector2(0f, gy));
@@ -485,10 +485,10 @@ public class PeelStep : IMinigameStep, IGhostDemo
         _marker.pivot = new Vector2(0.5f, 0.5f);
         UIFactory.AddOutline(markerGo, new Color(0, 0, 0, 0.8f));
 
-        UIFactory.CreateText(_root.transform, L.T("peel.sticks"), 15, TextAnchor.MiddleLeft, new Color(AmberFrom, 0.78f, 0.66f), new Vector2(-100f, gy - 20f), new Vector2(120f, 20f));
+        UIFactory.CreateText(_root.transform, L.T("peel.sticks"), 15, TextAnchor.MiddleLeft, new Color(0.85f, 0.78f, 0.66f), new Vector2(-100f, gy - 20f), new Vector2(120f, 20f));
         UIFactory.CreateText(_root.transform, L.T("peel.tears"), 15, TextAnchor.MiddleRight, new Color(1f, 0.6f, 0.5f), new Vector2(100f, gy - 20f), new Vector2(120f, 20f));
 
-        if (ResultMarks.Enabled) _marks = new ResultMarks(_root.transform, new Vector2(0f, gy - TabSize), StripCount, 0, true);
+        if (ResultMarks.Enabled) _marks = new ResultMarks(_root.transform, new Vector2(0f, gy - 46f), StripCount, 0, true);
         _particles = new UIParticles(_root.transform);
 
         _timeLeft = TotalTime;
@@ -729,7 +729,7 @@ public class PeelStep : IMinigameStep, IGhostDemo
                 float upTo = Mathf.Max(10f, topY + 10f - bottomY + 30f);
                 _lane.rectTransform.anchoredPosition = new Vector2(_grabX, topY + 10f);
                 _lane.rectTransform.sizeDelta = new Vector2(DriftMax * 2f, upTo);
-                _lane.color = Color.Lerp(new(1f, 1f, 1f, 0.1f), new(1f, MeatMin, 0.3f, MeatMin), danger * danger);
+                _lane.color = Color.Lerp(new(1f, 1f, 1f, 0.1f), new(1f, 0.35f, 0.3f, 0.35f), danger * danger);
             }
         }
 
