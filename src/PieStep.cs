@@ -778,7 +778,7 @@ namespace CookingQTE
                 float y = p.Tray ? p.Y : StripHeight(s, p, along);
                 // Across the outer 20 % of its length the strip is pulled up onto the rim height
                 // so its ends drape over the crust.
-                float edge = Mathf.InverseLerp(Mathf.Abs(p.Along1) * ViewFill, Mathf.Abs(p.Along1), Mathf.Abs(along));
+                float edge = Mathf.InverseLerp(Mathf.Abs(p.Along1) * 0.8f, Mathf.Abs(p.Along1), Mathf.Abs(along));
                 if (!p.Tray) y = Mathf.Max(y, Mathf.Lerp(y, _hRim + _ts * 0.2f, edge));
 
                 Vector3 c = p.Horizontal ? new Vector3(along, y, p.Off) : new Vector3(p.Off, y, along);

@@ -248,12 +248,12 @@ namespace CookingQTE
                 if (_temp > BandMax)
                 {
                     _char += dt;
-                    if (Random.value < dt * 5f) Sfx.Play(SfxKind.Sizzle, 0.45f, Ambient);
+                    if (Random.value < dt * 5f) Sfx.Play(SfxKind.Sizzle, 0.45f, 0.08f);
                     // Char time accumulates and is never reset by dropping back into the band, so
                     // 2.5 seconds above the band in total burns the food.
                     if (_char >= CharTime) { Done(0f); return; }   // burnt is a fail
                 }
-                else if (in_band && Random.value < dt * 2f) Sfx.Play(SfxKind.Sizzle, 0.15f, Ambient);
+                else if (in_band && Random.value < dt * 2f) Sfx.Play(SfxKind.Sizzle, 0.15f, 0.08f);
 
                 if (_done >= 1f)
                 {
@@ -262,9 +262,8 @@ namespace CookingQTE
                     float frac = BandFraction;
                     var at = _food != null ? ((RectTransform)_food.transform).anchoredPosition : FxAt;
                     if (frac >= GoldBand) { Juice.Golden(_root.transform, at, UIFactory.GetItemIcon(_item)); Done(1f);  return; }
-                    // The good result awards FireDecay (0.6) as its points; the value is shared
-                    // with the fire decay constant, so changing one changes the other.
-                    if (frac >= GoodBand)  { Juice.Good(_root.transform, at, UIFactory.GetItemIcon(_item), sound: true); Done(FireDecay);  return; }
+                    // The good result awards 0.6 as its points.
+                    if (frac >= GoodBand)  { Juice.Good(_root.transform, at, UIFactory.GetItemIcon(_item), sound: true); Done(0.6f);  return; }
                     Done(0f);
                     return;
                 }
@@ -286,7 +285,7 @@ namespace CookingQTE
 
                 if (_warm >= 1f)
                 {
-                    if (_steamT < 0f) { _steamT = 0f; Sfx.Play(SfxKind.Sizzle, 0.4f, Ambient); }
+                    if (_steamT < 0f) { _steamT = 0f; Sfx.Play(SfxKind.Sizzle, 0.4f, 0.08f); }
                     _steamT += dt;
                     // Scorching starts only after 0.9 seconds of steaming; from there the char
                     // reaches 1 in HoldCharTime 0.33 seconds, giving a fail.
@@ -308,10 +307,10 @@ namespace CookingQTE
                     var at = _food != null ? ((RectTransform)_food.transform).anchoredPosition : FxAt;
                     if (gold) Juice.Golden(_root.transform, at, UIFactory.GetItemIcon(_item));
                     else Juice.Good(_root.transform, at, UIFactory.GetItemIcon(_item), sound: true);
-                    Done(gold ? 1f : FireDecay);
+                    Done(gold ? 1f : 0.6f);
                     return;
                 }
-                if (holding && Random.value < dt * 4f) Sfx.Play(SfxKind.Sizzle, 0.15f, Ambient);
+                if (holding && Random.value < dt * 4f) Sfx.Play(SfxKind.Sizzle, 0.15f, 0.08f);
             }
             // This must run after the release check, which compares last frame's held state with
             // this frame's.
@@ -326,7 +325,7 @@ namespace CookingQTE
         private void Done(float pts)
         {
             _points = pts;
-            if (pts <= 0f) Sfx.Play(SfxKind.Miss, 0.8f, Ambient);
+            if (pts <= 0f) Sfx.Play(SfxKind.Miss, 0.8f, 0.08f);
             _finished = true;
             _running = false;
         }

@@ -304,7 +304,7 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
         _stickZone.raycastTarget = false;
         // Pulsing target spot at the next free stick position
         GameObject nm = UIFactory.CreateImage(_root.transform,
-            new Color(1f, PieceOnStick, 0.3f, 0.35f),
+            new Color(1f, 0.85f, 0.3f, 0.35f),
             new Vector2(14f, 14f), Vector2.zero);
         _nextMark = nm.GetComponent<Image>();
         _nextMark.raycastTarget = false;
@@ -315,7 +315,7 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
         for (int i = 0; i < _order.Count; i++) {
             float sx = -stripW / 2f + 17f + i * 44f;
             GameObject sl = UIFactory.CreateImage(_root.transform,
-                new Color(0f, 0f, 0f, TrayDepth),
+                new Color(0f, 0f, 0f, 0.45f),
                 new Vector2(40f, 40f),
                 new Vector2(sx, stripY));
             UIFactory.StyleSlot(sl);
@@ -324,7 +324,7 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
                 new Vector2(sx, stripY)));
             _stripMarks.Add(UIFactory.CreateText(_root.transform, "",
                 15, TextAnchor.MiddleCenter,
-                new Color(1f, 1f, 1f, CameraBlend),
+                new Color(1f, 1f, 1f, 0.6f),
                 new Vector2(sx, stripY),
                 new Vector2(44f, 24f)));
         }
@@ -533,10 +533,10 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
             _next++;
             Vector2 ui = _studio.WorldToUI(from.center);
             // Pace is the time since the previous correct placement (or the start), not since the
-            // drag began. A gap within GoldPace scores 1, otherwise CameraBlend (0.6), so Points
+            // drag began. A gap within GoldPace scores 1, otherwise 0.6, so Points
             // always stays at or below MaxPoints.
             bool gold = (_lastLeft - _timeLeft) <= GoldPace;
-            _score += gold ? 1f : CameraBlend;
+            _score += gold ? 1f : 0.6f;
             if (gold) Juice.Golden(_root.transform, ui, it.Def.Icon);
             else Juice.Good(_root.transform, ui, it.Def.Icon, false);
             _lastLeft = _timeLeft;
@@ -555,7 +555,7 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
             it.Returning = true;
             it.ReturnT = 0f;
             ShowMessage(L.T("cauldronassemble.wrong_order"),
-                new Color(1f, 0.45f, 0.4f), ViewFill);
+                new Color(1f, 0.45f, 0.4f), 0.9f);
             // With MaxMistakes at 1, the first wrong piece fails the step at once.
             if (_mistakes >= MaxMistakes) Finish(false);
         }
@@ -617,7 +617,7 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
         bool dragging = _drag != null && !_finished;
         bool near = dragging && NearStick(_mouse);
         _stickZone.color = near
-            ? new Color(TrayDepth, 0.95f, 0.4f, 0.2f)
+            ? new Color(0.45f, 0.95f, 0.4f, 0.2f)
             : new Color(1f, 1f, 1f, dragging ? 0.08f : 0f);
         // Pulsing target at the next free stick spot
         bool showNext = !_finished && _next < _order.Count;
@@ -627,7 +627,7 @@ public class SkewerStep : IMinigameStep, IGhostDemo {
                 _studio.WorldToUI(SlotWorld(_next));
             float pulse = 0.25f + 0.2f
                 * Mathf.Sin(Time.unscaledTime * 6f);
-            _nextMark.color = new Color(1f, PieceOnStick, 0.3f, pulse);
+            _nextMark.color = new Color(1f, 0.85f, 0.3f, pulse);
         }
     }
 

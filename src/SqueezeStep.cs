@@ -234,7 +234,7 @@ namespace CookingQTE
             UpdateVisuals();
             // This ghost input has no effect on the real Holding check, which is driven only by
             // the mouse.
-            hand.Set(_root.transform as RectTransform, new Vector2(-50f, BerryX), press);
+            hand.Set(_root.transform as RectTransform, new Vector2(-50f, -70f), press);
         }
 
         public void GhostEnd()

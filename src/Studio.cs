@@ -97,9 +97,8 @@ namespace CookingQTE
 
             if (UseFillLights)
             {
-                // The yaw uses DefaultFov as an angle, so it is 30°; changing the FOV would also
-                // turn this light.
-                AddLight(Quaternion.Euler(35f, DefaultFov, 0f), new Color(1f, 0.86f, 0.7f), LightBrightness);
+                // The yaw is 30°.
+                AddLight(Quaternion.Euler(35f, 30f, 0f), new Color(1f, 0.86f, 0.7f), LightBrightness);
                 AddLight(Quaternion.Euler(20f, -35f, 0f), new Color(0.8f, 0.75f, 0.7f), LightBrightness * 0.35f);
                 AddLight(Quaternion.Euler(15f, -150f, 0f), new Color(0.6f, 0.55f, 0.55f), LightBrightness * 0.35f);
             }

@@ -219,7 +219,7 @@ namespace CookingQTE
 
             // Both rings start at twice the radius. The moving ring is then resized by RingMul, so
             // a scale of 1 means it lines up exactly with the target.
-            _target = PixelArt.Img(_root.transform, PixelArt.Ring, RingA(new Color(Gold.r, Gold.g, Gold.b, TurnipHover)), Vector2.one * TargetPx * 2f, _c);
+            _target = PixelArt.Img(_root.transform, PixelArt.Ring, RingA(new Color(Gold.r, Gold.g, Gold.b, 0.9f)), Vector2.one * TargetPx * 2f, _c);
             _target.raycastTarget = false;
             UIFactory.AddOutline(_target.gameObject, new Color(0f, 0f, 0f, 0.36f));
             _ring = PixelArt.Img(_root.transform, PixelArt.Ring, Color.white, Vector2.one * TargetPx * 2f, _c);
@@ -228,7 +228,7 @@ namespace CookingQTE
 
             _holdText = UIFactory.CreateText(_root.transform, "", 18, TextAnchor.MiddleCenter, Gold, _c, new Vector2(160, 28));
             _holdText.fontStyle = FontStyle.Bold;
-            _keyText = UIFactory.CreateText(_root.transform, "", 15, TextAnchor.MiddleCenter, new Color(0.95f, TurnipHover, 0.8f), _c + new Vector2(0f, -80f), new Vector2(200, 24));
+            _keyText = UIFactory.CreateText(_root.transform, "", 15, TextAnchor.MiddleCenter, new Color(0.95f, 0.9f, 0.8f), _c + new Vector2(0f, -80f), new Vector2(200, 24));
             var key = UIFactory.CreateImage(_root.transform, KeyIdle, new Vector2(KeyW, KeyH), _c);
             UIFactory.AddOutline(key, new Color(0f, 0f, 0f, 0.8f));
             _keyBg = key.GetComponent<Image>();
@@ -349,19 +349,19 @@ namespace CookingQTE
             float dev = Mathf.Abs(mul - 1f);
             // The press and release are each scored by how far the ring scale is from 1, the
             // target size. Gold is worth 1, within GreenMul times the tolerance it is worth
-            // DishHeight (0.75), otherwise 0.5. With a tolerance of 0.11, for example, a scale of
+            // 0.75, otherwise 0.5. With a tolerance of 0.11, for example, a scale of
             // 1.2 is 0.2 away, which is inside 0.242 and scores 0.75.
-            float p = dev <= GoldTol ? 1f : dev <= GoldTol * GreenMul ? DishHeight : 0.5f;
+            float p = dev <= GoldTol ? 1f : dev <= GoldTol * GreenMul ? 0.75f : 0.5f;
             _res.Add(p);
             Vector2 at = _c + new Vector2(0f, 23.2f);
             Sprite icon = UIFactory.GetItemIcon(press && _filling != null ? _filling : _result);
-            // The thresholds reuse DishHeight as the green value, so changing DishHeight also
+            // The thresholds compare against the green value 0.75, so changing that value also
             // shifts this scoring and the effects below.
             if (p >= 1f) Juice.Golden(_root.transform, at, icon);
-            else if (p >= DishHeight) Juice.Good(_root.transform, at, icon);
+            else if (p >= 0.75f) Juice.Good(_root.transform, at, icon);
             else { _particles.Burst(at, 10, Warn, 90f, 70f, 0.45f, 180f, 4f); Sfx.Play(SfxKind.Pat, 1f, 0.08f); }
-            if (!press && p >= DishHeight) _particles.Burst(_c, 8, new Color(0.95f, TurnipHover, 0.8f), 70f, 90f, TurnipSize, 120f, 3f);
-            if (!press && p < DishHeight) GooBurst();
+            if (!press && p >= 0.75f) _particles.Burst(_c, 8, new Color(0.95f, 0.9f, 0.8f), 70f, 90f, 0.4f, 120f, 3f);
+            if (!press && p < 0.75f) GooBurst();
         }
 
         private void Miss(string text)

@@ -224,14 +224,14 @@ namespace CookingQTE
                         if (Mathf.Abs(Mathf.DeltaAngle(a * Mathf.Rad2Deg, a0 * Mathf.Rad2Deg)) < 3f ||
                             Mathf.Abs(Mathf.DeltaAngle(a * Mathf.Rad2Deg, a1 * Mathf.Rad2Deg)) < 2.5f)
                         {
-                            // StumpHeight (0.75) is used here only as a darkening factor for the
+                            // 0.75 is used here as a darkening factor for the
                             // crack color.
-                            c = StumpRing * StumpHeight;
+                            c = StumpRing * 0.75f;
                         }
                     }
                     // Each pixel is scaled by a random value from 0.94 to 1.06 to add grain; alpha
                     // is set back to 1 afterwards because the multiply also scales it.
-                    c *= StumpTopInset + 0.12f * (float)rnd.NextDouble();
+                    c *= 0.94f + 0.12f * (float)rnd.NextDouble();
                     c.a = 1f;
                     pixels[yi * n + xi] = c;
                 }
@@ -258,9 +258,9 @@ namespace CookingQTE
                 for (int xi = 0; xi < n; xi++)
                 {
                     float v = colStyle[xi] * (0.93f + 0.14f * (float)rnd.NextDouble());
-                    // About 7% of pixels are darkened further, again using StumpHeight only as a
-                    // factor.
-                    if (rnd.NextDouble() > 0.93) v *= StumpHeight;
+                    // About 7% of pixels are darkened further, again by a
+                    // factor of 0.75.
+                    if (rnd.NextDouble() > 0.93) v *= 0.75f;
                     Color c = StumpBark * v;
                     c.a = 1f;
                     pixels[yi * n + xi] = c;

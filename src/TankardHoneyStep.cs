@@ -200,7 +200,7 @@ namespace CookingQTE
 
         private bool Setup(ItemDrop target)
         {
-            _item = _table.PlaceItem(_studio, target.gameObject, "HoneyTarget", 2.5f, GrowTime, ViewFill, PourHeightFactor);
+            _item = _table.PlaceItem(_studio, target.gameObject, "HoneyTarget", 2.5f, 0.35f, 0.75f, 0.45f);
             if (_item == null) return false;
             _itemBounds = _item.GetBounds();
             GameObject prefab = Studio.FindItemPrefab("Tankard", "tankard");
@@ -300,7 +300,7 @@ namespace CookingQTE
             // the fill ratio, gives the half-extent the view must hold. Dividing that by tan(15°),
             // half of the 30° FOV, gives the distance. The half-height is added so the camera
             // stays clear of the top.
-            float need = Mathf.Max(_itemBounds.extents.x * FeastDepthFit, _itemBounds.extents.z * 1.6f) / ViewFill;
+            float need = Mathf.Max(_itemBounds.extents.x * 1.3f, _itemBounds.extents.z * 1.6f) / ViewFill;
             // Route mode centres the camera on the item and frames it tighter, so the drawn route
             // fills almost the whole area.
             if (_routeMode) { pivotWorld = _itemBounds.center + new Vector3(0f, 0.05f * h, 0f); need = Mathf.Max(_itemBounds.extents.x, _itemBounds.extents.z * 1.25f) / RouteViewFill; }
@@ -709,9 +709,9 @@ namespace CookingQTE
         {
             // Damla fare noktasının çevresine düşer
             Vector2 center = _mouse + new Vector2(UnityEngine.Random.Range(-4f, 4f), UnityEngine.Random.Range(-4f, 4f)) * _blobScale;
-            // The starting radius is GrowTime (0.35) times the final radius. A blob then grows
+            // The starting radius is 0.35 times the final radius. A blob then grows
             // from 35% to full size.
-            float maxR = UnityEngine.Random.Range(9f, 15f) * 1.7f * _blobScale, r0 = maxR * GrowTime;
+            float maxR = UnityEngine.Random.Range(9f, 15f) * 1.7f * _blobScale, r0 = maxR * 0.35f;
             bool on = IsOnTarget(center);
             // Rota modunda rota şeridi dışındaki damlalar israf sayılmaz ama sayımda da yoktur
             if (on && _routeMode && _routeMask != null && ToTexel(center, out int rx0, out int ry0) && !_routeMask[ry0 * TexSize + rx0])
@@ -742,7 +742,7 @@ namespace CookingQTE
                 if (x >= 1f)
                 {
                     // Hedefteki damla boyaya işlenir, bazen kayarak damlar
-                    if (b.OnTarget) { StampPaint(b.Pos, b.R1, FeastFit); if (UnityEngine.Random.value < DripChance) SpawnDrip(b.Pos + new Vector2(UnityEngine.Random.Range(-0.5f, 0.5f) * b.R1, 0f)); }
+                    if (b.OnTarget) { StampPaint(b.Pos, b.R1, 0.85f); if (UnityEngine.Random.value < DripChance) SpawnDrip(b.Pos + new Vector2(UnityEngine.Random.Range(-0.5f, 0.5f) * b.R1, 0f)); }
                     UnityEngine.Object.Destroy(b.Rect.gameObject);
                     _blobs.RemoveAt(i);
                 }
