@@ -416,7 +416,7 @@ namespace CookingQTE
             var fwd = q * Vector3.forward;
             // Four rim points are projected along the orbit's own right and forward axes. Their
             // spans give the on-screen semi-axes, clamped to at least 5 UI units so the
-            // normalization on line 500 never divides by zero.
+            // cursor normalization in Tick never divides by zero.
             var l = _studio.WorldToUI(_mouth - right * _potRadius);
             var r = _studio.WorldToUI(_mouth + right * _potRadius);
             var bk = _studio.WorldToUI(_mouth - fwd * _potRadius);
@@ -574,7 +574,7 @@ namespace CookingQTE
                         float delta = Mathf.DeltaAngle(
                             _lastAngle.Value * Mathf.Rad2Deg, angle * Mathf.Rad2Deg) * Mathf.Deg2Rad;
                         // Steps of 1.2 rad (about 69°) or more between frames count as jumps and
-                        // add nothing; the angle is still stored on line 515, so the next frame
+                        // add nothing; the angle is still stored below, so the next frame
                         // measures from the new position.
                         if (Mathf.Abs(delta) < MaxAngleStep)
                             _progress = Mathf.Max(0f, _progress - delta);
@@ -592,8 +592,8 @@ namespace CookingQTE
                 float frameSpeed = deltaTime > 0f
                     ? Mathf.Abs(_progress - prevProgress) / deltaTime : 0f;
                 // Exponential smoothing that does not depend on frame rate. At 60 fps, 1 -
-                // e^(-8/60) ≈ 0.125 of the gap closes each frame. Outside the running phase (line
-                // 541) the rate is 4 instead of 8, so the speed eases down more slowly.
+                // e^(-8/60) ≈ 0.125 of the gap closes each frame. Outside the running phase the rate
+                // is 4 instead of 8, so the speed eases down more slowly.
                 _speed = Mathf.Lerp(_speed, frameSpeed,
                     1f - Mathf.Exp(-deltaTime * 8f));
 
@@ -634,7 +634,7 @@ namespace CookingQTE
             float spin = -_progress * Mathf.Rad2Deg * 0.5f;
             _dishPivot.transform.rotation = Quaternion.Euler(pitch, spin, roll) * _dishBaseRot;
             float wander = Mathf.Sin(_time * 9f) * _potRadius * 0.04f * intensity;
-            // The bounce decays from 1 to 0 over a third of a second (line 544). Sin(π·b) rises
+            // The bounce decays from 1 to 0 over a third of a second (in Tick). Sin(π·b) rises
             // and falls over that time, lifting the dish by up to 15% of the radius.
             float bounce = Mathf.Sin(_bounce * Mathf.PI) * _potRadius * 0.15f;
             _dishPivot.transform.position = new Vector3(

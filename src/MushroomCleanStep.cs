@@ -39,9 +39,6 @@ namespace CookingQTE
 
         private const float JoltTime = 0.25f;
         private const float ShakeTime = 0.3f;
-        /// <summary>
-        /// Also used for the cap slide-out and as the vertical flattening factor of the dirt blobs.
-        /// </summary>
         private const float PopTime = 0.6f;
         private const float OutTime = 0.45f;
         private const float DropTime = 0.3f;
