@@ -592,8 +592,8 @@ namespace CookingQTE
                 float frameSpeed = deltaTime > 0f
                     ? Mathf.Abs(_progress - prevProgress) / deltaTime : 0f;
                 // Exponential smoothing that does not depend on frame rate. At 60 fps, 1 -
-                // e^(-8/60) ≈ 0.125 of the gap closes each frame. Outside the running phase the rate
-                // is 4 instead of 8, so the speed eases down more slowly.
+                // e^(-8/60) ≈ 0.125 of the gap closes each frame. Outside the running phase the
+                // rate is 4 instead of 8, so the speed eases down more slowly.
                 _speed = Mathf.Lerp(_speed, frameSpeed,
                     1f - Mathf.Exp(-deltaTime * 8f));
 

@@ -980,8 +980,8 @@ namespace CookingQTE
             var go = new GameObject("EggShell") { layer = Lyr };
             go.transform.SetParent(holder.transform, false);
             go.transform.position = center;
-            // The shell is built around the pivot on the holder's axes and at world size, so the holder
-            // adds no scale.
+            // The shell is built around the pivot on the holder's axes and at world size, so the
+            // holder adds no scale.
             go.transform.localRotation = Quaternion.identity;
             var f = go.AddComponent<MeshFilter>(); f.sharedMesh = dome;
             var rr = go.AddComponent<MeshRenderer>();

@@ -39,8 +39,8 @@ internal static class MeshSlicer
             s.D[i] = plane.GetDistanceToPoint(s.V[i]);
 
         int sc = mesh.subMeshCount;
-        // posSide collects the non-negative side and negSide the negative side; each has one extra submesh, at
-        // index sc, for its cap.
+        // posSide collects the non-negative side and negSide the negative side; each has one
+        // extra submesh, at index sc, for its cap.
         var posSide = new Builder(s, sc) { UvPerUnit = uvPerUnit };
         var negSide = new Builder(s, sc) { UvPerUnit = uvPerUnit };
         var segs = new List<int[]>();

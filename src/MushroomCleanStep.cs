@@ -19,8 +19,7 @@ namespace CookingQTE
         private const float PerfectFrac = 0.25f;
 
         /// <summary>
-        /// Also reused for the pause between keys, and the scrub sound interval. Changing it shifts
-        /// both.
+        /// The pause between keys; also the scrub sound interval.
         /// </summary>
         private const float KeyGap = 0.15f;
         private const float WipeMinSpeed = 220f;

@@ -355,8 +355,7 @@ namespace CookingQTE
             _res.Add(p);
             Vector2 at = _c + new Vector2(0f, 23.2f);
             Sprite icon = UIFactory.GetItemIcon(press && _filling != null ? _filling : _result);
-            // The thresholds compare against the green value 0.75, so changing that value also
-            // shifts this scoring and the effects below.
+            // A gold (1) or good (0.75) result gets its effect below; a lower one splashes goo.
             if (p >= 1f) Juice.Golden(_root.transform, at, icon);
             else if (p >= 0.75f) Juice.Good(_root.transform, at, icon);
             else { _particles.Burst(at, 10, Warn, 90f, 70f, 0.45f, 180f, 4f); Sfx.Play(SfxKind.Pat, 1f, 0.08f); }

@@ -224,8 +224,7 @@ namespace CookingQTE
                         if (Mathf.Abs(Mathf.DeltaAngle(a * Mathf.Rad2Deg, a0 * Mathf.Rad2Deg)) < 3f ||
                             Mathf.Abs(Mathf.DeltaAngle(a * Mathf.Rad2Deg, a1 * Mathf.Rad2Deg)) < 2.5f)
                         {
-                            // 0.75 is used here as a darkening factor for the
-                            // crack color.
+                            // 0.75 darkens the crack color.
                             c = StumpRing * 0.75f;
                         }
                     }
@@ -258,8 +257,7 @@ namespace CookingQTE
                 for (int xi = 0; xi < n; xi++)
                 {
                     float v = colStyle[xi] * (0.93f + 0.14f * (float)rnd.NextDouble());
-                    // About 7% of pixels are darkened further, again by a
-                    // factor of 0.75.
+                    // About 7% of pixels are darkened further, again by a factor of 0.75.
                     if (rnd.NextDouble() > 0.93) v *= 0.75f;
                     Color c = StumpBark * v;
                     c.a = 1f;

@@ -917,8 +917,8 @@ namespace CookingQTE
             var r = nrm.magnitude;
             _inRing = r <= 1.05f;
             if (r > 0.05f) _mouseAngle = Mathf.Atan2(nrm.y, nrm.x);
-            // _reach feeds the ladle bowl position; the upper clamp is a radius
-            // fraction, so the bowl sits at most at 0.9 of the pot radius.
+            // _reach feeds the ladle bowl position; the upper clamp is a radius fraction, so the
+            // bowl sits at most at 0.9 of the pot radius.
             _reach = Mathf.Clamp(r, 0.24f, 0.9f);
 
             float dist = 0f;
